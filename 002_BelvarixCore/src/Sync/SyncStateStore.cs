@@ -1,0 +1,5 @@
+using System.Text.Json;
+using Belvarix.Core.Model;
+using Belvarix.Core.Storage;
+
+namespace Belvarix.Core.Sync;

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Belvarix.Ui.Views;
+
+public partial class StickerWindow : Window
+{
+}
