@@ -65,7 +65,7 @@ public sealed class Win32NotificationGate : INotificationGate
         2 or 7 => NotificationState.Busy,
         3 => NotificationState.FullScreen,
         4 => NotificationState.Presenting,
-        5 => NotificationState.Available,
+        5 => NotificationState.Accepting,
         6 => NotificationState.QuietTime,
         1 => NotificationState.Away,
         _ => NotificationState.Unknown,
@@ -179,7 +179,7 @@ public sealed class Win32NotificationGate : INotificationGate
 
     private static string Label(NotificationState state) => state switch
     {
-        NotificationState.Available => "обычная работа",
+        NotificationState.Accepting => "обычная работа",
         NotificationState.Busy => "окно на весь экран",
         NotificationState.FullScreen => "полноэкранная игра",
         NotificationState.Presenting => "режим презентации",

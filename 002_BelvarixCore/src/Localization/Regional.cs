@@ -64,8 +64,8 @@ public static class Regional
 
         switch (time)
         {
-            case TimeFormat.Hours24: format.ShortTimePattern = "H:mm"; break;
-            case TimeFormat.Hours12:
+            case TimeFormat.H24: format.ShortTimePattern = "H:mm"; break;
+            case TimeFormat.A12:
                 format.ShortTimePattern = "h:mm tt";
                 // Some cultures have empty designators; without this fallback, "h:mm tt" could not
                 // tell morning from evening.

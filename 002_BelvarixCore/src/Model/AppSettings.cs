@@ -4,8 +4,8 @@ namespace Belvarix.Core.Model;
 
 public sealed record AppSettings
 {
-    public SyncMode SyncMode { get; init; } = SyncMode.Off;
-    public TextColorMode TextColor { get; init; } = TextColorMode.Theme;
+    public SyncMode SyncMode { get; init; } = SyncMode.Manual;
+    public TextColorMode TextColor { get; init; } = TextColorMode.Tinted;
     public string FontFamily { get; init; } = "Comfortaa";
     public bool FlipPageOnDragEdge { get; init; } = true;
     public int PageCapacity { get; init; } = 7;
@@ -16,23 +16,23 @@ public sealed record AppSettings
     public ReminderPermission PermissionsAsked { get; init; }
     public ReminderPermission PermissionsHidden { get; init; }
     public bool QuietInGames { get; init; } = true;
-    public NewReminderDateMode NewReminderDateMode { get; init; } = NewReminderDateMode.Now;
+    public NewReminderDateMode NewReminderDateMode { get; init; } = NewReminderDateMode.SmartToday;
     public ReminderPlacement ReminderPlacement { get; init; } = ReminderPlacement.Above;
     public bool AutoExportEnabled { get; init; }
     /// <summary>
     /// Null means no export folder has been chosen, even when AutoExportEnabled is true.
     /// </summary>
     public string? AutoExportFolder { get; init; }
-    public AutoExportMode AutoExportMode { get; init; } = AutoExportMode.Merged;
+    public AutoExportMode AutoExportMode { get; init; } = AutoExportMode.AfterEdit;
     public bool CompressImages { get; init; } = true;
-    public ShareMode ShareMode { get; init; } = ShareMode.SystemSheet;
+    public ShareMode ShareMode { get; init; } = ShareMode.File;
     public int AttachmentLimitMegabytes { get; init; } = 10;
     public bool OnboardingDone { get; init; }
-    public UiLanguage Language { get; init; } = UiLanguage.Fa;
-    public WeekStart WeekStart { get; init; } = WeekStart.Auto;
-    public DateFormat DateFormat { get; init; } = DateFormat.Shamsi;
+    public UiLanguage Language { get; init; } = UiLanguage.System;
+    public WeekStart WeekStart { get; init; } = WeekStart.System;
+    public DateFormat DateFormat { get; init; } = DateFormat.System;
     public TimeFormat TimeFormat { get; init; } = TimeFormat.H24;
-    public BoardDensity BoardDensity { get; init; } = BoardDensity.Comfortable;
+    public BoardDensity BoardDensity { get; init; } = BoardDensity.Large;
     /// <summary>
     /// Together with UpdateHiddenUntil, records which update prompt is hidden and until when; both
     /// stay null while nothing is hidden.

@@ -68,11 +68,11 @@ public enum NotificationState
     /// <summary>Busy</summary>
     Busy,
     /// <summary>In the game.</summary>
-    Game,
+    FullScreen,
     /// <summary>A presentation.</summary>
-    Presentation,
+    Presenting,
     /// <summary>Don't disturb.</summary>
-    QuietHours,
+    QuietTime,
     /// <summary>There is no one at the device.</summary>
     Away
 }
@@ -106,9 +106,9 @@ public enum TimeFormat
     /// <summary>As in the system.</summary>
     System,
     /// <summary>24 hours.</summary>
-    Hours24,
+    H24,
     /// <summary>12 hours.</summary>
-    Hours12
+    A12
 }
 
 /// <summary>Start of the week for the calendar.</summary>
@@ -137,11 +137,11 @@ public enum TextColorMode
 public enum NewReminderDateMode
 {
     /// <summary>Tomorrow.</summary>
-    Tomorrow,
+    SmartTomorrow,
     /// <summary>Today.</summary>
-    Today,
+    SmartToday,
     /// <summary>By time.</summary>
-    ByTime
+    ByHour
 }
 
 /// <summary>The frequency of repetition of the task.</summary>

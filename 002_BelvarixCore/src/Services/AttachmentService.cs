@@ -142,7 +142,7 @@ public sealed class AttachmentService
     /// Идентификатор записи; без него создаётся новый.
     /// </param>
     /// <param name="createdAt">Время создания; без него — текущее.</param>
-    public AttachmentInfo Add(Guid stickerId, string name, string mime, byte[] data, byte[] thumbnail, int? width = null, int? height = null, Guid? id = null, DateTimeOffset? createdAt = null)
+    public AttachmentInfo Add(Guid stickerId, string name, string mime, byte[] data, byte[]? thumbnail, int? width = null, int? height = null, Guid? id = null, DateTimeOffset? createdAt = null)
     {
         // The check runs before anything is written, so an oversized array leaves the store and
         // both maps untouched.

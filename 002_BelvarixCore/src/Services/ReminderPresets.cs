@@ -35,7 +35,7 @@ public static class ReminderPresets
     {
         switch (mode)
         {
-            case Model.NewReminderDateMode.Today:
+            case Model.NewReminderDateMode.SmartToday:
                 if (ThisEvening(clock) is { } evening) return evening;
                 // The hour must be read in the local zone, since the UTC hour would put the next
                 // full hour in the wrong place.
@@ -47,7 +47,7 @@ public static class ReminderPresets
                     : TomorrowMorning(clock);
             // Unlike Today, this mode never offers the next full hour, only the evening or the
             // morning.
-            case Model.NewReminderDateMode.ByTime:
+            case Model.NewReminderDateMode.ByHour:
                 return ThisEvening(clock) ?? TomorrowMorning(clock);
             default: return TomorrowMorning(clock);
         }

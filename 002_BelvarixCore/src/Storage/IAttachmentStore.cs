@@ -9,10 +9,10 @@ public interface IAttachmentStore
     IReadOnlyList<StoredAttachment> LoadAll();
 
     /// <summary>Saves an attachment with its content and thumbnail.</summary>
-    void Save(AttachmentInfo info, byte[] data, byte[] thumbnail);
+    void Save(AttachmentInfo info, byte[] data, byte[]? thumbnail);
 
     /// <summary>Saves the description and thumbnail of an attachment.</summary>
-    void SaveMeta(AttachmentInfo info, byte[] thumbnail);
+    void SaveMeta(AttachmentInfo info, byte[]? thumbnail);
 
     /// <summary>Saves the content of an attachment.</summary>
     void SaveData(Guid id, byte[] data);
@@ -21,10 +21,10 @@ public interface IAttachmentStore
     bool HasData(Guid id);
 
     /// <summary>Content of an attachment.</summary>
-    byte[] ReadData(Guid id);
+    byte[]? ReadData(Guid id);
 
     /// <summary>Thumbnail of an attachment.</summary>
-    byte[] ReadThumbnail(Guid id);
+    byte[]? ReadThumbnail(Guid id);
 
     /// <summary>Marks an attachment as deleted.</summary>
     void MarkDeleted(Guid id, DateTimeOffset at);

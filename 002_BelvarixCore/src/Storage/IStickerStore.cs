@@ -8,7 +8,7 @@ public interface IStickerStore
     IReadOnlyList<Sticker> LoadAll();
 
     /// <summary>Identifiers and moments of deleted stickers.</summary>
-    IReadOnlyList<(Guid, DateTimeOffset)> LoadTombstones();
+    IReadOnlyList<(Guid Id, DateTimeOffset UpdatedAt)> LoadTombstones();
 
     void Save(Sticker sticker);
 

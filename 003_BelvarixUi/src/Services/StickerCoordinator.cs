@@ -21,7 +21,7 @@ public sealed class StickerCoordinator
     private SyncScheduler? _sync;
 
     /// <param name="tips">Какой набор стикеров первого запуска сеет этот процесс.</param>
-    public StickerCoordinator(AppEnvironment environment, OnboardingSet tips = OnboardingSet.Full)
+    public StickerCoordinator(AppEnvironment environment, OnboardingSet tips = OnboardingSet.Desktop)
     {
         _environment = environment;
         _tips = tips;

@@ -88,7 +88,7 @@ public sealed class StickerSharing
         if (sticker is null)
             return null;
         var data = new DataTransfer();
-        if (_settings.Current.ShareMode == ShareMode.TextOnly)
+        if (_settings.Current.ShareMode == ShareMode.Text)
         {
             data.Add(DataTransferItem.CreateText(PlainText(sticker)));
             return data;

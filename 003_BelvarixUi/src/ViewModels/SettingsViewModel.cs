@@ -634,7 +634,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     private static string FailureText(ExportFailure failure) => failure switch
     {
-        ExportFailure.FolderNotFound => Localizer.Instance.T.ExportFolderMissing,
+        ExportFailure.FolderMissing => Localizer.Instance.T.ExportFolderMissing,
         ExportFailure.AccessDenied => Localizer.Instance.T.ExportAccessDenied,
         _ => Localizer.Instance.T.ExportWriteFailed,
     };
@@ -703,7 +703,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     public bool HasPairEmoji => PairEmoji.Length > 0;
     public bool IsModeManual => SyncMode == SyncMode.Manual;
-    public bool IsModeEvents => SyncMode == SyncMode.Events;
+    public bool IsModeEvents => SyncMode == SyncMode.OnEvents;
     public bool IsModeLive => SyncMode == SyncMode.Live;
 
     public ObservableCollection<SyncDeviceViewModel> SyncDevices { get; } = new();
@@ -973,7 +973,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     private System.Threading.Tasks.Task UseManualSyncAsync() => SetModeAsync(SyncMode.Manual);
 
     [RelayCommand]
-    private System.Threading.Tasks.Task UseEventSyncAsync() => SetModeAsync(SyncMode.Events);
+    private System.Threading.Tasks.Task UseEventSyncAsync() => SetModeAsync(SyncMode.OnEvents);
 
     [RelayCommand]
     private System.Threading.Tasks.Task UseLiveSyncAsync() => SetModeAsync(SyncMode.Live);

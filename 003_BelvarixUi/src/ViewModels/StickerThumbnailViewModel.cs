@@ -41,7 +41,7 @@ public sealed partial class StickerThumbnailViewModel : ObservableObject
     public partial IBrush Background { get; set; } = StickerPalette.Brush(StickerColor.Graphite);
 
     [ObservableProperty]
-    public partial IBrush Ink { get; set; } = StickerPalette.Ink(StickerColor.Graphite, TextColorMode.Light);
+    public partial IBrush Ink { get; set; } = StickerPalette.Ink(StickerColor.Graphite, TextColorMode.Tinted);
 
     [ObservableProperty]
     public partial bool IsDragged { get; set; }

@@ -169,7 +169,7 @@ public static class StickerMarkdown
             Color = Enum.TryParse<StickerColor>(Text(root, "color"), ignoreCase: true, out var color)
                     && Enum.IsDefined(color)
                 ? color
-                : StickerColor.None,
+                : StickerColor.Yellow,
             Page = page ? Math.Max(0, p) : 0,
             Order = hasOrder ? order : 0,
             Tags = Tags(root),
