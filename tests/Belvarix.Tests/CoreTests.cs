@@ -1,0 +1,100 @@
+using Belvarix.Core.Model;
+using Belvarix.Core.Services;
+using Belvarix.Core.Storage;
+
+namespace Belvarix.Tests;
+
+/// <summary>A clock the test moves by hand; local time is UTC.</summary>
+public sealed class ManualClock(DateTimeOffset now) : TimeProvider
+{
+    public DateTimeOffset Now { get; set; } = now;
+    public override DateTimeOffset GetUtcNow() => Now;
+    public override TimeZoneInfo LocalTimeZone => TimeZoneInfo.Utc;
+}
+
+public sealed class CoreTests : IDisposable
+{
+    private readonly string _file = Path.Combine(Path.GetTempPath(), $"belvarix-{Guid.NewGuid():N}.db");
+    private readonly List<BelvarixDatabase> _open = [];
+
+    private BelvarixDatabase Open()
+    {
+        var database = new BelvarixDatabase(_file);
+        _open.Add(database);
+        return database;
+    }
+
+    private StickerService Stickers(BelvarixDatabase database, TimeProvider? clock = null)
+    {
+        var service = new StickerService(new SqliteStickerStore(database, new JsonPayloadCodec()), clock);
+        service.Load();
+        return service;
+    }
+
+    public void Dispose()
+    {
+        _open.ForEach(database => database.Dispose());
+        File.Delete(_file);
+    }
+
+    [Fact]
+    public void StickerCreatedUpdatedDeletedAndReadBackKeepsTheTombstone()
+    {
+        var stickers = Stickers(Open());
+        var kept = stickers.Create(StickerColor.Blue, tags: ["home"]);
+        stickers.Update(kept.Id, kept.Payload with { Text = "# Milk\n- [ ] buy" });
+        var gone = stickers.Create();
+        stickers.Delete(gone.Id);
+
+        var reread = Stickers(Open());
+        var sticker = Assert.Single(reread.Snapshot());
+        Assert.Equal((kept.Id, "# Milk\n- [ ] buy", StickerColor.Blue), (sticker.Id, sticker.Payload.Text, sticker.Payload.Color));
+        Assert.Equal(["home"], sticker.Payload.Tags);
+        Assert.Equal(gone.Id, Assert.Single(reread.Tombstones()).Id);
+    }
+
+    [Fact]
+    public void DailyReminderComesDueOnTimeAndDoneAndSnoozeMoveIt()
+    {
+        var clock = new ManualClock(new DateTimeOffset(2026, 12, 14, 8, 59, 0, TimeSpan.Zero));
+        var database = Open();
+        var stickers = Stickers(database, clock);
+        var reminders = new ReminderService(new SqliteReminderStateStore(database), clock);
+        var log = new SqliteReminderLogStore(database);
+        var actions = new ReminderActions(stickers, reminders, log, clock);
+        var rule = new ReminderRule { Rule = "FREQ=DAILY", Time = new TimeOnly(9, 0), Zone = "UTC" };
+        var sticker = stickers.Create();
+        sticker = stickers.Update(sticker.Id, sticker.Payload with { Reminder = rule });
+
+        Assert.Null(reminders.Due(sticker));
+        clock.Now = clock.Now.AddMinutes(1);
+        var due = Assert.IsType<ReminderDue>(reminders.Due(sticker));
+        Assert.Equal(clock.Now, due.Occurrence);
+        reminders.MarkFired(sticker.Id, rule, due);
+
+        actions.Snooze(sticker.Id, TimeSpan.FromMinutes(10));
+        Assert.Null(reminders.Due(stickers.Find(sticker.Id)!));
+        clock.Now = clock.Now.AddMinutes(10);
+        reminders.MarkFired(sticker.Id, rule, Assert.IsType<ReminderDue>(reminders.Due(stickers.Find(sticker.Id)!)));
+
+        actions.Done(sticker.Id);
+        var entry = Assert.Single(log.Load(due.Occurrence.AddDays(-1), due.Occurrence.AddDays(1)));
+        Assert.Equal((sticker.Id, due.Occurrence, ReminderOutcome.Done), (entry.StickerId, entry.Occurrence, entry.Outcome));
+        Assert.Equal(due.Occurrence.AddDays(1), reminders.Next(stickers.Find(sticker.Id)!));
+    }
+
+    [Fact]
+    public void ReminderLogKeepsOneDecisionPerOccurrenceAndPrunesOldOnes()
+    {
+        var log = new SqliteReminderLogStore(Open());
+        var id = Guid.NewGuid();
+        var day = new DateTimeOffset(2026, 12, 1, 9, 0, 0, TimeSpan.Zero);
+        log.Save(new ReminderLogEntry(id, day, ReminderOutcome.Skipped, day));
+        log.Save(new ReminderLogEntry(id, day, ReminderOutcome.Done, day.AddHours(1)));
+        log.Save(new ReminderLogEntry(id, day.AddDays(-90), ReminderOutcome.Done, day));
+        log.Prune(day.AddDays(-60));
+
+        var entry = Assert.Single(log.Load(day.AddYears(-1), day.AddYears(1)));
+        Assert.Equal(ReminderOutcome.Done, entry.Outcome);
+    }
+}
