@@ -127,10 +127,10 @@ public sealed class StickerCoordinator
         if (sync is not null)
         {
             _sync = new SyncScheduler(sync, _environment.Settings, _environment.Clock);
-            _sync.Start(passOnStart);
             // Applied can be raised off the UI thread, so the reload is posted to the Avalonia
-            // dispatcher.
+            // dispatcher. It is joined before Start, so the first pass's changes are not missed.
             sync.Applied += (_, _) => Dispatcher.UIThread.Post(reloadFromSync);
+            _sync.Start(passOnStart);
         }
     }
 

@@ -162,7 +162,7 @@ public sealed class StickerHost
         _watcher.Start();
 
         _core.StartReminders();
-        _core.StartBackground(ReloadFromSync, promoteDueReminders: true);
+        _core.StartBackground(ReloadFromSync, passOnStart: true);
         _export = _core.Export;
         _sync = _core.Sync;
         _tray = new TrayService(
