@@ -57,7 +57,7 @@ public sealed class Win32Autostart : IAutostart
         }
         catch (Exception ex) when (ex is SecurityException or UnauthorizedAccessException or IOException)
         {
-            Belvarix.Core.Services.AppLog.Error("Автозапуск", ex);
+            Belvarix.Core.Services.AppLog.Error("автозапуск", ex);
         }
 
         return IsEnabled;
