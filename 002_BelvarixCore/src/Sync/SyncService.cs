@@ -48,6 +48,9 @@ public sealed class SyncService
         _meta = state.LoadMeta();
     }
 
+    /// <summary>How a client to the server is made (address, token); tests trust the stub server's certificate here.</summary>
+    internal Func<string, string?, HttpClient> Connect { get; init; } = HttpSyncApi.Client;
+
     public SyncMeta Meta => _meta;
 
     public bool Connected => _meta.Connected;
@@ -62,13 +65,13 @@ public sealed class SyncService
     private byte[] BridgeKey => _secrets.Read(SecretNames.BridgeKey);
 
     private HttpClient Client() =>
-        HttpSyncApi.Client(Server, Encoding.UTF8.GetString(_secrets.Read(SecretNames.DeviceToken)));
+        Connect(Server, Encoding.UTF8.GetString(_secrets.Read(SecretNames.DeviceToken)));
 
     public async Task CreateBridgeAsync(string deviceName, CancellationToken token = default)
     {
         var server = NewServer;
         var (privateKey, publicKey) = DeviceKeys.Create();
-        using var http = HttpSyncApi.Client(server, null);
+        using var http = Connect(server, null);
         var bridge = await new HttpBridgeApi(http).CreateBridgeAsync(deviceName, publicKey, token);
         Adopt(server, bridge.BridgeId, bridge.DeviceId, bridge.Token, deviceName, privateKey,
             Envelope.NewBridgeKey(), bridge.Plan);
@@ -94,7 +97,7 @@ public sealed class SyncService
     public async Task<JoinerPairing> JoinAsync(string code, string deviceName, CancellationToken token = default)
     {
         var server = NewServer;
-        var http = HttpSyncApi.Client(server, null);
+        var http = Connect(server, null);
         var pairing = new Pairing();
         try
         {
