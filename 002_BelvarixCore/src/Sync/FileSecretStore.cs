@@ -18,5 +18,9 @@ public sealed class FileSecretStore(string folder) : ISecretStore
         File.WriteAllBytes(Path.Combine(folder, name), value);
     }
 
-    public void Delete(string name) => File.Delete(Path.Combine(folder, name));
+    public void Delete(string name)
+    {
+        var path = Path.Combine(folder, name);
+        if (File.Exists(path)) File.Delete(path);
+    }
 }

@@ -146,7 +146,7 @@ public sealed class SyncService
     public async Task<PromoOutcome> RedeemPromoAsync(string code)
     {
         using var http = Client();
-        var outcome = await new HttpBridgeApi(http).RedeemPromoAsync(code);
+        var outcome = (await new HttpBridgeApi(http).RedeemPromoAsync(code))!;
         Store(_meta with { Plan = outcome.Plan, PlanUntil = outcome.PlanUntil });
         return outcome;
     }
