@@ -1,0 +1,166 @@
+using System.Net.Http.Headers;
+using Belvarix.Core.Localization;
+using Belvarix.Core.Model;
+using Belvarix.Core.Services;
+using Belvarix.Core.Storage;
+using Belvarix.Core.Sync;
+using Belvarix.Stubs.Server;
+
+namespace Belvarix.Tests;
+
+/// <summary>
+/// Devices with their own data folders, joined as the program joins them, syncing through the
+/// stub server (it listens where BELVARIX_SERVER points, so these run in its collection).
+/// </summary>
+[Collection("stub server")]
+public sealed class SyncTests : IAsyncLifetime
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("belvarix-sync-").FullName;
+    private readonly List<Device> _devices = [];
+    private StubServer _server = null!;
+
+    private static CancellationToken Token => TestContext.Current.CancellationToken;
+
+    public async ValueTask InitializeAsync() => _server = await TestServer.Start(Path.Combine(_folder, "server"));
+
+    public async ValueTask DisposeAsync()
+    {
+        _devices.ForEach(device => device.Database.Dispose());
+        await _server.DisposeAsync();
+        Directory.Delete(_folder, recursive: true);
+    }
+
+    private sealed record Device(BelvarixDatabase Database, StickerService Stickers, AttachmentService Attachments, SyncService Sync);
+
+    private Device NewDevice(string name)
+    {
+        var folder = Path.Combine(_folder, name);
+        var database = new BelvarixDatabase(Path.Combine(folder, "belvarix.db"));
+        var stickers = new StickerService(new SqliteStickerStore(database, new JsonPayloadCodec()), TimeProvider.System);
+        stickers.Load();
+        var attachments = new AttachmentService(new SqliteAttachmentStore(database), TimeProvider.System);
+        attachments.Load(stickers.Tombstones());
+        var sync = new SyncService(new SqliteSyncStateStore(database), new FileSecretStore(Path.Combine(folder, "secrets")),
+            stickers, attachments, TimeProvider.System, _server.Address) { Connect = Trusting };
+        var device = new Device(database, stickers, attachments, sync);
+        _devices.Add(device);
+        return device;
+    }
+
+    private HttpClient Trusting(string server, string? token)
+    {
+        var http = TestServer.Trusting(_server);
+        http.BaseAddress = new Uri(server.TrimEnd('/') + "/");
+        if (token is not null) http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return http;
+    }
+
+    /// <summary>The Settings flow: A shows a code, B joins with it, both show the same emoji, A confirms, B takes the key.</summary>
+    private static async Task Pair(Device inviting, Device joining, string name)
+    {
+        using var inviter = await inviting.Sync.StartPairingAsync(Token);
+        using var joiner = await joining.Sync.JoinAsync(inviter.Code, name, Token);
+        Assert.Equal(joiner.Emoji, await inviter.WaitForJoinerAsync(Token));
+        var key = joiner.WaitForKeyAsync(Token);
+        await inviter.ConfirmAsync(Token);
+        Assert.True(await key);
+        Assert.Equal(inviting.Sync.Meta.BridgeId, joining.Sync.Meta.BridgeId);
+    }
+
+    private async Task<(Device A, Device B)> Bridge()
+    {
+        var a = NewDevice("a");
+        var b = NewDevice("b");
+        await a.Sync.CreateBridgeAsync("A", Token);
+        await Pair(a, b, "B");
+        return (a, b);
+    }
+
+    [Fact]
+    public async Task StickerAttachmentEditAndDeletionTravelBetweenPairedDevices()
+    {
+        var (a, b) = await Bridge();
+        var applied = 0;
+        b.Sync.Applied += (_, _) => applied++;
+
+        var note = a.Stickers.Create(StickerColor.Blue);
+        a.Stickers.Update(note.Id, note.Payload with { Text = "Milk" });
+        var file = a.Attachments.Add(note.Id, "list.txt", "text/plain", "eggs, bread"u8.ToArray(), null);
+        Assert.Equal(new SyncReport(0, 2), await a.Sync.SyncAsync(token: Token));
+        Assert.Equal(2, (await b.Sync.SyncAsync(token: Token)).Received);
+
+        Assert.Equal(1, applied);
+        Assert.Equal(("Milk", StickerColor.Blue), (b.Stickers.Find(note.Id)!.Payload.Text, b.Stickers.Find(note.Id)!.Payload.Color));
+        Assert.Equal("list.txt", b.Attachments.For(note.Id).Single().Name);
+        Assert.Equal("eggs, bread"u8.ToArray(), b.Attachments.ReadData(file.Id));
+
+        b.Stickers.Update(note.Id, b.Stickers.Find(note.Id)!.Payload with { Text = "Milk and tea" });
+        await b.Sync.SyncAsync(token: Token);
+        await a.Sync.SyncAsync(token: Token);
+        Assert.Equal("Milk and tea", a.Stickers.Find(note.Id)!.Payload.Text);
+        // Applying B's edit on A is no edit of A's own: nothing goes back.
+        Assert.Equal(new SyncReport(0, 0), await a.Sync.SyncAsync(token: Token));
+
+        a.Attachments.Delete(file.Id);
+        a.Stickers.Delete(note.Id);
+        await a.Sync.SyncAsync(token: Token);
+        await b.Sync.SyncAsync(token: Token);
+        Assert.Null(b.Stickers.Find(note.Id));
+        Assert.Empty(b.Attachments.For(note.Id));
+    }
+
+    [Fact]
+    public async Task EditsMadeOnBothSidesOfflineEndInOneConflictCopyOnBoth()
+    {
+        var (a, b) = await Bridge();
+        var note = a.Stickers.Create();
+        a.Stickers.Update(note.Id, note.Payload with { Text = "Plan" });
+        await a.Sync.SyncAsync(token: Token);
+        await b.Sync.SyncAsync(token: Token);
+
+        a.Stickers.Update(note.Id, a.Stickers.Find(note.Id)!.Payload with { Text = "Plan: beach" });
+        b.Stickers.Update(note.Id, b.Stickers.Find(note.Id)!.Payload with { Text = "Plan: mountains" });
+        await a.Sync.SyncAsync(token: Token);
+        await b.Sync.SyncAsync(token: Token);
+        await a.Sync.SyncAsync(token: Token);
+
+        foreach (var device in new[] { a, b })
+        {
+            var texts = device.Stickers.Snapshot().Select(sticker => sticker.Payload.Text).Order().ToList();
+            Assert.Equal(["Plan: beach", "Plan: mountains"], texts);
+            Assert.Single(device.Stickers.Snapshot(), sticker => sticker.Payload.Tags.Any(ConflictCopies.IsTag));
+        }
+    }
+
+    [Fact]
+    public async Task RevokedDeviceIsToldSoAndTheOthersGoOnUnderTheNewKey()
+    {
+        var (a, b) = await Bridge();
+        var c = NewDevice("c");
+        await Pair(a, c, "C");
+
+        Assert.Empty(await a.Sync.RevokeAsync(b.Sync.Meta.DeviceId!));
+        var refused = await Assert.ThrowsAsync<SyncException>(() => b.Sync.SyncAsync(token: Token));
+        Assert.True(refused.Revoked);
+        Assert.False(b.Sync.Connected);
+
+        var note = a.Stickers.Create();
+        a.Stickers.Update(note.Id, note.Payload with { Text = "After the revoke" });
+        await a.Sync.SyncAsync(token: Token);
+        await c.Sync.SyncAsync(token: Token);
+        Assert.Equal("After the revoke", c.Stickers.Find(note.Id)!.Payload.Text);
+        Assert.Equal(2, (await a.Sync.DevicesAsync()).Count);
+    }
+
+    [Fact]
+    public async Task PromoCodeIsRefused()
+    {
+        var a = NewDevice("a");
+        await a.Sync.CreateBridgeAsync("A", Token);
+
+        var refused = await Assert.ThrowsAsync<SyncException>(() => a.Sync.RedeemPromoAsync("FREEYEAR"));
+        Assert.Equal("promo-not-found", refused.Code);
+        await a.Sync.RefreshPlanAsync();
+        Assert.Equal("free", a.Sync.Meta.Plan);
+    }
+}
