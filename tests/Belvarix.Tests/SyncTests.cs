@@ -1,18 +1,22 @@
+using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Sockets;
+using Avalonia.Headless.XUnit;
 using Belvarix.Core.Localization;
 using Belvarix.Core.Model;
 using Belvarix.Core.Services;
 using Belvarix.Core.Storage;
 using Belvarix.Core.Sync;
 using Belvarix.Stubs.Server;
+using Belvarix.Ui.Services;
 
 namespace Belvarix.Tests;
 
 /// <summary>
-/// Devices with their own data folders, joined as the program joins them, syncing through the
-/// stub server (it listens where BELVARIX_SERVER points, so these run in its collection).
+/// Devices with their own data folders, joined as the program joins them, syncing through a stub
+/// server of their own (BELVARIX_SERVER names the port other tests' server listens on, so the
+/// devices' clients are pointed at this one).
 /// </summary>
-[Collection("stub server")]
 public sealed class SyncTests : IAsyncLifetime
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("belvarix-sync-").FullName;
@@ -21,7 +25,14 @@ public sealed class SyncTests : IAsyncLifetime
 
     private static CancellationToken Token => TestContext.Current.CancellationToken;
 
-    public async ValueTask InitializeAsync() => _server = await TestServer.Start(Path.Combine(_folder, "server"));
+    public async ValueTask InitializeAsync()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        _server = await StubServer.Start($"https://127.0.0.1:{port}", Path.Combine(_folder, "server"));
+    }
 
     public async ValueTask DisposeAsync()
     {
@@ -50,7 +61,7 @@ public sealed class SyncTests : IAsyncLifetime
     private HttpClient Trusting(string server, string? token)
     {
         var http = TestServer.Trusting(_server);
-        http.BaseAddress = new Uri(server.TrimEnd('/') + "/");
+        http.BaseAddress = _server.Address;
         if (token is not null) http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
         return http;
     }
@@ -150,6 +161,20 @@ public sealed class SyncTests : IAsyncLifetime
         await c.Sync.SyncAsync(token: Token);
         Assert.Equal("After the revoke", c.Stickers.Find(note.Id)!.Payload.Text);
         Assert.Equal(2, (await a.Sync.DevicesAsync()).Count);
+    }
+
+    [AvaloniaFact]
+    public async Task SchedulerInEventModePassesAtStartAndStopWaitsForThePass()
+    {
+        var (a, b) = await Bridge();
+        var settings = new SettingsService(Path.Combine(_folder, "settings.json"));
+        settings.Update(settings.Current with { SyncMode = SyncMode.OnEvents });
+        a.Stickers.Create();
+
+        var scheduler = new SyncScheduler(a.Sync, settings, TimeProvider.System);
+        scheduler.Start(passOnStart: true);
+        scheduler.Stop();
+        Assert.Equal(1, (await b.Sync.SyncAsync(token: Token)).Received);
     }
 
     [Fact]
