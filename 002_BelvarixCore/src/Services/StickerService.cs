@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Belvarix.Core.Model;
+using Belvarix.Core.Services.Export;
 using Belvarix.Core.Storage;
 
 namespace Belvarix.Core.Services;
@@ -325,6 +326,79 @@ public sealed class StickerService(IStickerStore store, TimeProvider? timeProvid
         // before the sticker itself is still kept.
         store.SaveTombstone(id, deletedAt);
         if (had) Removed?.Invoke(this, id);
+    }
+
+    /// <summary>
+    /// Reads an export folder back in. A note whose id is unknown here is added, one whose file
+    /// is newer than the sticker replaces it, the rest are left alone; a file that cannot be read
+    /// or parsed is skipped. A note without an id gets one written into its file, so the next
+    /// import and export know it as the same sticker.
+    /// </summary>
+    public ImportResult Import(FolderExportSource source)
+    {
+        int added = 0, updated = 0, unchanged = 0, skipped = 0;
+        foreach (var note in source.Notes())
+        {
+            string text;
+            try
+            {
+                text = source.Read(note);
+            }
+            catch (IOException)
+            {
+                skipped++;
+                continue;
+            }
+            var parsed = StickerMarkdown.TryParse(text, Path.GetFileNameWithoutExtension(note.Path));
+            if (parsed is null)
+            {
+                skipped++;
+                continue;
+            }
+
+            // A file without an updated field is as new as its own time.
+            var changed = parsed.Updated ?? note.Modified;
+            var current = parsed.Id is { } known ? Find(known) : null;
+            var decision = current is null
+                ? ImportDecision.Add
+                : changed > current.UpdatedAt ? ImportDecision.Update : ImportDecision.Unchanged;
+            if (decision == ImportDecision.Unchanged)
+            {
+                unchanged++;
+                continue;
+            }
+
+            var id = parsed.Id ?? Guid.NewGuid();
+            if (parsed.Id is null)
+                source.Rewrite(note, StickerMarkdown.WithId(text, id));
+
+            // What the file does not carry is kept from the sticker here; a new one without a
+            // position goes last on the last page.
+            var payload = parsed.Payload with
+            {
+                Created = parsed.Payload.Created ?? current?.Payload.Created ?? WholeSeconds(changed),
+                PhoneOrder = current?.Payload.PhoneOrder,
+                ReminderDoneThrough = current?.Payload.ReminderDoneThrough,
+            };
+            if (!parsed.Layout)
+            {
+                payload = current is not null
+                    ? payload with { Page = current.Payload.Page, Order = current.Payload.Order }
+                    : payload with { Page = LastPage(), Order = LastOrder(LastPage()) + OrderStep };
+            }
+
+            ApplyRemote(new Sticker(id, changed, false, payload));
+            if (decision == ImportDecision.Add) added++;
+            else updated++;
+        }
+        return new ImportResult(ImportOutcome.Done, added, updated, unchanged, skipped);
+    }
+
+    /// <summary>The highest order on a page, or minus one step when the page is empty.</summary>
+    private double LastOrder(int page)
+    {
+        var onPage = _stickers.Values.Where(s => s.Payload.Page == page).ToList();
+        return onPage.Count == 0 ? -OrderStep : onPage.Max(s => s.Payload.Order);
     }
 
     /// <summary>Если у всех стикеров (двух и более) одинаковый Order, раздать порядок

@@ -51,8 +51,8 @@ public interface IExportFolder
     /// <summary>The contents of the folder with this extension.</summary>
     IReadOnlyList<ExportEntry> List(string directory, string extension);
 
-    /// <summary>Short information about the file, also when it is missing.</summary>
-    ExportEntry Find(string path);
+    /// <summary>Short information about the file, or null when it is missing.</summary>
+    ExportEntry? Find(string path);
 
     /// <summary>Text file contents.</summary>
     string ReadText(string path);

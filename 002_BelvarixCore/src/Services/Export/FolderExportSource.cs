@@ -1,0 +1,20 @@
+using System.Text;
+
+namespace Belvarix.Core.Services.Export;
+
+/// <summary>The note files of an export folder, as an import reads them.</summary>
+public sealed class FolderExportSource(IExportFolder folder)
+{
+    private static readonly UTF8Encoding Utf8 = new(encoderShouldEmitUTF8Identifier: false);
+
+    /// <summary>The note files outside the Deleted folder, in case-insensitive path order.</summary>
+    public IReadOnlyList<ExportEntry> Notes() =>
+        [.. folder.List(string.Empty, StickerMarkdown.Extension)
+            .OrderBy(entry => entry.Path, StringComparer.OrdinalIgnoreCase)];
+
+    /// <summary>The text of a note file.</summary>
+    public string Read(ExportEntry note) => folder.ReadText(note.Path);
+
+    /// <summary>Writes a note file anew, keeping its time, so an import does not make it look newer.</summary>
+    public void Rewrite(ExportEntry note, string text) => folder.Write(note.Path, Utf8.GetBytes(text), note.Modified);
+}
