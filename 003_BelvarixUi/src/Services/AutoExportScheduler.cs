@@ -90,9 +90,9 @@ public sealed class AutoExportScheduler
         }
 
         // The && binds tighter than ||, so the open mode runs unconditionally and the day check
-        // applies only to Repeatedly.
-        if (settings.AutoExportMode == AutoExportMode.OnOpenAndClose
-            || settings.AutoExportMode == AutoExportMode.Repeatedly
+        // applies only to Daily.
+        if (settings.AutoExportMode == AutoExportMode.OnStart
+            || settings.AutoExportMode == AutoExportMode.Daily
             && (Status.LastSuccess is not { } last || _clock.GetUtcNow() - last >= Day))
         {
             Run();
@@ -103,7 +103,7 @@ public sealed class AutoExportScheduler
     public void Leave()
     {
         if (_stopped || !_dirty || _settings.Current is not { AutoExportEnabled: true,
-            AutoExportMode: AutoExportMode.WhileRunning })
+            AutoExportMode: AutoExportMode.AfterEdit })
         {
             return;
         }
@@ -136,8 +136,8 @@ public sealed class AutoExportScheduler
         // On close: the last dirty state is written, and the mode that
         // mirrors on close runs.
         var settings = _settings.Current;
-        var dirtyClose = _dirty && settings.AutoExportMode == AutoExportMode.WhileRunning;
-        var modeClose = settings.AutoExportMode == AutoExportMode.OnOpenAndClose;
+        var dirtyClose = _dirty && settings.AutoExportMode == AutoExportMode.AfterEdit;
+        var modeClose = settings.AutoExportMode == AutoExportMode.OnStart;
         if (settings.AutoExportEnabled && (dirtyClose || modeClose))
         {
             // The close pass runs synchronously on the calling thread, since nothing would await a
@@ -238,7 +238,7 @@ public sealed class AutoExportScheduler
         _dirty = true;
 
         // Only the mode that follows changes arms the debounce.
-        if (_settings.Current is { AutoExportEnabled: true, AutoExportMode: AutoExportMode.WhileRunning })
+        if (_settings.Current is { AutoExportEnabled: true, AutoExportMode: AutoExportMode.AfterEdit })
         {
             // Stop then Start restarts the interval, so a burst of edits yields one pass five
             // seconds after the last.
@@ -256,7 +256,7 @@ public sealed class AutoExportScheduler
     private void OnDailyCheck(object? sender, EventArgs e)
     {
         // Checked hourly, so a daily pass runs up to an hour after its day elapsed.
-        if (_settings.Current is { AutoExportEnabled: true, AutoExportMode: AutoExportMode.Repeatedly }
+        if (_settings.Current is { AutoExportEnabled: true, AutoExportMode: AutoExportMode.Daily }
             && (Status.LastSuccess is not { } last || _clock.GetUtcNow() - last >= Day))
         {
             Run();
@@ -279,7 +279,7 @@ public sealed class AutoExportScheduler
 
         // Leaving the change-following mode drops a pending debounce so it cannot run a pass in
         // the new mode.
-        if (current.AutoExportMode != AutoExportMode.WhileRunning || !current.AutoExportEnabled)
+        if (current.AutoExportMode != AutoExportMode.AfterEdit || !current.AutoExportEnabled)
         {
             _debounce.Stop();
         }

@@ -320,6 +320,7 @@ public sealed class StickerHost
         _indicator?.Dim();
         _stack.SlideIn();
         RaiseLayer();
+        _export?.Enter();
     }
 
     private void HideStack()
@@ -331,6 +332,7 @@ public sealed class StickerHost
         // In quiet mode the indicator stays dimmed when the panel closes.
         if (!_edgeQuiet)
             _indicator?.Restore();
+        _export?.Leave();
     }
 
     /// <summary>

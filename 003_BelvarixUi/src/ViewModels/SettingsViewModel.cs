@@ -557,20 +557,20 @@ public sealed partial class SettingsViewModel : ObservableObject
             // Snapshot, tombstones and source are taken on the calling thread, before the work
             // moves to the pool.
             var live = _stickers.Snapshot();
-            var tombstones = _stickers.Tombstones;
-            var source = _stickers.AttachmentSource;
+            var tombstones = _stickers.Tombstones();
+            var source = _attachmentService?.ExportSource();
             // In the background — walking and writing many notes is real work,
             // and the window must stay alive while it happens. The source is
             // read here, before the hop, so the file stays open through it.
             var result = await System.Threading.Tasks.Task.Run(() =>
                 new FolderExporter(_clock, _export?.Exported).Reconcile(target, live, tombstones, source));
-            // The identity the exporter returns becomes the scheduler's baseline for later
-            // automatic exports.
-            _export.Exported = result.Identity;
 
-            DataResult = result.Failure is { } failure
-                ? FailureText(failure)
-                : Localizer.Instance.T.Exported(result.Count);
+            DataResult = Localizer.Instance.T.Exported(result.Count);
+        }
+        catch (System.Exception error) when (error is System.IO.IOException or System.UnauthorizedAccessException)
+        {
+            // The folder went away or refused a write after the check above.
+            DataResult = FailureText(AutoExportJournal.Classify(error));
         }
         finally
         {
@@ -600,13 +600,17 @@ public sealed partial class SettingsViewModel : ObservableObject
         IsBusy = true;
         try
         {
-            // A folder without an identity is reported as not found with zero counts, and nothing
+            // A folder without notes is reported as not found with zero counts, and nothing
             // is read from it.
-            var result = target.Identity is null
+            var result = target.List(string.Empty, StickerMarkdown.Extension).Count == 0
                 ? new ImportResult(ImportOutcome.NotFound, 0, 0, 0, 0)
                 : _stickers.Import(new FolderExportSource(target));
 
             DataResult = ImportText(result);
+        }
+        catch (System.Exception error) when (error is System.IO.IOException or System.UnauthorizedAccessException)
+        {
+            DataResult = FailureText(AutoExportJournal.Classify(error));
         }
         finally
         {
