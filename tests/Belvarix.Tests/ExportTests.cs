@@ -119,9 +119,10 @@ public sealed class ExportTests : IDisposable
         // A note written by hand, without a header.
         File.WriteAllText(Path.Combine(Folder, "Plain.md"), "just text");
 
-        var (fresh, freshAttachments) = Data("b");
         var source = new FolderExportSource(DiskExportLocations.Instance.Open(Folder));
-        var first = fresh.Import(source);
+        var first = Data("b").Stickers.Import(source);
+        // The second import runs after a restart, on the stickers read back from the database.
+        var (fresh, freshAttachments) = Data("b");
         var second = fresh.Import(source);
 
         Assert.Equal((3, 0), (first.Added, first.Skipped));

@@ -359,9 +359,13 @@ public sealed class StickerService(IStickerStore store, TimeProvider? timeProvid
             // A file without an updated field is as new as its own time.
             var changed = parsed.Updated ?? note.Modified;
             var current = parsed.Id is { } known ? Find(known) : null;
+            // Compared to the millisecond, the precision the store keeps, so a file written before a
+            // restart is not taken as newer than the same sticker read back.
             var decision = current is null
                 ? ImportDecision.Add
-                : changed > current.UpdatedAt ? ImportDecision.Update : ImportDecision.Unchanged;
+                : changed.ToUnixTimeMilliseconds() > current.UpdatedAt.ToUnixTimeMilliseconds()
+                    ? ImportDecision.Update
+                    : ImportDecision.Unchanged;
             if (decision == ImportDecision.Unchanged)
             {
                 unchanged++;
