@@ -35,16 +35,22 @@ public sealed class SyncService
     private readonly SemaphoreSlim _gate = new(1, 1);
     private SyncMeta _meta;
 
-    /// <param name="server">The server a new bridge is created on or joined through; BELVARIX_SERVER replaces it.</param>
+    /// <summary>The product's own server, where a bridge is created or joined unless told otherwise.</summary>
+    private static readonly Uri OwnServer = new("https://api.notes.example/");
+
+    /// <param name="server">
+    /// The server a new bridge is created on or joined through, the product's own when null;
+    /// BELVARIX_SERVER replaces it and every stored address.
+    /// </param>
     public SyncService(ISyncStateStore state, ISecretStore secrets, StickerService stickers,
-        AttachmentService attachments, TimeProvider clock, Uri server)
+        AttachmentService attachments, TimeProvider clock, Uri? server = null)
     {
         _state = state;
         _secrets = secrets;
         _stickers = stickers;
         _attachments = attachments;
         _clock = clock;
-        _server = server;
+        _server = server ?? OwnServer;
         _meta = state.LoadMeta();
     }
 
