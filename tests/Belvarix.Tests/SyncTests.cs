@@ -161,6 +161,12 @@ public sealed class SyncTests : IAsyncLifetime
         await c.Sync.SyncAsync(token: Token);
         Assert.Equal("After the revoke", c.Stickers.Find(note.Id)!.Payload.Text);
         Assert.Equal(2, (await a.Sync.DevicesAsync()).Count);
+
+        // Leaving, as Settings does it: the device takes itself off and forgets the bridge.
+        Assert.Empty(await c.Sync.RevokeAsync(c.Sync.Meta.DeviceId!));
+        c.Sync.Disconnect();
+        Assert.False(c.Sync.Connected);
+        Assert.True(Assert.Single(await a.Sync.DevicesAsync()).IsSelf);
     }
 
     [AvaloniaFact]
