@@ -386,8 +386,10 @@ public sealed class StickerHost
     {
         if (target is null)
         {
-            // A drop onto empty space creates a sticker titled after the first file. This assumes
-            // files is non-empty.
+            // A drop onto empty space creates a sticker titled after the first file; a drop with
+            // no files makes none.
+            if (files.Count == 0)
+                return;
             var sticker = _env.Stickers.Create(request.Color, request.Page, request.Tags);
             var title = Path.GetFileNameWithoutExtension(files[0].Name);
             _env.Stickers.Update(sticker.Id, sticker.Payload with { Title = title });
@@ -455,7 +457,7 @@ public sealed class StickerHost
             return;
         var scaling = _areas.Scaling;
         var offset = ToPixels(22, scaling);
-        var zone = EdgeLayout.ReminderAt(in _areas, _layerModel.AreaCount, _model.Items.Count, _model.SlotHeight, _env.Settings.Current.ReminderPlacement);
+        var zone = EdgeLayout.ReminderAt(in _areas, _layerModel.AreaCount, _model.Thumbnails.Count, _model.SlotHeight, _env.Settings.Current.ReminderPlacement);
         // The card is offset 22 DIP up and left of the reminder zone. Without a zone, it sits 200
         // DIP plus the offset from the right edge.
         var position = zone is { } z

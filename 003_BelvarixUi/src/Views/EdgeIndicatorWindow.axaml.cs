@@ -15,7 +15,7 @@ namespace Belvarix.Ui.Views;
 /// Ширина задана явно, высота подстраивается под содержимое: на весь экран
 /// по высоте индикатор растягивать нельзя — он закрыл бы соседние приложения.
 /// </summary>
-public class EdgeIndicatorWindow : Window
+public partial class EdgeIndicatorWindow : Window
 {
     private const string DimmedClass = "dimmed";
     private Border? _plate;

@@ -4,14 +4,23 @@ using Avalonia.Animation;
 using Avalonia.Animation.Easings;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Media.Transformation;
 using Avalonia.Styling;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Belvarix.Ui.Localization;
+using Belvarix.Ui.Platform;
+using Belvarix.Ui.Services;
 using Belvarix.Ui.ViewModels;
 using ShapePath = Avalonia.Controls.Shapes.Path;
 
@@ -34,6 +43,352 @@ public partial class StickerStackWindow : Window
     public StickerStackWindow()
     {
         InitializeComponent();
+        // Moves and releases come here through the window's capture during a drag by the handle,
+        // and bubble here from a card pressed for sharing.
+        AddHandler(PointerMovedEvent, OnStackPointerMoved, RoutingStrategies.Bubble, handledEventsToo: true);
+        AddHandler(PointerReleasedEvent, OnStackPointerReleased, RoutingStrategies.Bubble, handledEventsToo: true);
+        AddHandler(PointerCaptureLostEvent, OnStackCaptureLost);
+        DragDrop.SetAllowDrop(this, true);
+        AddHandler(DragDrop.DragOverEvent, OnFilesOver);
+        AddHandler(DragDrop.DragLeaveEvent, OnFilesLeft);
+        AddHandler(DragDrop.DropEvent, OnFilesDropped);
+    }
+
+    /// <summary>The class on the Stack panel that slides it in; without it the stack sits off to the right.</summary>
+    public const string ShownClass = "shown";
+
+    /// <summary>How far a pressed card travels before the press becomes a share drag instead of a click.</summary>
+    private const double DragThreshold = 6;
+    /// <summary>The slide out takes 200 ms; the window hides once it is over.</summary>
+    private static readonly TimeSpan SlideOutTime = TimeSpan.FromMilliseconds(220);
+    private static readonly IValueConverter PipWidth = new FuncValueConverter<bool, double>(current => current ? 16 : 6);
+    private static readonly IValueConverter PipBrush = new FuncValueConverter<bool, IBrush>(current =>
+        current ? new ImmutableSolidColorBrush(0xFF5A5A60) : new ImmutableSolidColorBrush(0xFFC4C4CA));
+    private static readonly IValueConverter SwatchRing = new FuncValueConverter<bool, Thickness>(chosen => new Thickness(chosen ? 2 : 0));
+
+    private bool _shown;
+    private StickerThumbnailViewModel? _pressed;
+    private PointerPressedEventArgs? _press;
+    private Point _pressedAt;
+    private bool _sharing;
+    private StickerThumbnailViewModel? _dragged;
+    private double _dragStartY;
+    private int _dragFrom;
+    private int _dragTo;
+
+    public IWindowChrome? Chrome { get; set; }
+
+    /// <summary>Builds what a card dragged out of the stack carries.</summary>
+    public StickerSharing? Sharing { get; set; }
+
+    /// <summary>The screen pointer the share ghost follows.</summary>
+    public IScreenPointer? Pointer { get; set; }
+
+    private StickerStackViewModel? Model => DataContext as StickerStackViewModel;
+
+    /// <summary>Shows the window and slides the stack in from the right edge.</summary>
+    public void SlideIn()
+    {
+        _shown = true;
+        if (!IsVisible)
+            Show();
+        // One frame later, so a stack shown just now is first laid out off to the right and then
+        // moves in rather than appearing in place.
+        RequestAnimationFrame(_ =>
+        {
+            if (_shown)
+                Stack.Classes.Add(ShownClass);
+        });
+    }
+
+    /// <summary>Slides the stack out to the right and hides the window once it is out.</summary>
+    public void SlideOut()
+    {
+        _shown = false;
+        Stack.Classes.Remove(ShownClass);
+        if (Model is { } model)
+        {
+            foreach (var card in model.Thumbnails)
+                card.IsActive = false;
+        }
+        // Called back in meanwhile, the window stays.
+        DispatcherTimer.RunOnce(() =>
+        {
+            if (!_shown)
+                Hide();
+        }, SlideOutTime);
+    }
+
+    protected override void OnOpened(EventArgs e)
+    {
+        base.OnOpened(e);
+        Chrome?.Apply(this, WindowProfile.Stack);
+    }
+
+    private static Panel BuildPageDotsPanel() => new StackPanel { Orientation = Orientation.Horizontal };
+
+    private static Control BuildPageDotTemplate()
+    {
+        var pip = new Border
+        {
+            Classes = { "pip" },
+            Height = 6,
+            CornerRadius = new CornerRadius(3),
+        };
+        pip.Bind(WidthProperty, new Binding("IsCurrent") { Converter = PipWidth });
+        pip.Bind(Border.BackgroundProperty, new Binding("IsCurrent") { Converter = PipBrush });
+        var dot = new Button
+        {
+            Classes = { "dot" },
+            Content = pip,
+        };
+        dot.Bind(Button.CommandProperty, new Binding("ShowCommand"));
+        dot.Bind(ToolTip.TipProperty, new Binding("Label"));
+        return dot;
+    }
+
+    private static Control BuildTagTemplate()
+    {
+        var tag = new CheckBox { FontSize = 12 };
+        tag.Bind(ContentControl.ContentProperty, new Binding("Name"));
+        tag.Bind(ToggleButton.IsCheckedProperty, new Binding("IsChecked") { Mode = BindingMode.OneWay });
+        tag.Bind(Button.CommandProperty, new Binding("ToggleCommand"));
+        return tag;
+    }
+
+    private static Panel BuildColorPanel() => new WrapPanel();
+
+    private static Control BuildColorTemplate()
+    {
+        var swatch = new Border
+        {
+            Width = 22,
+            Height = 22,
+            CornerRadius = new CornerRadius(11),
+            BorderBrush = new ImmutableSolidColorBrush(0xFF2C2C2E),
+        };
+        swatch.Bind(Border.BackgroundProperty, new Binding("Background"));
+        swatch.Bind(Border.BorderThicknessProperty, new Binding("IsChecked") { Converter = SwatchRing });
+        var button = new Button
+        {
+            Classes = { "swatch" },
+            Content = swatch,
+        };
+        button.Bind(Button.CommandProperty, new Binding("ToggleCommand"));
+        button.Bind(ToolTip.TipProperty, new Binding("Name"));
+        return button;
+    }
+
+    private void OnMenuOpened(object? sender, EventArgs e)
+    {
+        if (Model is { } model)
+            model.IsMenuOpen = true;
+    }
+
+    private void OnMenuClosed(object? sender, EventArgs e)
+    {
+        if (Model is { } model)
+            model.IsMenuOpen = false;
+    }
+
+    /// <summary>Hover raises the card; during a drag the cards stay as they are.</summary>
+    private void OnCardEntered(object? sender, PointerEventArgs e)
+    {
+        if (_dragged is null && sender is Control { DataContext: StickerThumbnailViewModel card })
+            card.IsActive = true;
+    }
+
+    private void OnCardExited(object? sender, PointerEventArgs e)
+    {
+        if (_dragged is null && sender is Control { DataContext: StickerThumbnailViewModel card })
+            card.IsActive = false;
+    }
+
+    /// <summary>A press on the card opens the sticker when released in place, or shares the card
+    /// when it is dragged away.</summary>
+    private void OnCardPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (sender is not Control { DataContext: StickerThumbnailViewModel card }
+            || !e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
+            return;
+        _pressed = card;
+        _press = e;
+        _pressedAt = e.GetPosition(this);
+    }
+
+    /// <summary>The handle's menu moves the card to another page.</summary>
+    private void OnCardContextRequested(object? sender, ContextRequestedEventArgs e)
+    {
+        if (sender is not Control { DataContext: StickerThumbnailViewModel card } target || Model is not { } model)
+            return;
+        e.Handled = true;
+        var texts = Localizer.Instance.T;
+        var menu = new ContextMenu();
+        foreach (var page in model.OtherPages)
+        {
+            var item = new MenuItem { Header = texts.MoveToPage(page + 1) };
+            item.Click += (_, _) => model.MoveToPage(card.Id, page);
+            menu.Items.Add(item);
+        }
+        if (model.CanMoveToNewPage)
+        {
+            var item = new MenuItem { Header = texts.MoveToNewPage };
+            item.Click += (_, _) => model.MoveToNewPage(card.Id);
+            menu.Items.Add(item);
+        }
+        if (menu.Items.Count == 0)
+            menu.Items.Add(new MenuItem { Header = model.IsFilterActive ? texts.NoOtherPagesInFilter : texts.NoOtherPages, IsEnabled = false });
+        menu.Opened += OnMenuOpened;
+        menu.Closed += OnMenuClosed;
+        menu.Open(target);
+    }
+
+    /// <summary>Dragging by the handle moves the card within the page, or onto a page dot.</summary>
+    private void OnHandlePressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (sender is not Control { DataContext: StickerThumbnailViewModel card } || Model is not { } model
+            || !e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
+            return;
+        e.Handled = true;
+        _pressed = null;
+        _dragged = card;
+        _dragStartY = e.GetPosition(this).Y;
+        _dragFrom = _dragTo = model.Thumbnails.IndexOf(card);
+        card.IsDragged = true;
+        model.IsDragging = true;
+        e.Pointer.Capture(this);
+    }
+
+    private void OnStackPointerMoved(object? sender, PointerEventArgs e)
+    {
+        if (_dragged is { } card && Model is { } model)
+        {
+            var dy = e.GetPosition(this).Y - _dragStartY;
+            card.ShiftY = dy;
+            _dragTo = Math.Clamp(_dragFrom + (int)Math.Round(dy / model.SlotHeight), 0, model.Thumbnails.Count - 1);
+            // The cards between the old place and the new one step aside by one slot.
+            for (var i = 0; i < model.Thumbnails.Count; i++)
+            {
+                var other = model.Thumbnails[i];
+                if (other == card)
+                    continue;
+                other.ShiftY = i > _dragFrom && i <= _dragTo ? -model.SlotHeight
+                    : i < _dragFrom && i >= _dragTo ? model.SlotHeight
+                    : 0;
+            }
+            return;
+        }
+        if (_pressed is { } pressed && _press is { } press && !_sharing)
+        {
+            var moved = e.GetPosition(this) - _pressedAt;
+            if (Math.Abs(moved.X) + Math.Abs(moved.Y) < DragThreshold)
+                return;
+            _pressed = null;
+            _ = ShareAsync(press, pressed);
+        }
+    }
+
+    private void OnStackPointerReleased(object? sender, PointerReleasedEventArgs e)
+    {
+        if (_dragged is { } card && Model is { } model)
+        {
+            var dot = this.GetInputElementsAt(e.GetPosition(this))
+                .OfType<Control>()
+                .Select(element => element.DataContext)
+                .OfType<PageDotViewModel>()
+                .FirstOrDefault();
+            var to = _dragTo;
+            EndDrag();
+            e.Pointer.Capture(null);
+            if (dot is not null && dot.Page != model.Page)
+                model.MoveToPage(card.Id, dot.Page);
+            else if (dot is null && to != _dragFrom)
+                model.Move(card.Id, to);
+            return;
+        }
+        if (_pressed is { } pressed && Model is { } stack)
+        {
+            _pressed = null;
+            stack.OpenCommand.Execute(pressed.Id);
+        }
+    }
+
+    private void OnStackCaptureLost(object? sender, PointerCaptureLostEventArgs e) => EndDrag();
+
+    private void EndDrag()
+    {
+        if (_dragged is { } card)
+            card.IsDragged = false;
+        _dragged = null;
+        if (Model is not { } model)
+            return;
+        foreach (var other in model.Thumbnails)
+            other.ShiftY = 0;
+        model.IsDragging = false;
+    }
+
+    /// <summary>A card dragged out of the stack carries the sticker to whatever takes the drop;
+    /// a small ghost of it follows the pointer meanwhile.</summary>
+    private async Task ShareAsync(PointerPressedEventArgs trigger, StickerThumbnailViewModel card)
+    {
+        if (Sharing is not { } sharing)
+            return;
+        _sharing = true;
+        ShareGhostWindow? ghost = null;
+        try
+        {
+            if (await sharing.BuildAsync(this, card.Id) is not { } data)
+                return;
+            if (Pointer is { } pointer)
+            {
+                ghost = new ShareGhostWindow(card, pointer) { Chrome = Chrome };
+                ghost.Begin();
+            }
+            await DragDrop.DoDragDropAsync(trigger, data, DragDropEffects.Copy);
+        }
+        finally
+        {
+            ghost?.End();
+            _sharing = false;
+        }
+    }
+
+    /// <summary>The card under a drop, or null over empty space.</summary>
+    private static StickerThumbnailViewModel? CardUnder(object? source) =>
+        (source as Visual)?.GetSelfAndVisualAncestors()
+            .OfType<Border>()
+            .FirstOrDefault(border => border.Classes.Contains("card"))?.DataContext as StickerThumbnailViewModel;
+
+    private void OnFilesOver(object? sender, DragEventArgs e)
+    {
+        // The stack's own share drag passing over it is no drop.
+        if (_sharing || Model is not { } model || !e.DataTransfer.Contains(DataFormat.File))
+        {
+            e.DragEffects = DragDropEffects.None;
+            return;
+        }
+        model.IsDropping = true;
+        model.IsPlusDropTarget = CardUnder(e.Source) is null;
+        e.DragEffects = DragDropEffects.Copy;
+    }
+
+    private void OnFilesLeft(object? sender, DragEventArgs e)
+    {
+        if (Model is not { } model)
+            return;
+        model.IsDropping = false;
+        model.IsPlusDropTarget = false;
+    }
+
+    private async void OnFilesDropped(object? sender, DragEventArgs e)
+    {
+        if (_sharing || Model is not { } model)
+            return;
+        model.IsDropping = false;
+        model.IsPlusDropTarget = false;
+        if (model.DropFiles is not { } drop || e.DataTransfer.TryGetFiles() is not { } files)
+            return;
+        await drop(CardUnder(e.Source)?.Id, model.NewRequest(), files);
     }
 
     // Text goes through the app's translation extension so it follows runtime language changes.
@@ -72,9 +427,9 @@ public partial class StickerStackWindow : Window
         // Cards
         Cards = new ItemsControl { Name = "Cards" };
         nameScope.Register("Cards", Cards);
-        Cards.Bind(ItemsControl.ItemsSourceProperty, new Binding("Stickers"));
+        Cards.Bind(ItemsControl.ItemsSourceProperty, new Binding("Thumbnails"));
         Cards.ClipToBounds = false;
-        Cards.ItemTemplate = new FuncDataTemplate<StickerThumbnailViewModel>((_, _) => BuildCardTemplate());
+        Cards.ItemTemplate = new FuncDataTemplate<StickerThumbnailViewModel>((_, _) => BuildStickerCard(null!));
         Stack.Children.Add(Cards);
 
         // "Nothing matches the filter" hint
@@ -367,7 +722,7 @@ public partial class StickerStackWindow : Window
                 {
                     new TransformOperationsTransition
                     {
-                        // This animates card moves between the Transform and LiftedTransform
+                        // This animates card moves between the Resting and Hovered
                         // bindings and the plus card's slide. Dragged cards turn it off.
                         Property = RenderTransformProperty,
                         Duration = TimeSpan.FromMilliseconds(160),
@@ -378,16 +733,16 @@ public partial class StickerStackWindow : Window
         });
         Styles.Add(new Style(x => x.OfType<Border>().Class("card"))
         {
-            Setters = { new Setter(RenderTransformProperty, new Binding("Transform")) },
+            Setters = { new Setter(RenderTransformProperty, new Binding("Resting")) },
         });
         // This style is added after the plain "card" style, so for active or dragged cards
-        // LiftedTransform wins over Transform. Moving this style above the plain one would stop
+        // Hovered wins over Resting. Moving this style above the plain one would stop
         // cards from lifting.
         Styles.Add(new Style(x => Selectors.Or(
             x.OfType<Border>().Class("card").Class("active"),
             x.OfType<Border>().Class("card").Class("dragged")))
         {
-            Setters = { new Setter(RenderTransformProperty, new Binding("LiftedTransform")) },
+            Setters = { new Setter(RenderTransformProperty, new Binding("Hovered")) },
         });
         Styles.Add(new Style(x => x.OfType<Border>().Class("card").Class("active"))
         {
@@ -561,5 +916,218 @@ public partial class StickerStackWindow : Window
                 }),
             },
         });
+    }
+
+    /// <summary>
+    /// Builds one note card in code, bound to the note's item view model as DataContext. Each card
+    /// gets its own name scope so "Handle" can be registered once per card without clashing across
+    /// cards in the stack.
+    /// </summary>
+    private Border BuildStickerCard(IServiceProvider services)
+    {
+        var nameScope = new NameScope();
+
+        var card = new Border
+        {
+            Width = 200,
+            Height = 68,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            CornerRadius = new CornerRadius(12, 0, 0, 12),
+            BoxShadow = BoxShadows.Parse("-3 3 10 0 #33000000"),
+        };
+        NameScope.SetNameScope(card, nameScope);
+        card.Classes.Add("card");
+        // The dragged, active and fired classes follow the item's flags so styles can restyle the
+        // card by state; a null priority leaves the class binding at its default priority.
+        card.BindClass("dragged", new Binding("IsDragged"), null);
+        card.BindClass("active", new Binding("IsActive"), null);
+        card.BindClass("fired", new Binding("IsFired"), null);
+        card.Bind(Border.BackgroundProperty, new Binding("Background"));
+        // Margin and the delete command come from the enclosing ItemsControl's DataContext, not
+        // from the item, because they belong to the stack as a whole.
+        card.Bind(MarginProperty, FromStack("CardMargin"));
+        // Pointer presses on the handle also bubble up to the card, so the card handler sees
+        // presses from anywhere on the card.
+        card.AddHandler(PointerPressedEvent, OnCardPressed);
+        card.AddHandler(ContextRequestedEvent, OnCardContextRequested);
+        card.PointerEntered += OnCardEntered;
+        card.PointerExited += OnCardExited;
+
+        var layout = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions
+            {
+                new ColumnDefinition(new GridLength(22, GridUnitType.Pixel)),
+                new ColumnDefinition(new GridLength(1, GridUnitType.Star)),
+                new ColumnDefinition(new GridLength(36, GridUnitType.Pixel)),
+            },
+        };
+        card.Child = layout;
+
+        // Drag handle with three horizontal bars.
+        var handle = new Border
+        {
+            Name = "Handle",
+            Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
+            Cursor = new Cursor(StandardCursorType.SizeNorthSouth),
+        };
+        Grid.SetColumn(handle, 0);
+        // The "reveal" class lets styles show or hide the handle, content and delete button
+        // together.
+        handle.Classes.Add("reveal");
+        nameScope.Register("Handle", handle);
+        handle.AddHandler(PointerPressedEvent, OnHandlePressed);
+
+        var bars = new StackPanel
+        {
+            VerticalAlignment = VerticalAlignment.Center,
+            HorizontalAlignment = HorizontalAlignment.Center,
+        };
+        bars.Children.Add(CreateHandleBar());
+        bars.Children.Add(CreateHandleBar());
+        bars.Children.Add(CreateHandleBar());
+        handle.Child = bars;
+        layout.Children.Add(handle);
+
+        // Note content.
+        var content = new StackPanel
+        {
+            Margin = new Thickness(6, 0, 4, 0),
+            VerticalAlignment = VerticalAlignment.Center,
+        };
+        Grid.SetColumn(content, 1);
+        content.Classes.Add("reveal");
+
+        var titleRow = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions
+            {
+                new ColumnDefinition(new GridLength(0, GridUnitType.Auto)),
+                new ColumnDefinition(new GridLength(1, GridUnitType.Star)),
+            },
+        };
+
+        var icons = new StackPanel
+        {
+            VerticalAlignment = VerticalAlignment.Top,
+            Margin = new Thickness(0, 1, 3, 0),
+        };
+        icons.Children.Add(CreateIcon(
+            "ReminderTip",
+            "HasReminder",
+            10,
+            "M12,22c1.1,0,2-0.9,2-2h-4C10,21.1,10.9,22,12,22z M18,16v-5c0-3.07-1.64-5.64-4.5-6.32V4c0-0.83-0.67-1.5-1.5-1.5S10.5,3.17,10.5,4v0.68C7.63,5.36,6,7.92,6,11v5l-2,2v1h16v-1L18,16z"));
+        icons.Children.Add(CreateIcon(
+            "AttachmentTip",
+            "HasAttachments",
+            11,
+            "M16.5,6v11.5c0,2.21-1.79,4-4,4s-4-1.79-4-4V5c0-1.38,1.12-2.5,2.5-2.5s2.5,1.12,2.5,2.5v10.5c0,0.55-0.45,1-1,1s-1-0.45-1-1V6H10v9.5c0,1.38,1.12,2.5,2.5,2.5s2.5-1.12,2.5-2.5V5c0-2.21-1.79-4-4-4S7,2.79,7,5v12.5c0,3.04,2.46,5.5,5.5,5.5s5.5-2.46,5.5-5.5V6H16.5z"));
+        titleRow.Children.Add(icons);
+
+        var text = new TextBlock
+        {
+            FontSize = 13,
+            TextWrapping = TextWrapping.Wrap,
+            TextTrimming = TextTrimming.CharacterEllipsis,
+        };
+        Grid.SetColumn(text, 1);
+        text.Bind(TextBlock.TextProperty, new Binding("DisplayTitle"));
+        text.Bind(TextBlock.MaxLinesProperty, new Binding("TitleLines"));
+        text.Bind(TextBlock.ForegroundProperty, new Binding("Ink"));
+        titleRow.Children.Add(text);
+        content.Children.Add(titleRow);
+
+        var subtitle = new TextBlock
+        {
+            Margin = new Thickness(0, 3, 0, 0),
+            FontSize = 11,
+            Opacity = 0.6,
+            TextTrimming = TextTrimming.CharacterEllipsis,
+        };
+        subtitle.Bind(TextBlock.TextProperty, new Binding("TagsLine"));
+        subtitle.Bind(IsVisibleProperty, new Binding("HasTags"));
+        subtitle.Bind(TextBlock.ForegroundProperty, new Binding("Ink"));
+        content.Children.Add(subtitle);
+        layout.Children.Add(content);
+
+        // Delete button.
+        var deleteButton = new Button
+        {
+            VerticalAlignment = VerticalAlignment.Center,
+        };
+        Grid.SetColumn(deleteButton, 2);
+        deleteButton.Classes.Add("tool");
+        deleteButton.Classes.Add("reveal");
+        // The localized tooltip comes from the Tr markup extension, resolved against the supplied
+        // service provider because there is no XAML context here.
+        deleteButton.Bind(ToolTip.TipProperty, new TrExtension("Delete").ProvideValue(services));
+        deleteButton.Bind(Button.CommandProperty, FromStack("DeleteCommand"));
+        // The note's Id is passed to the stack's DeleteCommand, so the command always knows which
+        // note to remove.
+        deleteButton.Bind(Button.CommandParameterProperty, new Binding("Id"));
+
+        var deleteIcon = new ShapePath
+        {
+            Height = 18,
+            Stretch = Stretch.Uniform,
+            Opacity = 0.65,
+            Data = Geometry.Parse("M6,19a2,2 0 0 0 2,2h8a2,2 0 0 0 2-2V7H6v12zM19,4h-3.5l-1-1h-5l-1,1H5v2h14V4z"),
+        };
+        deleteIcon.Bind(Shape.FillProperty, new Binding("Ink"));
+        deleteButton.Content = deleteIcon;
+        layout.Children.Add(deleteButton);
+
+        return card;
+    }
+
+    private static Binding FromStack(string property)
+    {
+        // The path is prefixed with "DataContext." because the source is the ItemsControl control
+        // itself, not its view model.
+        return new Binding("DataContext." + property)
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
+            {
+                AncestorType = typeof(ItemsControl),
+            },
+        };
+    }
+
+    private static Rectangle CreateHandleBar()
+    {
+        var bar = new Rectangle
+        {
+            Width = 10,
+            Height = 1.5,
+            Margin = new Thickness(0, 2, 0, 2),
+            Opacity = 0.45,
+        };
+        bar.Bind(Shape.FillProperty, new Binding("Ink"));
+        return bar;
+    }
+
+    private static Border CreateIcon(string toolTipProperty, string visibleProperty, double height, string geometry)
+    {
+        var icon = new Border
+        {
+            Width = 14,
+            Height = 14,
+            Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
+        };
+        icon.Bind(ToolTip.TipProperty, new Binding(toolTipProperty));
+        icon.Bind(IsVisibleProperty, new Binding(visibleProperty));
+
+        var path = new ShapePath
+        {
+            Height = height,
+            Stretch = Stretch.Uniform,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
+            Opacity = 0.6,
+            Data = Geometry.Parse(geometry),
+        };
+        path.Bind(Shape.FillProperty, new Binding("Ink"));
+        icon.Child = path;
+        return icon;
     }
 }
