@@ -250,13 +250,14 @@ public partial class StickerStackWindow : Window
             || !e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
             return;
         e.Handled = true;
+        // Captured first: a capture moved from a previous drag must not end this one.
+        e.Pointer.Capture(this);
         _pressed = null;
         _dragged = card;
         _dragStartY = e.GetPosition(this).Y;
         _dragFrom = _dragTo = model.Thumbnails.IndexOf(card);
         card.IsDragged = true;
         model.IsDragging = true;
-        e.Pointer.Capture(this);
     }
 
     private void OnStackPointerMoved(object? sender, PointerEventArgs e)
