@@ -13,7 +13,7 @@ namespace Belvarix.Ui.ViewModels;
 ///     后缀能长到把卡片撑出圆角，所以超过五个字母的一律收成「文件」。
 /// </summary>
 public sealed partial class AttachmentTileViewModel : ObservableObject {
-    public AttachmentTileViewModel(AttachmentInfo info, byte[] thumbnail) {
+    public AttachmentTileViewModel(AttachmentInfo info, byte[]? thumbnail) {
         Info = info;
 
         // An empty or missing buffer skips decoding, so the tile falls back to the file badge.
