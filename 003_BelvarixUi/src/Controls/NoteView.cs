@@ -10,6 +10,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Belvarix.Core.Markdown;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Belvarix.Ui.Controls;
 

@@ -63,6 +63,9 @@ public sealed partial class StickerEditorViewModel : ObservableObject
         Days = [.. Week.Select(day => new DayChoiceViewModel(day, T.WeekdayShort[(int)day]))];
         MonthDays = [.. Enumerable.Range(1, 31).Select(day => new NumberChoiceViewModel(day, day.ToString(CultureInfo.InvariantCulture)))];
         Months = [.. Enumerable.Range(1, 12).Select(month => new NumberChoiceViewModel(month, T.MonthShort[month - 1]))];
+        // A chip checked or unchecked changes whether the repeat can be applied.
+        foreach (var choice in Days.Cast<System.ComponentModel.INotifyPropertyChanged>().Concat(MonthDays).Concat(Months))
+            choice.PropertyChanged += (_, _) => ApplyRepeatCommand.NotifyCanExecuteChanged();
 
         _filling = true;
         _title = sticker.Payload.Title;
@@ -307,7 +310,6 @@ public sealed partial class StickerEditorViewModel : ObservableObject
             day.IsChecked = day.Value == draft.MonthDay;
         foreach (var month in Months)
             month.IsChecked = month.Value == draft.Month;
-        ApplyRepeatCommand.NotifyCanExecuteChanged();
     }
 
     private string Time(DateTimeOffset moment) =>
@@ -373,23 +375,6 @@ public sealed partial class StickerEditorViewModel : ObservableObject
 
     [RelayCommand]
     private void SetRepeatMode(RepeatMode mode) => RepeatMode = mode;
-
-    /// <summary>A day chip or a number chip was clicked: the choice changes what Apply can do.</summary>
-    [RelayCommand]
-    private void PickNumber(NumberChoiceViewModel choice)
-    {
-        var group = MonthDays.Contains(choice) ? MonthDays : Months;
-        foreach (var item in group)
-            item.IsChecked = item == choice;
-        ApplyRepeatCommand.NotifyCanExecuteChanged();
-    }
-
-    [RelayCommand]
-    private void PickDay(DayChoiceViewModel day)
-    {
-        day.IsChecked = !day.IsChecked;
-        ApplyRepeatCommand.NotifyCanExecuteChanged();
-    }
 
     [RelayCommand]
     private void RemoveReminder() => SetReminder(null);

@@ -6,6 +6,7 @@ using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Belvarix.Core.Markdown;
+using Belvarix.Ui.Controls;
 using Belvarix.Ui.Platform;
 using Belvarix.Ui.Services;
 using Belvarix.Ui.ViewModels;
@@ -19,6 +20,102 @@ namespace Belvarix.Ui.Views;
 /// </summary>
 public partial class StickerWindow : Window
 {
+    public StickerWindow()
+    {
+        InitializeComponent();
+        InitFormatBar();
+        // Tunnel: the box marks the text input handled before a bubbling handler would see it.
+        Body.AddHandler(TextInputEvent, OnBodyTextInput, RoutingStrategies.Tunnel);
+        // Tunnel: the note's shortcuts are looked at before the focused box takes the key.
+        AddHandler(KeyDownEvent, OnTextKeyDown, RoutingStrategies.Tunnel);
+        var note = this.FindControl<NoteView>("NoteView")!;
+        note.TaskToggled += OnTaskToggled;
+        note.LinkClicked += OpenLink;
+        var scroll = this.FindControl<ScrollViewer>("NoteScroll")!;
+        scroll.ScrollChanged += (_, _) => _noteOffset = scroll.Offset;
+        AddHandler(DragDrop.DragOverEvent, OnDragOver);
+        // A box under the pointer may have marked the drop handled; files are still the note's.
+        AddHandler(DragDrop.DropEvent, OnDrop, handledEventsToo: true);
+    }
+
+    private StickerEditorViewModel _model = null!;
+
+    /// <summary>The note this window shows; also its DataContext. Set before the window opens.</summary>
+    public StickerEditorViewModel Model
+    {
+        get => _model;
+        set
+        {
+            if (_model is not null)
+                _model.PropertyChanged -= OnModelChanged;
+            _model = value;
+            _model.Storage = StorageProvider;
+            _model.Launcher = Launcher;
+            _model.PropertyChanged += OnModelChanged;
+            DataContext = value;
+        }
+    }
+
+    /// <summary>Shapes this window's non-client area; applied once the window is open.</summary>
+    public IWindowChrome? Chrome { get; set; }
+
+    /// <summary>Where the rendered note was last scrolled to.</summary>
+    private Vector _noteOffset;
+
+    /// <summary>The body's selection as it was when the format bar was pressed; used once.</summary>
+    private (int Start, int End)? _barSelection;
+
+    protected override void OnOpened(EventArgs e)
+    {
+        base.OnOpened(e);
+        Chrome?.Apply(this, WindowProfile.Sticker);
+    }
+
+    protected override void OnClosed(EventArgs e)
+    {
+        // Written before Closed is raised, so the host's handler already sees the saved note.
+        _model.PropertyChanged -= OnModelChanged;
+        _model.Detach();
+        base.OnClosed(e);
+    }
+
+    /// <summary>
+    /// Typing starts: a selection taken from a bar press that never became a click is stale now.
+    /// </summary>
+    private void StartTyping() => _barSelection = null;
+
+    /// <summary>
+    /// A tile added or a refusal shown lies at the end of the attachment strip: scroll it there.
+    /// </summary>
+    private void OnAttachmentsLayoutChanged(PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is not (nameof(StickerEditorViewModel.HasAttachments) or nameof(StickerEditorViewModel.AttachmentMessage)))
+            return;
+        if (this.FindControl<ScrollViewer>("AttachmentScroll") is { } strip)
+            Dispatcher.UIThread.Post(strip.ScrollToEnd, DispatcherPriority.Loaded);
+    }
+
+    /// <summary>
+    /// A flyout acts on the saved sticker, so what was typed is written before it opens.
+    /// </summary>
+    private void OnFlyoutOpened(object? sender, EventArgs e) => Model.Flush();
+
+    private void OnTextKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (HandleTextKey(e))
+            e.Handled = true;
+    }
+
+    private void OnDragOver(object? sender, DragEventArgs e) =>
+        e.DragEffects = e.DataTransfer.Formats.Contains(DataFormat.File) ? DragDropEffects.Copy : DragDropEffects.None;
+
+    private async void OnDrop(object? sender, DragEventArgs e)
+    {
+        if (e.DataTransfer.TryGetFiles() is not { Length: > 0 } files) return;
+        e.Handled = true;
+        await Model.AddFilesAsync(files);
+    }
+
     private void OnModelChanged(object? sender, PropertyChangedEventArgs e)
     {
         OnAttachmentsLayoutChanged(e);
@@ -30,7 +127,7 @@ public partial class StickerWindow : Window
         // model holds this off until here: the property changed with the
         // scroll still for the previous note, so scrolling then would move
         // that note instead. `Post' waits for the text to be laid out.
-        if (FindControl<ScrollViewer>("NoteScroll") is not { } scroll) return;
+        if (this.FindControl<ScrollViewer>("NoteScroll") is not { } scroll) return;
 
         // Copy the offset now. The posted lambda runs later, and by then the field may hold
         // another value.
@@ -68,7 +165,7 @@ public partial class StickerWindow : Window
     /// Closes the reminder flyout once its item has run.
     /// </summary>
     private void OnReminderPicked(object? sender, RoutedEventArgs e) =>
-        Dispatcher.UIThread.Post(() => FindControl<Button>("ReminderButton")?.Flyout?.Hide());
+        Dispatcher.UIThread.Post(() => this.FindControl<Button>("ReminderButton")?.Flyout?.Hide());
 
     private void OnReminderFlyoutOpened(object? sender, EventArgs e)
     {
@@ -115,7 +212,7 @@ public partial class StickerWindow : Window
     /// </summary>
     public StickerSharing? Sharing { get; set; }
 
-    private TextBox Body => FindControl<TextBox>("BodyBox")!;
+    private TextBox Body => this.FindControl<TextBox>("BodyBox")!;
 
     /// <summary>
     /// A format button applied to the current selection - see <see cref="Format"/>.
@@ -149,7 +246,7 @@ public partial class StickerWindow : Window
     /// focus moves at `Press`.
     /// </summary>
     private void InitFormatBar() =>
-        FindControl<Control>("FormatBar")?.AddHandler(PointerPressedEvent,
+        this.FindControl<Control>("FormatBar")?.AddHandler(PointerPressedEvent,
             (_, _) => _barSelection = (Start(Body), End(Body)), RoutingStrategies.Tunnel);
 
     private void OnBodyTextInput(object? sender, TextInputEventArgs e) => StartTyping();
@@ -284,8 +381,8 @@ public partial class StickerWindow : Window
     /// </summary>
     private void Flash(string icon, string done)
     {
-        if (FindControl<Control>(icon) is not { } normal
-            || FindControl<Control>(done) is not { } check) return;
+        if (this.FindControl<Control>(icon) is not { } normal
+            || this.FindControl<Control>(done) is not { } check) return;
 
         normal.IsVisible = false;
         check.IsVisible = true;
