@@ -1,5 +1,7 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Platform.Storage;
 using Belvarix.Core.Markdown;
 using Belvarix.Core.Model;
@@ -142,10 +144,29 @@ public sealed class StickerEditorTests : IDisposable
             files.Add((await storage.TryGetFileFromPathAsync(path))!);
         await editor.AddFilesAsync(files);
 
-        Assert.Equal([true, false], editor.Attachments.Select(tile => tile.ShowPicture));
+        Assert.Equal([("dot.png", true), ("notes.txt", false)],
+            editor.Attachments.Select(tile => (tile.Name, tile.ShowPicture)).OrderBy(tile => tile.Name));
         Assert.Contains("big.bin", editor.AttachmentMessage);
         var restarted = Start();
-        Assert.Equal(["dot.png", "notes.txt"], restarted.Attachments.For(id).Select(info => info.Name));
+        Assert.Equal(["dot.png", "notes.txt"], restarted.Attachments.For(id).Select(info => info.Name).Order());
+    }
+
+    [AvaloniaFact]
+    public async Task ShareWritesTheNoteAsMarkdownBesideItsFiles()
+    {
+        var text = Path.Combine(_folder, "list.txt");
+        File.WriteAllText(text, "eggs");
+        var run = Start();
+        var sticker = run.Stickers.Create();
+        run.Stickers.Update(sticker.Id, sticker.Payload with { Title = "Shop", Text = "- [ ] milk" });
+        await Open(run, sticker.Id).AddFilesAsync([(await new Window().StorageProvider.TryGetFileFromPathAsync(text))!]);
+        var sharing = new StickerSharing(run.Stickers, run.Attachments, new AttachmentFiles(run.Attachments), run.Settings);
+
+        var paths = sharing.Prepare(sticker.Id);
+
+        Assert.Equal(["Shop.md", "list.txt"], paths.Select(Path.GetFileName));
+        Assert.Equal("# Shop\n\n- [ ] milk\n", File.ReadAllText(paths[0]));
+        Assert.Equal("eggs", File.ReadAllText(paths[1]));
     }
 
     [AvaloniaFact]
@@ -178,8 +199,16 @@ public sealed class StickerEditorTests : IDisposable
         foreach (var name in new[] { "NoteScroll", "BodyBox", "FormatBar", "ReminderButton" })
             Assert.NotNull(window.FindControl<Control>(name));
 
-        window.FindControl<TextBox>("BodyBox")!.Text = "closing saves";
+        // Ctrl+B bolds the selection through the box's own edit.
+        var body = window.FindControl<TextBox>("BodyBox")!;
+        body.Text = "buy milk";
+        body.Focus();
+        body.SelectionStart = 4;
+        body.SelectionEnd = 8;
+        window.KeyPressQwerty(PhysicalKey.B, RawInputModifiers.Control);
+        Assert.Equal("buy **milk**", window.Model.Text);
+
         window.Close();
-        Assert.Equal("closing saves", Start().Stickers.Find(id)!.Payload.Text);
+        Assert.Equal("buy **milk**", Start().Stickers.Find(id)!.Payload.Text);
     }
 }
