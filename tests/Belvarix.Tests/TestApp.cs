@@ -6,7 +6,7 @@ using Avalonia.Themes.Fluent;
 
 namespace Belvarix.Tests;
 
-/// <summary>The headless Avalonia app the [AvaloniaFact] tests run in: FluentTheme, no display.</summary>
+/// <summary>The headless application every <c>[AvaloniaFact]</c> runs in: the Fluent theme only.</summary>
 public sealed class TestApp : Application
 {
     public override void Initialize() => Styles.Add(new FluentTheme());
