@@ -9,7 +9,7 @@ public static class QuietPolicy
 {
     /// <summary>Whether the user is in a state where questions should not be put to them.</summary>
     public static bool IsQuiet(NotificationState state, bool enabled) =>
-        enabled && state is NotificationState.FullScreen or NotificationState.Busy or NotificationState.QuietTime or NotificationState.Away;
+        enabled && state is NotificationState.FullScreen or NotificationState.Busy or NotificationState.Presenting or NotificationState.QuietTime or NotificationState.Away;
 
     /// <summary>
     /// Whether a reminder should be put aside rather than asked: quiet right now, and not
