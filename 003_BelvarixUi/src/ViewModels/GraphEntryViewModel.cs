@@ -159,7 +159,7 @@ public sealed partial class GraphEntryViewModel : ObservableObject, ITimelinePla
     /// </summary>
     public ITransform Rest
         => TransformOperations.Parse(
-            FormattableString.Invariant($"translate(0px, 0px) rotate({TiltDegrees}deg) scale(1, 1)"));
+            FormattableString.Invariant($"translate(0px, 0px) rotate({TiltDegrees:0.##}deg) scale(1, 1)"));
 
     /// <summary>
     /// The transform translated <c>(dx, dy)</c>, turned by <see cref="TiltDegrees"/>, and
@@ -169,7 +169,7 @@ public sealed partial class GraphEntryViewModel : ObservableObject, ITimelinePla
     /// <param name="dy">Vertical travel, in device-independent pixels.</param>
     public ITransform Tucked(double dx, double dy)
         => TransformOperations.Parse(
-            FormattableString.Invariant($"translate({dx}px, {dy}px) rotate({TiltDegrees}deg) scale(0.62, 0.62)"));
+            FormattableString.Invariant($"translate({dx:0.##}px, {dy:0.##}px) rotate({TiltDegrees:0.##}deg) scale(0.62, 0.62)"));
 
     /// <summary>
     /// <see langword="true"/> when more than one note stands on this rail slot.
@@ -262,14 +262,14 @@ public sealed partial class GraphEntryViewModel : ObservableObject, ITimelinePla
     /// Opacity resolving from <see cref="Mark"/> — half-opaque once done, dismissed or missed,
     /// full otherwise.
     /// </summary>
-    public double Opacity => Mark is ScheduleMark.Done or ScheduleMark.Dismissed or ScheduleMark.Missed ? 0.5d : 1d;
+    public double Opacity => Mark is ScheduleMark.Done or ScheduleMark.Skipped or ScheduleMark.Passed ? 0.5d : 1d;
 
     /// <summary>
     /// The strikethrough a done or dismissed reminder's title carries; <see langword="null"/>
     /// otherwise.
     /// </summary>
     public TextDecorationCollection? TitleDecorations
-        => Mark is ScheduleMark.Done or ScheduleMark.Dismissed ? TextDecorations.Strikethrough : null;
+        => Mark is ScheduleMark.Done or ScheduleMark.Skipped ? TextDecorations.Strikethrough : null;
 
     /// <summary>
     /// What the corner badge draws — a dot, for a sleeping reminder; a check mark, for one
@@ -277,7 +277,7 @@ public sealed partial class GraphEntryViewModel : ObservableObject, ITimelinePla
     /// </summary>
     public string MarkText => Mark switch
     {
-        ScheduleMark.Sleeping => "●",
+        ScheduleMark.Due => "●",
         ScheduleMark.Done => "✓",
         _ => string.Empty,
     };
