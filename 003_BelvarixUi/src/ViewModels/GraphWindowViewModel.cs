@@ -5,7 +5,6 @@ using Belvarix.Core.Services;
 using Belvarix.Core.Storage;
 using Belvarix.Ui.Controls;
 using Belvarix.Ui.Localization;
-using Belvarix.Ui.Services;
 
 namespace Belvarix.Ui.ViewModels;
 
