@@ -28,8 +28,12 @@ public sealed class ReminderTests : IDisposable
         _log = new SqliteReminderLogStore(_database);
     }
 
+    private readonly List<GraphWindowViewModel> _graphs = [];
+
     public void Dispose()
     {
+        // The graph listens to the shared localizer; left attached, another test's language switch would reach this closed database.
+        _graphs.ForEach(graph => graph.Detach());
         _database.Dispose();
         Directory.Delete(_folder, true);
     }
@@ -51,6 +55,7 @@ public sealed class ReminderTests : IDisposable
         var friday = Remind("Pay", _clock.GetUtcNow().AddDays(2));
         var opened = new List<Guid>();
         var graph = new GraphWindowViewModel(_stickers, _settings, _reminders, _log, _clock, opened.Add);
+        _graphs.Add(graph);
 
         Assert.Equal([today], Items(graph));
         Assert.True(graph.IsToday);
@@ -79,6 +84,7 @@ public sealed class ReminderTests : IDisposable
         var first = Remind("One", at);
         var second = Remind("Two", at);
         var graph = new GraphWindowViewModel(_stickers, _settings, _reminders, _log, _clock, _ => { });
+        _graphs.Add(graph);
 
         var stack = Assert.Single(graph.Entries, entry => entry.IsItem);
         Assert.Equal(new HashSet<Guid> { first, second }, stack.Members.Select(member => member.Id).ToHashSet());
@@ -100,6 +106,7 @@ public sealed class ReminderTests : IDisposable
     public void AFannedCardAtATinyOffsetStillParses()
     {
         var graph = new GraphWindowViewModel(_stickers, _settings, _reminders, _log, _clock, _ => { });
+        _graphs.Add(graph);
         Remind("One", _clock.GetUtcNow().AddHours(1));
         var card = Assert.Single(graph.Entries, entry => entry.IsItem);
         Assert.NotNull(card.Tucked(5.55E-17, -1.2E-16));

@@ -145,7 +145,7 @@ public sealed partial class ReminderLayerViewModel : ObservableObject
                 continue;
             }
 
-            var at = EdgeLayout.ReminderAt(in _areas, index++, _stack.Items.Count, _stack.SlotHeight, _settings.Current.ReminderPlacement);
+            var at = EdgeLayout.ReminderAt(in _areas, index++, _stack.Thumbnails.Count, _stack.SlotHeight, _settings.Current.ReminderPlacement);
             card.IsPlaced = at is not null;
             if (at is { } rect)
             {
