@@ -16,6 +16,9 @@ public static class UpdateFeed
     /// <summary>Where Android builds are published.</summary>
     public static readonly Uri AndroidDownload = new("https://notes.example/download/android");
 
+    /// <summary>Where the desktop app looks; under <see cref="ServerAddress"/> when BELVARIX_SERVER is set.</summary>
+    public static readonly Uri Desktop = ServerAddress.Resolve(new("https://notes.example/updates/desktop.json"));
+
     /// <summary>The version and download if the file is well formed, otherwise nothing.</summary>
     public static PublishedUpdate? Parse(string json)
     {

@@ -6,8 +6,8 @@ namespace Belvarix.Core.Services.Reports;
 /// <summary>Posts a report to the handler. One shape and one header, for the desktop and for Android alike.</summary>
 public sealed class ReportSender
 {
-    /// <summary>Where a report goes.</summary>
-    public static readonly Uri Endpoint = new("https://api.notes.example/report");
+    /// <summary>Where a report goes; under <see cref="ServerAddress"/> when BELVARIX_SERVER is set.</summary>
+    public static readonly Uri Endpoint = ServerAddress.Resolve(new("https://api.notes.example/report"));
 
     /// <summary>Query, body and reply fit well inside this; what does not is no reason to stay in line behind other reports.</summary>
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
