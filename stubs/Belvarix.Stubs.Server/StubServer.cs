@@ -362,7 +362,7 @@ public sealed class StubServer : IAsyncDisposable
                         Deleted = push.Deleted,
                         Blob = push.Deleted ? null : push.Blob,
                     };
-                    if (push.Deleted && _bridges.BlobFile(bridge, push.Id) is { } file)
+                    if (push.Deleted && _bridges.BlobFile(bridge, push.Id) is { } file && File.Exists(file))
                         File.Delete(file);
                     accepted.Add(new { id = push.Id, seq });
                 }
