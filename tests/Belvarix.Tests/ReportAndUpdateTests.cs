@@ -2,8 +2,14 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography.X509Certificates;
+using Avalonia.Headless.XUnit;
+using Belvarix.Core.Localization;
+using Belvarix.Core.Services;
 using Belvarix.Core.Services.Reports;
+using Belvarix.Desktop.Platform;
 using Belvarix.Stubs.Server;
+using Belvarix.Ui.Services;
+using Belvarix.Ui.ViewModels;
 
 namespace Belvarix.Tests;
 
@@ -49,18 +55,55 @@ public sealed class ReportAndUpdateTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
-    [Fact]
-    public async Task ReportReachesTheServerAndIsOfflineOnceItStops()
+    [AvaloniaFact]
+    public async Task Report_reaches_the_server_and_says_offline_once_it_stops()
     {
         var server = await TestServer.Start(Path.Combine(_folder, "server"));
         using var http = TestServer.Trusting(server);
-        var sender = new ReportSender(http, string.Empty);
-        var report = ErrorReport.Create("1.0.0", "Linux", "en-US", "The stack did not open", "me@mail.test", "log line", "");
+        // As StickerHost opens the report window.
+        var sent = new ReportViewModel(new ReportSender(http, AppInfo.ReportKey!))
+        {
+            Description = "The stack did not open",
+            Contact = "me@mail.test",
+        };
 
-        Assert.Equal(ReportOutcome.Sent, await sender.SendAsync(report, TestContext.Current.CancellationToken));
-        Assert.Contains("The stack did not open", File.ReadAllText(Assert.Single(server.Reports)));
+        await sent.SubmitCommand.ExecuteAsync(null);
+
+        Assert.Equal((true, false), (sent.HasStatus, sent.IsFailure));
+        var kept = File.ReadAllText(Assert.Single(server.Reports));
+        Assert.Contains("The stack did not open", kept);
+        Assert.Contains("me@mail.test", kept);
 
         await server.DisposeAsync();
-        Assert.Equal(ReportOutcome.Offline, await sender.SendAsync(report, TestContext.Current.CancellationToken));
+        var offline = new ReportViewModel(new ReportSender(http, AppInfo.ReportKey!)) { Description = "Again" };
+        await offline.SubmitCommand.ExecuteAsync(null);
+
+        Assert.Equal((true, true), (offline.HasStatus, offline.IsFailure));
+        Assert.Contains(offline.StatusText, new[] { Texts.English.ReportOffline, Texts.Russian.ReportOffline });
+        sent.Detach();
+        offline.Detach();
+    }
+
+    [AvaloniaFact]
+    public async Task A_newer_published_build_is_downloaded_staged_and_announced()
+    {
+        var build = Directory.CreateDirectory(Path.Combine(_folder, "build")).FullName;
+        File.WriteAllText(Path.Combine(build, "Belvarix.dll"), "new build");
+        await using var server = await TestServer.Start(Path.Combine(_folder, "server"));
+        server.Publish(build, "99.1.0");
+        using var http = TestServer.Trusting(server);
+        var updater = new DesktopUpdater(http, Path.Combine(_folder, "data", "update"));
+        // As StickerHost starts it.
+        var updates = new UpdateScheduler(updater);
+        var downloaded = new TaskCompletionSource<string>();
+        updates.Downloaded += downloaded.SetResult;
+
+        updates.Start();
+
+        Assert.Equal("99.1.0", await downloaded.Task.WaitAsync(TimeSpan.FromSeconds(30), TestContext.Current.CancellationToken));
+        Assert.Equal("99.1.0", updates.Ready);
+        var staged = await updater.CheckAndDownloadAsync(TestContext.Current.CancellationToken);
+        Assert.Equal("new build", File.ReadAllText(Path.Combine(staged!, "Belvarix.dll")));
+        updates.Stop();
     }
 }
