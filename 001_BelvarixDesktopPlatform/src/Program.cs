@@ -48,8 +48,7 @@ public static class Program
         var clock = TimeProvider.System;
         var windows = OperatingSystem.IsWindows();
         // issue 9: the sync service goes here once it exists — new AppEnvironment(..., sync: sync).
-        // issue 10: the updater comes from the updates issue; it replaces this null.
-        IUpdater updater = null!;
+        IUpdater updater = new DesktopUpdater(new HttpClient(), Path.Combine(AppPaths.DataDirectory, "update"));
         var env = new AppEnvironment(
             new StickerService(new SqliteStickerStore(database, new JsonPayloadCodec()), clock),
             new SettingsService(),
