@@ -304,6 +304,8 @@ public sealed class StubServer : IAsyncDisposable
         _app.MapGet("/v1/items", async (HttpContext context, long after, int? wait) =>
         {
             var until = _clock.GetUtcNow() + TimeSpan.FromSeconds(Math.Clamp(wait ?? 0, 0, (int)MaxWait.TotalSeconds));
+            // A stopping server does not wait out the long polls.
+            using var waiting = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, _app.Lifetime.ApplicationStopping);
             while (true)
             {
                 Task changed;
@@ -324,7 +326,7 @@ public sealed class StubServer : IAsyncDisposable
                             hasMore,
                         });
                     }
-                    changed = bridge.Changed.Task.WaitAsync(left, context.RequestAborted);
+                    changed = bridge.Changed.Task.WaitAsync(left, waiting.Token);
                 }
                 try { await changed; }
                 catch (TimeoutException) { }
