@@ -519,7 +519,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     private void ShowTips()
     {
         if (_stickers is not null)
-            Onboarding.Seed(_stickers, _clock, Localizer.Instance.T, TipsSet);
+            Onboarding.Seed(_stickers, _clock, Localizer.Instance.T, TipsSet ?? OnboardingSet.Desktop);
     }
 
     [RelayCommand]
@@ -1193,4 +1193,35 @@ public sealed partial class SettingsViewModel : ObservableObject
     }
 
     private static string Message(SyncException error) => SyncErrors.Message(error);
+}
+
+/// <summary>
+/// Steps of the device sync pairing flow shown in settings; Off is the default value.
+/// </summary>
+public enum SyncScreen
+{
+    Off,
+    Warning,
+    Invite,
+    Join,
+    Connected,
+}
+
+/// <summary>
+/// The blocks of the single settings window (spec chapter 9).
+/// </summary>
+public enum SettingsBlock
+{
+    /// <summary>
+    /// None is the default, meaning no block is selected.
+    /// </summary>
+    None,
+    Language,
+    Look,
+    Stack,
+    Reminders,
+    Data,
+    Sync,
+    System,
+    Support,
 }

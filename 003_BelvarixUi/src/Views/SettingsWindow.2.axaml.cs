@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace Belvarix.Ui.Views;
-
-public partial class SettingsWindow : Window
-{
-}
