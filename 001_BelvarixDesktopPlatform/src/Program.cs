@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Threading;
 using Belvarix.Core.Services;
 using Belvarix.Core.Storage;
+using Belvarix.Core.Sync;
 using Belvarix.Desktop.Platform;
 using Belvarix.Stubs.Platform;
 using Belvarix.Ui;
@@ -47,14 +48,17 @@ public static class Program
         var database = new BelvarixDatabase(AppPaths.DatabaseFile);
         var clock = TimeProvider.System;
         var windows = OperatingSystem.IsWindows();
-        // issue 9: the sync service goes here once it exists — new AppEnvironment(..., sync: sync).
         IUpdater updater = new DesktopUpdater(new HttpClient(), Path.Combine(AppPaths.DataDirectory, "update"));
+        var stickers = new StickerService(new SqliteStickerStore(database, new JsonPayloadCodec()), clock);
+        var attachments = new AttachmentService(new SqliteAttachmentStore(database), clock);
+        var sync = new SyncService(new SqliteSyncStateStore(database),
+            new FileSecretStore(Path.Combine(AppPaths.DataDirectory, "secrets")), stickers, attachments, clock);
         var env = new AppEnvironment(
-            new StickerService(new SqliteStickerStore(database, new JsonPayloadCodec()), clock),
+            stickers,
             new SettingsService(),
             new ReminderService(new SqliteReminderStateStore(database), clock),
             new SqliteReminderLogStore(database),
-            new AttachmentService(new SqliteAttachmentStore(database), clock),
+            attachments,
             windows ? new Win32WindowChrome() : new X11WindowChrome(),
             windows ? new Win32ScreenPointer() : new X11ScreenPointer(),
             windows ? new Win32Autostart() : new XdgAutostart(),
@@ -63,7 +67,8 @@ public static class Program
             windows ? new Win32TaskbarTheme() : new NoTaskbarTheme(),
             updater,
             clock,
-            database);
+            database,
+            sync);
 
         AppBuilder.Configure(() => new App(env))
             .UsePlatformDetect()
