@@ -2,7 +2,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography.X509Certificates;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Belvarix.Core.Localization;
 using Belvarix.Core.Services;
 using Belvarix.Core.Services.Reports;
@@ -10,6 +12,7 @@ using Belvarix.Desktop.Platform;
 using Belvarix.Stubs.Server;
 using Belvarix.Ui.Services;
 using Belvarix.Ui.ViewModels;
+using Belvarix.Ui.Views;
 
 namespace Belvarix.Tests;
 
@@ -105,5 +108,24 @@ public sealed class ReportAndUpdateTests : IDisposable
         var staged = await updater.CheckAndDownloadAsync(TestContext.Current.CancellationToken);
         Assert.Equal("new build", File.ReadAllText(Path.Combine(staged!, "Belvarix.dll")));
         updates.Stop();
+    }
+
+    [AvaloniaFact]
+    public void The_update_card_names_the_version_and_Later_keeps_it_away_for_a_day()
+    {
+        var settings = new SettingsService(Path.Combine(_folder, "settings.json"));
+        var now = DateTimeOffset.UtcNow;
+        // As StickerHost shows the card and postpones on "Later".
+        var model = new UpdateCardViewModel("99.1.0", settings, () => { },
+            () => settings.Update(UpdatePrompt.Postpone(settings.Current, "99.1.0", now)));
+        var card = new UpdateCardWindow { DataContext = model };
+        card.Show();
+
+        Assert.Contains(card.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == model.Title);
+        model.LaterCommand.Execute(null);
+
+        Assert.False(UpdatePrompt.ShouldShow("99.1.0", settings.Current, now.AddHours(23)));
+        Assert.True(UpdatePrompt.ShouldShow("99.1.0", settings.Current, now + UpdatePrompt.HideFor));
+        card.Close();
     }
 }
