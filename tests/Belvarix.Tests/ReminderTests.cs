@@ -1,7 +1,11 @@
+using Avalonia;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Belvarix.Core.Model;
 using Belvarix.Core.Services;
 using Belvarix.Core.Storage;
+using Belvarix.Stubs.Platform;
+using Belvarix.Ui.Services;
 using Belvarix.Ui.ViewModels;
 using Microsoft.Extensions.Time.Testing;
 
@@ -47,6 +51,71 @@ public sealed class ReminderTests : IDisposable
 
     private static Guid[] Items(GraphWindowViewModel graph) =>
         graph.Entries.Where(entry => entry.IsItem).Select(entry => entry.Id).ToArray();
+
+    /// <summary>Runs the UI thread's loop, timers included, for a while.</summary>
+    private static void Run(TimeSpan span)
+    {
+        var frame = new DispatcherFrame();
+        DispatcherTimer.RunOnce(() => frame.Continue = false, span);
+        Dispatcher.UIThread.PushFrame(frame);
+    }
+
+    /// <summary>Runs the UI thread's loop until the condition holds.</summary>
+    private static void Until(Func<bool> condition)
+    {
+        for (var i = 0; !condition(); i++)
+        {
+            Assert.True(i < 100, "waited in vain");
+            Run(TimeSpan.FromMilliseconds(50));
+        }
+    }
+
+    [AvaloniaFact]
+    public void AReminderFiresOnTimeOntoTheLayerAndSnoozeAndDoneAnswerIt()
+    {
+        // Joined as StickerCoordinator.Load and StickerHost.Start join them.
+        var actions = new ReminderActions(_stickers, _reminders, _log, _clock);
+        var registry = new ReminderRegistry(_settings.Current.VisibleReminders);
+        var scheduler = new ReminderScheduler(_stickers, _reminders, _settings, new NoNotificationGate(), _clock);
+        scheduler.Due += registry.Fire;
+        scheduler.Withdrawn += registry.Resolve;
+        registry.Resolved += scheduler.Dismiss;
+        void Decide(Guid id, Action<Guid> decision)
+        {
+            if (!registry.IsFired(id)) return;
+            decision(id);
+            registry.Resolve(id);
+        }
+        var stack = new StickerStackViewModel(_stickers, _settings, registry, _ => { }, _ => { }, () => { },
+            new AttachmentService(new SqliteAttachmentStore(_database), _clock));
+        var opened = new List<Guid>();
+        var layer = new ReminderLayerViewModel(_stickers, _settings, registry, stack, _clock, opened.Add,
+            id => Decide(id, id => actions.Snooze(id, TimeSpan.FromMinutes(_settings.Current.SnoozeMinutes))),
+            id => Decide(id, actions.Done));
+        layer.SetAreas(EdgeLayout.Compute(new PixelRect(0, 0, 1920, 1080), 1, 7));
+        var id = Remind("Call", _clock.GetUtcNow().AddMinutes(2));
+        scheduler.Start();
+
+        Run(TimeSpan.FromSeconds(1.1));
+        Assert.Empty(layer.Cards);
+        _clock.Advance(TimeSpan.FromMinutes(2));
+        Until(() => registry.IsFired(id));
+        var card = Assert.Single(layer.Cards);
+        Assert.True((card.Id, card.IsPlaced) == (id, true));
+        layer.OpenCommand.Execute(id);
+        Assert.Equal([id], opened);
+
+        layer.ConcealCommand.Execute(id);
+        Until(() => layer.Cards.Count == 0);
+        _clock.Advance(TimeSpan.FromMinutes(_settings.Current.SnoozeMinutes));
+        Until(() => layer.Cards.Count == 1);
+
+        layer.DoneCommand.Execute(id);
+        Until(() => layer.Cards.Count == 0);
+        Assert.Equal(ReminderOutcome.Done, Assert.Single(_log.Load(_clock.GetUtcNow().AddDays(-1), _clock.GetUtcNow())).Outcome);
+        Assert.Null(_stickers.Find(id)!.Payload.Reminder);
+        scheduler.Stop();
+    }
 
     [AvaloniaFact]
     public void GraphShowsTheDayOrTheWeekAndStepsBetweenThem()
