@@ -3,6 +3,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Platform.Storage;
+using Avalonia.VisualTree;
 using Belvarix.Core.Markdown;
 using Belvarix.Core.Model;
 using Belvarix.Core.Services;
@@ -210,5 +211,25 @@ public sealed class StickerEditorTests : IDisposable
 
         window.Close();
         Assert.Equal("buy **milk**", Start().Stickers.Find(id)!.Payload.Text);
+    }
+
+    [AvaloniaFact]
+    public void EnterInTheTagBoxAddsTheTag()
+    {
+        var run = Start();
+        var id = run.Stickers.Create().Id;
+        var window = new StickerWindow { Model = Open(run, id) };
+        window.Show();
+
+        // Enter in the # flyout's box adds the tag, as its Add button does.
+        var hash = window.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, "#"));
+        hash.Flyout!.ShowAt(hash);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        var box = ((Grid)((Flyout)hash.Flyout).Content!).Children.OfType<TextBox>().Single();
+        box.Focus();
+        box.Text = "work";
+        TopLevel.GetTopLevel(box)!.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+
+        Assert.Equal(["work"], run.Stickers.Find(id)!.Payload.Tags);
     }
 }
