@@ -111,10 +111,11 @@ public partial class StickerStackWindow : Window
             foreach (var card in model.Thumbnails)
                 card.IsActive = false;
         }
-        // Called back in meanwhile, the window stays.
+        // Called back in meanwhile, the window stays; so does it while a card is dragged out of it,
+        // since the drag is this window's and would end unfinished with it hidden.
         DispatcherTimer.RunOnce(() =>
         {
-            if (!_shown)
+            if (!_shown && !_sharing)
                 Hide();
         }, SlideOutTime);
     }
@@ -351,6 +352,9 @@ public partial class StickerStackWindow : Window
         {
             ghost?.End();
             _sharing = false;
+            // Slid out during the drag, the window is hidden now that the drag is over.
+            if (!_shown)
+                Hide();
         }
     }
 
