@@ -149,24 +149,31 @@ public sealed class SyncTests : IAsyncLifetime
         var (a, b) = await Bridge();
         var c = NewDevice("c");
         await Pair(a, c, "C");
+        var before = a.Stickers.Create();
+        a.Stickers.Update(before.Id, before.Payload with { Text = "Before the revoke" });
+        await a.Sync.SyncAsync(token: Token);
 
         Assert.Empty(await a.Sync.RevokeAsync(b.Sync.Meta.DeviceId!));
         var refused = await Assert.ThrowsAsync<SyncException>(() => b.Sync.SyncAsync(token: Token));
         Assert.True(refused.Revoked);
         Assert.False(b.Sync.Connected);
+        // Joining again right after, given only the new key, it reads what was sealed before.
+        await Pair(a, b, "B");
+        await b.Sync.SyncAsync(token: Token);
+        Assert.Equal("Before the revoke", b.Stickers.Find(before.Id)!.Payload.Text);
 
         var note = a.Stickers.Create();
         a.Stickers.Update(note.Id, note.Payload with { Text = "After the revoke" });
         await a.Sync.SyncAsync(token: Token);
         await c.Sync.SyncAsync(token: Token);
         Assert.Equal("After the revoke", c.Stickers.Find(note.Id)!.Payload.Text);
-        Assert.Equal(2, (await a.Sync.DevicesAsync()).Count);
+        Assert.Equal(3, (await a.Sync.DevicesAsync()).Count);
 
         // Leaving, as Settings does it: the device takes itself off and forgets the bridge.
         Assert.Empty(await c.Sync.RevokeAsync(c.Sync.Meta.DeviceId!));
         c.Sync.Disconnect();
         Assert.False(c.Sync.Connected);
-        Assert.True(Assert.Single(await a.Sync.DevicesAsync()).IsSelf);
+        Assert.DoesNotContain(await a.Sync.DevicesAsync(), device => device.Name == "C");
     }
 
     [AvaloniaFact]

@@ -173,8 +173,9 @@ public sealed class SyncService
 
     /// <summary>
     /// Removes a device from the bridge. Removing another device also rotates the bridge key: the new
-    /// one goes to every remaining device sealed to its device key. Returns the names of the devices
-    /// that have no device key and so are left without the new key.
+    /// one goes to every remaining device sealed to its device key, and a pass seals what the server
+    /// holds again under it, so a device that joins next (given only the new key) can read it.
+    /// Returns the names of the devices that have no device key and so are left without the new key.
     /// </summary>
     public async Task<IReadOnlyList<string>> RevokeAsync(string deviceId)
     {
@@ -213,6 +214,7 @@ public sealed class SyncService
 
             _secrets.Write(SecretNames.PreviousBridgeKey, BridgeKey);
             _secrets.Write(SecretNames.BridgeKey, key);
+            await PassAsync(CancellationToken.None);
             return stranded;
         }
         finally
