@@ -454,6 +454,8 @@ public sealed partial class SettingsViewModel : ObservableObject
         OnPropertyChanged(nameof(VersionLine));
         OnPropertyChanged(nameof(VersionHint));
         RefreshSummaries();
+        // The sync lines are drawn again from what the service remembers; a step in progress keeps its screen.
+        if (_sync is not null && SyncScreen is SyncScreen.Off or SyncScreen.Connected) _ = RefreshSyncAsync();
     }
 
     private void OnUpdateDownloaded(string version) => OnPropertyChanged(nameof(VersionHint));
