@@ -23,9 +23,13 @@ public sealed class XdgAutostart : IAutostart
             else if (Environment.ProcessPath is { } exe)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(EntryFile)!);
+                // Started as `dotnet Belvarix.dll`, the process is the host: the entry names the dll after it.
+                var command = Quote(exe);
+                if (Path.GetFileNameWithoutExtension(exe) == "dotnet" && Environment.GetCommandLineArgs()[0] is { Length: > 0 } dll)
+                    command += " " + Quote(Path.GetFullPath(dll));
                 File.WriteAllText(EntryFile,
                     "[Desktop Entry]\nType=Application\nName=Belvarix\n" +
-                    $"Exec=\"{exe.Replace("\\", "\\\\").Replace("\"", "\\\"")}\"\nX-GNOME-Autostart-enabled=true\n");
+                    $"Exec={command}\nX-GNOME-Autostart-enabled=true\n");
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -35,6 +39,8 @@ public sealed class XdgAutostart : IAutostart
 
         return IsEnabled;
     }
+
+    private static string Quote(string path) => $"\"{path.Replace("\\", "\\\\").Replace("\"", "\\\"")}\"";
 
     private static string EntryFile
     {
