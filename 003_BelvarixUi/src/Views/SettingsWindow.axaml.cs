@@ -59,17 +59,7 @@ public partial class SettingsWindow : Window
         if (start is not null && System.IO.Directory.Exists(start))
             options.SuggestedStartLocation = await StorageProvider.TryGetFolderFromPathAsync(start);
 
-        IReadOnlyList<IStorageFolder> folders;
-        try
-        {
-            folders = await StorageProvider.OpenFolderPickerAsync(options);
-        }
-        catch (ArgumentException)
-        {
-            // The GTK picker hands back a typed folder that does not exist, which Avalonia refuses
-            // to wrap; that counts as nothing picked.
-            return null;
-        }
+        var folders = await StorageProvider.OpenFolderPickerAsync(options);
         // Returns null when the picker is cancelled (empty result) or the chosen folder has no
         // local path.
         return folders.Count > 0 ? folders[0].TryGetLocalPath() : null;
