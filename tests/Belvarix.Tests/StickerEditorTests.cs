@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
 using Belvarix.Core.Markdown;
@@ -231,5 +232,29 @@ public sealed class StickerEditorTests : IDisposable
         TopLevel.GetTopLevel(box)!.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
 
         Assert.Equal(["work"], run.Stickers.Find(id)!.Payload.Tags);
+    }
+
+    [AvaloniaFact]
+    public async Task CtrlVAttachesAFileOnTheClipboardAndStillPastesText()
+    {
+        var text = Path.Combine(_folder, "list.txt");
+        File.WriteAllText(text, "eggs");
+        var run = Start();
+        var window = new StickerWindow { Model = Open(run, run.Stickers.Create().Id) };
+        window.Show();
+        var body = window.FindControl<TextBox>("BodyBox")!;
+        body.Focus();
+
+        await window.Clipboard!.SetFilesAsync([(await window.StorageProvider.TryGetFileFromPathAsync(text))!]);
+        window.KeyPressQwerty(PhysicalKey.V, RawInputModifiers.Control);
+        for (var wait = 0; wait < 100 && window.Model.Attachments.Count == 0; wait++)
+            await Task.Delay(20);
+        await window.Clipboard.SetTextAsync("milk");
+        window.KeyPressQwerty(PhysicalKey.V, RawInputModifiers.Control);
+        for (var wait = 0; wait < 100 && body.Text is not { Length: > 0 }; wait++)
+            await Task.Delay(20);
+
+        Assert.Equal(["list.txt"], window.Model.Attachments.Select(tile => tile.Name));
+        Assert.Equal("milk", body.Text);
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
 using Avalonia.Media;
+using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Belvarix.Core.Localization;
@@ -400,6 +401,13 @@ public sealed partial class StickerEditorViewModel : ObservableObject
     public async Task AddFilesAsync(IReadOnlyList<IStorageItem> items)
     {
         var result = await _intake.AddFilesAsync(Id, items);
+        AttachmentMessage = result.Message;
+        SyncTiles();
+    }
+
+    public async Task AddBitmapAsync(Bitmap bitmap)
+    {
+        var result = await _intake.AddBitmapAsync(Id, bitmap);
         AttachmentMessage = result.Message;
         SyncTiles();
     }

@@ -322,6 +322,12 @@ public partial class StickerWindow : Window
     /// </summary>
     private bool HandleTextKey(KeyEventArgs e)
     {
+        if (e.Key == Key.V && e.KeyModifiers == Shortcuts.Primary)
+        {
+            _ = PasteAsync(e.Source as TextBox);
+            return true;
+        }
+
         if (Model.IsViewing)
         {
             if (e.Key == Key.A && e.KeyModifiers == Shortcuts.Primary)
@@ -361,6 +367,23 @@ public partial class StickerWindow : Window
         }
 
         return false;
+    }
+
+    /// <summary>
+    /// Files or an image on the clipboard are attached, as a drop attaches them; anything else is
+    /// the focused box's own text paste.
+    /// </summary>
+    private async Task PasteAsync(TextBox? box)
+    {
+        if (Clipboard is not { } clipboard) return;
+
+        if (await clipboard.TryGetFilesAsync() is { Length: > 0 } files)
+            await Model.AddFilesAsync(files);
+        else if (await clipboard.TryGetBitmapAsync() is { } bitmap)
+            using (bitmap)
+                await Model.AddBitmapAsync(bitmap);
+        else
+            box?.Paste();
     }
 
     private async void OnShareClicked(object? sender, RoutedEventArgs e)
