@@ -1,16 +1,9 @@
 using Belvarix.Core.Model;
 using Belvarix.Core.Services;
 using Belvarix.Core.Storage;
+using Microsoft.Extensions.Time.Testing;
 
 namespace Belvarix.Tests;
-
-/// <summary>A clock the test moves by hand; local time is UTC.</summary>
-public sealed class ManualClock(DateTimeOffset now) : TimeProvider
-{
-    public DateTimeOffset Now { get; set; } = now;
-    public override DateTimeOffset GetUtcNow() => Now;
-    public override TimeZoneInfo LocalTimeZone => TimeZoneInfo.Utc;
-}
 
 public sealed class CoreTests : IDisposable
 {
@@ -56,7 +49,7 @@ public sealed class CoreTests : IDisposable
     [Fact]
     public void DailyReminderComesDueOnTimeAndDoneAndSnoozeMoveIt()
     {
-        var clock = new ManualClock(new DateTimeOffset(2026, 12, 14, 8, 59, 0, TimeSpan.Zero));
+        var clock = new FakeTimeProvider(new DateTimeOffset(2026, 12, 14, 8, 59, 0, TimeSpan.Zero));
         var database = Open();
         var stickers = Stickers(database, clock);
         var reminders = new ReminderService(new SqliteReminderStateStore(database), clock);
@@ -67,14 +60,14 @@ public sealed class CoreTests : IDisposable
         sticker = stickers.Update(sticker.Id, sticker.Payload with { Reminder = rule });
 
         Assert.Null(reminders.Due(sticker));
-        clock.Now = clock.Now.AddMinutes(1);
+        clock.Advance(TimeSpan.FromMinutes(1));
         var due = Assert.IsType<ReminderDue>(reminders.Due(sticker));
-        Assert.Equal(clock.Now, due.Occurrence);
+        Assert.Equal(clock.GetUtcNow(), due.Occurrence);
         reminders.MarkFired(sticker.Id, rule, due);
 
         actions.Snooze(sticker.Id, TimeSpan.FromMinutes(10));
         Assert.Null(reminders.Due(stickers.Find(sticker.Id)!));
-        clock.Now = clock.Now.AddMinutes(10);
+        clock.Advance(TimeSpan.FromMinutes(10));
         reminders.MarkFired(sticker.Id, rule, Assert.IsType<ReminderDue>(reminders.Due(stickers.Find(sticker.Id)!)));
 
         actions.Done(sticker.Id);

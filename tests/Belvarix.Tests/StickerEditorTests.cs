@@ -14,6 +14,7 @@ using Belvarix.Ui.Services;
 using Belvarix.Ui.ViewModels;
 using Belvarix.Ui.Views;
 using SkiaSharp;
+using Microsoft.Extensions.Time.Testing;
 
 namespace Belvarix.Tests;
 
@@ -21,7 +22,7 @@ namespace Belvarix.Tests;
 public sealed class StickerEditorTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("belvarix-editor-").FullName;
-    private readonly ManualClock _clock = new(new DateTimeOffset(2026, 12, 14, 10, 0, 0, TimeSpan.Zero));
+    private readonly FakeTimeProvider _clock = new(new DateTimeOffset(2026, 12, 14, 10, 0, 0, TimeSpan.Zero));
     private readonly List<BelvarixDatabase> _open = [];
 
     /// <summary>The services of one run of the program over the same data folder.</summary>
