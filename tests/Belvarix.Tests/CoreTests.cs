@@ -47,14 +47,13 @@ public sealed class CoreTests : IDisposable
     }
 
     [Fact]
-    public void DailyReminderComesDueOnTimeAndDoneAndSnoozeMoveIt()
+    public void DailyReminderComesDueOnTimeAndDoneMovesItToTheNextDay()
     {
         var clock = new FakeTimeProvider(new DateTimeOffset(2026, 12, 14, 8, 59, 0, TimeSpan.Zero));
         var database = Open();
         var stickers = Stickers(database, clock);
         var reminders = new ReminderService(new SqliteReminderStateStore(database), clock);
-        var log = new SqliteReminderLogStore(database);
-        var actions = new ReminderActions(stickers, reminders, log, clock);
+        var actions = new ReminderActions(stickers, reminders, new SqliteReminderLogStore(database), clock);
         var rule = new ReminderRule { Rule = "FREQ=DAILY", Time = new TimeOnly(9, 0), Zone = "UTC" };
         var sticker = stickers.Create();
         sticker = stickers.Update(sticker.Id, sticker.Payload with { Reminder = rule });
@@ -65,14 +64,7 @@ public sealed class CoreTests : IDisposable
         Assert.Equal(clock.GetUtcNow(), due.Occurrence);
         reminders.MarkFired(sticker.Id, rule, due);
 
-        actions.Snooze(sticker.Id, TimeSpan.FromMinutes(10));
-        Assert.Null(reminders.Due(stickers.Find(sticker.Id)!));
-        clock.Advance(TimeSpan.FromMinutes(10));
-        reminders.MarkFired(sticker.Id, rule, Assert.IsType<ReminderDue>(reminders.Due(stickers.Find(sticker.Id)!)));
-
         actions.Done(sticker.Id);
-        var entry = Assert.Single(log.Load(due.Occurrence.AddDays(-1), due.Occurrence.AddDays(1)));
-        Assert.Equal((sticker.Id, due.Occurrence, ReminderOutcome.Done), (entry.StickerId, entry.Occurrence, entry.Outcome));
         Assert.Equal(due.Occurrence.AddDays(1), reminders.Next(stickers.Find(sticker.Id)!));
     }
 

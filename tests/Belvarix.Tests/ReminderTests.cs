@@ -178,6 +178,6 @@ public sealed class ReminderTests : IDisposable
         _graphs.Add(graph);
         Remind("One", _clock.GetUtcNow().AddHours(1));
         var card = Assert.Single(graph.Entries, entry => entry.IsItem);
-        Assert.NotNull(card.Tucked(5.55E-17, -1.2E-16));
+        Assert.Equal(card.Tucked(0, 0).Value, card.Tucked(5.55E-17, -1.2E-16).Value);
     }
 }

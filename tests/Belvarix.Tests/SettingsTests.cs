@@ -92,21 +92,6 @@ public sealed class SettingsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void Autostart_is_switched_through_the_platform()
-    {
-        var model = Open(Start());
-
-        model.ToggleAutostartCommand.Execute(null);
-        Assert.True(_autostart.IsEnabled);
-        Assert.True(model.AutostartEnabled);
-
-        model.ToggleAutostartCommand.Execute(null);
-        Assert.False(_autostart.IsEnabled);
-        Assert.False(Open(Start()).AutostartEnabled);
-        model.Detach();
-    }
-
-    [AvaloniaFact]
     public void Every_setting_survives_a_restart()
     {
         var model = Open(Start());

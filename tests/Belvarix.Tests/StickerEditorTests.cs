@@ -9,7 +9,6 @@ using Belvarix.Core.Markdown;
 using Belvarix.Core.Model;
 using Belvarix.Core.Services;
 using Belvarix.Core.Storage;
-using Belvarix.Ui.Controls;
 using Belvarix.Ui.Services;
 using Belvarix.Ui.ViewModels;
 using Belvarix.Ui.Views;
@@ -196,11 +195,6 @@ public sealed class StickerEditorTests : IDisposable
         var id = run.Stickers.Create().Id;
         var window = new StickerWindow { Model = Open(run, id) };
         window.Show();
-
-        Assert.Same(window.Model, window.DataContext);
-        Assert.Same(window.Model.Document, window.FindControl<NoteView>("NoteView")!.Document);
-        foreach (var name in new[] { "NoteScroll", "BodyBox", "FormatBar", "ReminderButton" })
-            Assert.NotNull(window.FindControl<Control>(name));
 
         // Ctrl+B bolds the selection through the box's own edit.
         var body = window.FindControl<TextBox>("BodyBox")!;

@@ -20,7 +20,6 @@ public sealed class TrayService : IDisposable
 
     private readonly ITaskbarTheme _taskbar;
     private readonly Action _toggle;
-    private readonly Action? _syncNow;
     private readonly NativeMenuItem _summon;
     private readonly NativeMenuItem _settings;
     private readonly NativeMenuItem _graph;
@@ -34,7 +33,6 @@ public sealed class TrayService : IDisposable
     {
         _taskbar = taskbar;
         _toggle = toggle;
-        _syncNow = syncNow;
         _summon = Item(summon);
         _settings = Item(settings);
         _graph = Item(graph);

@@ -463,11 +463,11 @@ public sealed partial class StickerEditorViewModel : ObservableObject
         tile.IsDeleted = true;
         tile.UndoSweep = 360;
         _attachments.Delete(tile.Info.Id);
-        var started = DateTime.UtcNow;
+        var started = _clock.GetUtcNow();
         var timer = new DispatcherTimer { Interval = UndoTick };
         timer.Tick += (_, _) =>
         {
-            var left = 1 - (DateTime.UtcNow - started) / UndoSpan;
+            var left = 1 - (_clock.GetUtcNow() - started) / UndoSpan;
             tile.UndoSweep = Math.Max(0, left * 360);
             if (left > 0)
                 return;
