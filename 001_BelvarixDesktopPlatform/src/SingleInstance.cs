@@ -19,7 +19,7 @@ public sealed class SingleInstance : IDisposable
 
     public SingleInstance(string dataDirectory)
     {
-        var path = Path.GetFullPath(dataDirectory);
+        var path = Path.TrimEndingDirectorySeparator(Path.GetFullPath(dataDirectory));
         // Windows paths differ only in case name the same folder.
         if (OperatingSystem.IsWindows())
         {

@@ -12,7 +12,7 @@ public sealed class StartTests
         using var first = new SingleInstance(data);
         first.Listen(() => summoned.TrySetResult());
 
-        using var second = new SingleInstance(data);
+        using var second = new SingleInstance(data + Path.DirectorySeparatorChar);
         using var other = new SingleInstance(data + "-other");
 
         Assert.True(first.IsFirst);
