@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Text;
 using Belvarix.Core.Model;
 using Belvarix.Core.Services;
 
@@ -16,8 +18,10 @@ public sealed class AttachmentFiles
         _attachments = attachments;
     }
 
-    /// <summary>The folder every file written out for opening or sharing goes under.</summary>
-    public static string TempRoot => Path.Combine(Path.GetTempPath(), "Belvarix");
+    /// <summary>The folder every file written out for opening or sharing goes under: one per data folder, named
+    /// after a hash of it, so an instance on another data folder leaves it alone.</summary>
+    public static string TempRoot => Path.Combine(Path.GetTempPath(), "Belvarix", Convert.ToHexString(
+        SHA256.HashData(Encoding.UTF8.GetBytes(Path.TrimEndingDirectorySeparator(AppPaths.DataDirectory))))[..16]);
 
     /// <summary>Removes what an earlier run left in <see cref="TempRoot"/>; a file still held open stays.</summary>
     public static void CleanTemp()
