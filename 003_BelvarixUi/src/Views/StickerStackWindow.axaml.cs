@@ -238,7 +238,11 @@ public partial class StickerStackWindow : Window
             menu.Items.Add(item);
         }
         if (menu.Items.Count == 0)
-            menu.Items.Add(new MenuItem { Header = model.IsFilterActive ? texts.NoOtherPagesInFilter : texts.NoOtherPages, IsEnabled = false });
+            menu.Items.Add(new MenuItem
+            {
+                Header = new TextBlock { Text = model.IsFilterActive ? texts.NoOtherPagesInFilter : texts.NoOtherPages, TextWrapping = TextWrapping.Wrap },
+                IsEnabled = false,
+            });
         menu.Opened += OnMenuOpened;
         menu.Closed += OnMenuClosed;
         menu.Open(target);
