@@ -21,6 +21,7 @@ public sealed class StackTests : IDisposable
     private readonly StickerService _stickers;
     private readonly List<Guid> _opened = [];
     private readonly List<NewStickerRequest> _requests = [];
+    private readonly SettingsService _settings;
     private readonly StickerStackViewModel _stack;
 
     public StackTests()
@@ -29,10 +30,10 @@ public sealed class StackTests : IDisposable
         _database = new BelvarixDatabase(Path.Combine(_folder, "belvarix.db"));
         _stickers = new StickerService(new SqliteStickerStore(_database, new JsonPayloadCodec()));
         _stickers.Load();
-        var settings = new SettingsService(Path.Combine(_folder, "settings.json"));
+        _settings = new SettingsService(Path.Combine(_folder, "settings.json"));
         var attachments = new AttachmentService(new SqliteAttachmentStore(_database));
         attachments.Load(_stickers.Tombstones());
-        _stack = new StickerStackViewModel(_stickers, settings, new ReminderRegistry(3), _opened.Add,
+        _stack = new StickerStackViewModel(_stickers, _settings, new ReminderRegistry(3), _opened.Add,
             request => { _requests.Add(request); _opened.Add(_stickers.Create(request.Color, request.Page, request.Tags).Id); },
             () => { }, attachments);
     }
@@ -177,9 +178,10 @@ public sealed class StackTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task CardDraggedByItsHandleLandsInItsNewPlace()
+    public async Task CardDraggedByItsHandleLandsInItsNewPlaceOrOnThePageItFlipsTo()
     {
         Make("a"); Make("b"); Make("c");
+        Make("far", page: 1);
         var window = new StickerStackWindow { DataContext = _stack, Height = 700 };
         window.SlideIn();
         for (var i = 0; i < 2; i++)
@@ -200,5 +202,26 @@ public sealed class StackTests : IDisposable
 
         Assert.Equal(["b", "a", "c"], Titles());
         Assert.False(_stack.IsDragging);
+
+        // Held below the last card, the card flips the stack to the next page and lands there,
+        // while the setting is on.
+        async Task<int> HoldBelowTheCards()
+        {
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            var last = window.GetVisualDescendants().OfType<Border>().Last(border => border.Name == "Handle").TranslatePoint(new Point(6, 20), window)!.Value;
+            window.MouseDown(last, MouseButton.Left);
+            window.MouseMove(last + new Point(0, 60));
+            await Task.Delay(900, TestContext.Current.CancellationToken);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            var page = _stack.Page;
+            window.MouseUp(last + new Point(0, 60), MouseButton.Left);
+            return page;
+        }
+        _settings.Update(_settings.Current with { FlipPageOnDragEdge = false });
+        Assert.Equal(0, await HoldBelowTheCards());
+        _settings.Update(_settings.Current with { FlipPageOnDragEdge = true });
+        Assert.Equal(1, await HoldBelowTheCards());
+        Assert.Equal(["far", "c"], Titles());
     }
 }

@@ -131,6 +131,9 @@ public sealed partial class StickerStackViewModel : ObservableObject
 
     public bool IsFilterActive => _filter.IsActive;
 
+    /// <summary>A dragged card held at the top or bottom edge of the cards flips the page.</summary>
+    public bool FlipPageOnDragEdge => _settings.Current.FlipPageOnDragEdge;
+
     /// <summary>The edge tab shows a mark while the stack is narrowed by the filter.</summary>
     public bool ShowAccent => _filter.IsActive;
 

@@ -61,6 +61,8 @@ public partial class StickerStackWindow : Window
     private const double DragThreshold = 6;
     /// <summary>The slide out takes 200 ms; the window hides once it is over.</summary>
     private static readonly TimeSpan SlideOutTime = TimeSpan.FromMilliseconds(220);
+    /// <summary>How long a dragged card is held at the top or bottom edge of the cards before the page flips.</summary>
+    private static readonly TimeSpan FlipHold = TimeSpan.FromMilliseconds(700);
     private static readonly IValueConverter PipWidth = new FuncValueConverter<bool, double>(current => current ? 16 : 6);
     private static readonly IValueConverter PipBrush = new FuncValueConverter<bool, IBrush>(current =>
         current ? new ImmutableSolidColorBrush(0xFF5A5A60) : new ImmutableSolidColorBrush(0xFFC4C4CA));
@@ -75,6 +77,9 @@ public partial class StickerStackWindow : Window
     private double _dragStartY;
     private int _dragFrom;
     private int _dragTo;
+    private int _dragPage;
+    private int _flipStep;
+    private DispatcherTimer? _flipTimer;
 
     public IWindowChrome? Chrome { get; set; }
 
@@ -257,6 +262,7 @@ public partial class StickerStackWindow : Window
         _dragged = card;
         _dragStartY = e.GetPosition(this).Y;
         _dragFrom = _dragTo = model.Thumbnails.IndexOf(card);
+        _dragPage = model.Page;
         card.IsDragged = true;
         model.IsDragging = true;
     }
@@ -267,6 +273,19 @@ public partial class StickerStackWindow : Window
         {
             var dy = e.GetPosition(this).Y - _dragStartY;
             card.ShiftY = dy;
+            // Held above the cards, or below the last one short of the dots, the card flips the
+            // stack to the page before or after once FlipHold has passed.
+            var y = e.GetPosition(Cards).Y;
+            var step = !model.FlipPageOnDragEdge ? 0 : y < 0 ? -1
+                : y > Cards.Bounds.Height - model.SlotHeight + StickerThumbnailViewModel.CardHeight && e.GetPosition(PageDots).Y < 0 ? 1 : 0;
+            if (step != _flipStep)
+            {
+                _flipStep = step;
+                _flipTimer ??= new DispatcherTimer(FlipHold, DispatcherPriority.Background, (_, _) => FlipPage());
+                _flipTimer.IsEnabled = step != 0;
+            }
+            if (model.Page != _dragPage)
+                return;
             _dragTo = Math.Clamp(_dragFrom + (int)Math.Round(dy / model.SlotHeight), 0, model.Thumbnails.Count - 1);
             // The cards between the old place and the new one step aside by one slot.
             for (var i = 0; i < model.Thumbnails.Count; i++)
@@ -300,10 +319,11 @@ public partial class StickerStackWindow : Window
                 .OfType<PageDotViewModel>()
                 .FirstOrDefault();
             var to = _dragTo;
+            var page = dot?.Page ?? model.Page;
             EndDrag();
             e.Pointer.Capture(null);
-            if (dot is not null && dot.Page != model.Page)
-                model.MoveToPage(card.Id, dot.Page);
+            if (page != _dragPage)
+                model.MoveToPage(card.Id, page);
             else if (dot is null && to != _dragFrom)
                 model.Move(card.Id, to);
             return;
@@ -317,11 +337,31 @@ public partial class StickerStackWindow : Window
 
     private void OnStackCaptureLost(object? sender, PointerCaptureLostEventArgs e) => EndDrag();
 
+    /// <summary>Shows the page the dots show before or after this one; back on its own page the
+    /// dragged card is picked up again.</summary>
+    private void FlipPage()
+    {
+        if (_dragged is not { } card || Model is not { } model)
+            return;
+        var pages = model.PageDots.Select(dot => dot.Page).ToList();
+        var at = pages.IndexOf(model.Page) + _flipStep;
+        if (at < 0 || at >= pages.Count)
+            return;
+        model.ShowPageCommand.Execute(pages[at]);
+        if (model.Thumbnails.FirstOrDefault(other => other.Id == card.Id) is { } back)
+        {
+            _dragged = back;
+            back.IsDragged = true;
+        }
+    }
+
     private void EndDrag()
     {
         if (_dragged is { } card)
             card.IsDragged = false;
         _dragged = null;
+        _flipTimer?.Stop();
+        _flipStep = 0;
         if (Model is not { } model)
             return;
         foreach (var other in model.Thumbnails)
