@@ -3,6 +3,7 @@ using Belvarix.Core.Services;
 using Belvarix.Core.Services.Export;
 using Belvarix.Core.Storage;
 using Belvarix.Ui.Services;
+using SkiaSharp;
 
 namespace Belvarix.Tests;
 
@@ -112,18 +113,27 @@ public sealed class ExportTests : IDisposable
     public void ImportIntoAFreshDatabaseBringsTheStickersBackAndTwiceAddsNothing()
     {
         var (stickers, attachments) = Data("a");
-        Note(stickers, "Milk", StickerColor.Blue, "home", "shop");
-        Note(stickers, "Call", StickerColor.Rose);
+        var milkNote = Note(stickers, "Milk", StickerColor.Blue, "home", "shop");
+        var call = Note(stickers, "Call", StickerColor.Rose);
+        using (var bitmap = new SKBitmap(8, 8))
+        {
+            bitmap.Erase(SKColors.Red);
+            attachments.Add(milkNote.Id, "dot.png", "image/png", bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray(), null);
+        }
+        attachments.Add(milkNote.Id, "list.txt", "text/plain", [1, 2, 3], null);
+        attachments.Add(call.Id, "gone.txt", "text/plain", [4], null);
         Directory.CreateDirectory(Folder);
         ExportNow(Folder, stickers, attachments);
-        // A note written by hand, without a header.
+        // A note written by hand, without a header, and a listed file deleted from the folder.
         File.WriteAllText(Path.Combine(Folder, "Plain.md"), "just text");
+        File.Delete(Directory.GetFiles(Folder, "gone.txt", SearchOption.AllDirectories).Single());
 
         var source = new FolderExportSource(DiskExportLocations.Instance.Open(Folder));
-        var first = Data("b").Stickers.Import(source);
+        var b = Data("b");
+        var first = b.Stickers.Import(source, b.Attachments, Prepare);
         // The second import runs after a restart, on the stickers read back from the database.
         var (fresh, freshAttachments) = Data("b");
-        var second = fresh.Import(source);
+        var second = fresh.Import(source, freshAttachments, Prepare);
 
         Assert.Equal((3, 0), (first.Added, first.Skipped));
         Assert.Equal((0, 0, 3), (second.Added, second.Updated, second.Unchanged));
@@ -132,10 +142,23 @@ public sealed class ExportTests : IDisposable
         var original = stickers.Snapshot().Single(sticker => sticker.Payload.Title == "Milk");
         Assert.Equal((original.Id, original.Payload.Text, StickerColor.Blue), (milk.Id, milk.Payload.Text, milk.Payload.Color));
         Assert.Equal(["home", "shop"], milk.Payload.Tags);
+        Assert.Equal(attachments.For(milk.Id).Select(info => (info.Id, info.Name, info.Mime, info.CreatedAt.ToUnixTimeMilliseconds())),
+            freshAttachments.For(milk.Id).Select(info => (info.Id, info.Name, info.Mime, info.CreatedAt.ToUnixTimeMilliseconds())));
+        Assert.All(freshAttachments.For(milk.Id), info => Assert.Equal(attachments.ReadData(info.Id), freshAttachments.ReadData(info.Id)));
+        Assert.Equal([8, null], freshAttachments.For(milk.Id).Select(info => info.Width));
+        Assert.NotNull(freshAttachments.ReadThumbnail(attachments.For(milk.Id)[0].Id));
+        Assert.Empty(freshAttachments.For(call.Id));
         Assert.Equal("just text", fresh.Snapshot().Single(sticker => sticker.Payload.Title == "Plain").Payload.Text);
         // The id written into the hand-made note keeps the next export from writing it twice.
         ExportNow(Folder, fresh, freshAttachments);
         Assert.Equal(3, Notes().Length);
+    }
+
+    /// <summary>The thumbnail an import gives an image, as Settings → Data runs it.</summary>
+    private static (byte[]?, int?, int?) Prepare(string name, byte[] data)
+    {
+        var (_, thumbnail, width, height) = AttachmentIntake.Preview(name, data);
+        return (thumbnail, width, height);
     }
 
     [Theory]

@@ -332,9 +332,12 @@ public sealed class StickerService(IStickerStore store, TimeProvider? timeProvid
     /// Reads an export folder back in. A note whose id is unknown here is added, one whose file
     /// is newer than the sticker replaces it, the rest are left alone; a file that cannot be read
     /// or parsed is skipped. A note without an id gets one written into its file, so the next
-    /// import and export know it as the same sticker.
+    /// import and export know it as the same sticker. The files an added or replacing note lists
+    /// come in as its attachments, each under its own id and time unless that id is already here;
+    /// <paramref name="prepare"/> gives an image its thumbnail and size.
     /// </summary>
-    public ImportResult Import(FolderExportSource source)
+    public ImportResult Import(FolderExportSource source, AttachmentService? attachments = null,
+        Func<string, byte[], (byte[]? Thumbnail, int? Width, int? Height)>? prepare = null)
     {
         int added = 0, updated = 0, unchanged = 0, skipped = 0;
         foreach (var note in source.Notes())
@@ -392,6 +395,14 @@ public sealed class StickerService(IStickerStore store, TimeProvider? timeProvid
             }
 
             ApplyRemote(new Sticker(id, changed, false, payload));
+            foreach (var listed in parsed.AttachmentList)
+            {
+                // One already here is left alone; a file missing from the folder is skipped.
+                if (attachments is null || attachments.Find(listed.Id) is not null || source.Attachment(listed) is not { } file)
+                    continue;
+                var (thumbnail, width, height) = prepare?.Invoke(listed.Name, file.Data) ?? default;
+                attachments.Add(id, listed.Name, AttachmentMime.Of(listed.Name), file.Data, thumbnail, width, height, listed.Id, file.Modified);
+            }
             if (decision == ImportDecision.Add) added++;
             else updated++;
         }

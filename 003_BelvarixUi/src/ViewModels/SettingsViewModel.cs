@@ -606,7 +606,11 @@ public sealed partial class SettingsViewModel : ObservableObject
             // is read from it.
             var result = target.List(string.Empty, StickerMarkdown.Extension).Count == 0
                 ? new ImportResult(ImportOutcome.NotFound, 0, 0, 0, 0)
-                : _stickers.Import(new FolderExportSource(target));
+                : _stickers.Import(new FolderExportSource(target), _attachmentService, (name, data) =>
+                {
+                    var (_, thumbnail, width, height) = AttachmentIntake.Preview(name, data);
+                    return (thumbnail, width, height);
+                });
 
             DataResult = ImportText(result);
         }

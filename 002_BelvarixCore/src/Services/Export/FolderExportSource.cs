@@ -17,4 +17,10 @@ public sealed class FolderExportSource(IExportFolder folder)
 
     /// <summary>Writes a note file anew, keeping its time, so an import does not make it look newer.</summary>
     public void Rewrite(ExportEntry note, string text) => folder.Write(note.Path, Utf8.GetBytes(text), note.Modified);
+
+    /// <summary>The bytes and time of a file a note lists, or null when it is not in the folder.</summary>
+    public (byte[] Data, DateTimeOffset Modified)? Attachment(ParsedAttachment attachment) =>
+        AttachmentLayout.Normalize(attachment.File) is { } path && folder.Find(path) is { } entry
+            ? (folder.ReadBytes(path), entry.Modified)
+            : null;
 }
