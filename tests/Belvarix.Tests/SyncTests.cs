@@ -190,6 +190,21 @@ public sealed class SyncTests : IAsyncLifetime
         Assert.Equal(1, (await b.Sync.SyncAsync(token: Token)).Received);
     }
 
+    [AvaloniaFact]
+    public async Task PassBeforeTheBridgeLeavesSyncNowWorkingAfterIt()
+    {
+        var a = NewDevice("a");
+        var scheduler = new SyncScheduler(a.Sync, new SettingsService(Path.Combine(_folder, "settings.json")), TimeProvider.System);
+        scheduler.Start(passOnStart: false);
+        scheduler.SyncNow();
+        await a.Sync.CreateBridgeAsync("A", Token);
+        a.Stickers.Create();
+
+        scheduler.SyncNow();
+        scheduler.Stop();
+        Assert.NotNull(a.Sync.Meta.SyncedAt);
+    }
+
     [Fact]
     public async Task PromoCodeIsRefused()
     {

@@ -102,7 +102,7 @@ public sealed class SyncScheduler
             return;
         }
         if (_stopped) return;
-        if (_running is not null)
+        if (_running is { IsCompleted: false })
         {
             _again ??= trigger;
             return;
@@ -118,7 +118,7 @@ public sealed class SyncScheduler
             {
                 if (_sync.Connected) await _sync.SyncAsync(trigger);
             }
-            catch (Exception error)
+            catch (Exception error) when (error is SyncException or EnvelopeException)
             {
                 // A background pass has nobody to tell; the next one tries again.
                 AppLog.Error("sync", error);
