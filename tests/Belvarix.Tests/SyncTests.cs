@@ -7,8 +7,10 @@ using Belvarix.Core.Model;
 using Belvarix.Core.Services;
 using Belvarix.Core.Storage;
 using Belvarix.Core.Sync;
+using Belvarix.Stubs.Platform;
 using Belvarix.Stubs.Server;
 using Belvarix.Ui.Services;
+using Belvarix.Ui.ViewModels;
 
 namespace Belvarix.Tests;
 
@@ -205,15 +207,28 @@ public sealed class SyncTests : IAsyncLifetime
         Assert.NotNull(a.Sync.Meta.SyncedAt);
     }
 
-    [Fact]
-    public async Task PromoCodeIsRefused()
+    /// <summary>The licence rule as Settings applies it: a free bridge is refused the Pro modes, a paid one gets them.</summary>
+    [AvaloniaFact]
+    public async Task ProModesAreRefusedOnTheFreePlanAndManualStaysChecked()
     {
         var a = NewDevice("a");
         await a.Sync.CreateBridgeAsync("A", Token);
+        var settings = new SettingsService(Path.Combine(_folder, "settings.json"));
+        var model = new SettingsViewModel(settings, new XdgAutostart(), new LoggedAudioCue(), new NoNotificationGate(), () => { },
+            a.Stickers, null, TimeProvider.System, a.Attachments, null, null, a.Sync);
+        var told = new List<string?>();
+        model.PropertyChanged += (_, e) => told.Add(e.PropertyName);
 
-        var refused = await Assert.ThrowsAsync<SyncException>(() => a.Sync.RedeemPromoAsync("FREEYEAR"));
-        Assert.Equal("promo-not-found", refused.Code);
-        await a.Sync.RefreshPlanAsync();
-        Assert.Equal("free", a.Sync.Meta.Plan);
+        await model.UseEventSyncCommand.ExecuteAsync(null);
+        Assert.True(model.ShowProOnly);
+        Assert.Equal(SyncMode.Manual, settings.Current.SyncMode);
+        Assert.Contains(nameof(model.IsModeEvents), told);
+        Assert.True(model.IsModeManual);
+
+        _server.GrantPro(a.Sync.Meta.BridgeId!, DateTimeOffset.UtcNow.AddDays(30));
+        await model.UseEventSyncCommand.ExecuteAsync(null);
+        Assert.False(model.ShowProOnly);
+        Assert.Equal(SyncMode.OnEvents, settings.Current.SyncMode);
+        model.Detach();
     }
 }

@@ -1014,6 +1014,10 @@ public sealed partial class SettingsViewModel : ObservableObject
                 SetMode(SyncMode.Manual);
                 ShowProOnly = true;
             }
+            // The clicked radio button checked itself; the unchanged mode is shown again.
+            OnPropertyChanged(nameof(IsModeManual));
+            OnPropertyChanged(nameof(IsModeEvents));
+            OnPropertyChanged(nameof(IsModeLive));
             return;
         }
 
