@@ -78,18 +78,17 @@ public sealed class DesktopUpdater : IUpdater
 
     public void ApplyOnExit(bool restart)
     {
-        // Only an explicit restart applies the staged build; a plain quit leaves it staged.
-        if (Ready is null || !restart)
+        if (Ready is null)
             return;
         // A small script outlives this process: it waits for it to end, copies the staged build
-        // over the program's folder, and starts the program again.
+        // over the program's folder, and starts the program again when asked.
         var build = Path.Combine(_staging, BuildFolder);
         var (program, arguments) = Relaunch();
         try
         {
             var start = OperatingSystem.IsWindows()
-                ? WindowsScript(build, program, arguments)
-                : ShellScript(build, program, arguments);
+                ? WindowsScript(build, restart, program, arguments)
+                : ShellScript(build, restart, program, arguments);
             start.UseShellExecute = false;
             start.CreateNoWindow = true;
             start.WorkingDirectory = Environment.CurrentDirectory;
@@ -112,7 +111,7 @@ public sealed class DesktopUpdater : IUpdater
         return (process, arguments);
     }
 
-    private ProcessStartInfo ShellScript(string build, string program, IReadOnlyList<string> arguments)
+    private ProcessStartInfo ShellScript(string build, bool restart, string program, IReadOnlyList<string> arguments)
     {
         static string Quote(string text) => "'" + text.Replace("'", "'\\''") + "'";
         var script = Path.Combine(_staging, "apply.sh");
@@ -120,14 +119,14 @@ public sealed class DesktopUpdater : IUpdater
             "#!/bin/sh",
             $"while kill -0 {Environment.ProcessId} 2>/dev/null; do sleep 0.2; done",
             $"cp -R {Quote(build + "/.")} {Quote(_install)} && rm -rf {Quote(build)} {Quote(Path.Combine(_staging, ReadyFile))}",
-            $"{Quote(program)} {string.Join(' ', arguments.Select(Quote))} >/dev/null 2>&1 &",
+            restart ? $"{Quote(program)} {string.Join(' ', arguments.Select(Quote))} >/dev/null 2>&1 &" : "",
             ""));
         var start = new ProcessStartInfo("/bin/sh");
         start.ArgumentList.Add(script);
         return start;
     }
 
-    private ProcessStartInfo WindowsScript(string build, string program, IReadOnlyList<string> arguments)
+    private ProcessStartInfo WindowsScript(string build, bool restart, string program, IReadOnlyList<string> arguments)
     {
         static string Quote(string text) => "\"" + text + "\"";
         var script = Path.Combine(_staging, "apply.cmd");
@@ -136,7 +135,7 @@ public sealed class DesktopUpdater : IUpdater
             ":wait",
             $"tasklist /FI \"PID eq {Environment.ProcessId}\" 2>NUL | find \"{Environment.ProcessId}\" >NUL && (timeout /t 1 /nobreak >NUL & goto wait)",
             $"xcopy /E /Y /Q /I {Quote(build)} {Quote(_install.TrimEnd('\\'))} >NUL && (rmdir /S /Q {Quote(build)} & del {Quote(Path.Combine(_staging, ReadyFile))})",
-            $"start \"\" {Quote(program)} {string.Join(' ', arguments.Select(Quote))}",
+            restart ? $"start \"\" {Quote(program)} {string.Join(' ', arguments.Select(Quote))}" : "",
             ""));
         var start = new ProcessStartInfo("cmd.exe");
         start.ArgumentList.Add("/c");
