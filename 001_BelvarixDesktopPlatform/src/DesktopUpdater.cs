@@ -26,10 +26,17 @@ public sealed class DesktopUpdater : IUpdater
     {
         _http = http;
         _staging = Path.GetFullPath(staging);
-        // A build staged by an earlier run that was not applied yet still counts.
+        // A build staged by an earlier run that was not applied yet still counts while it is newer
+        // than this one; one that is not (another data folder already applied it) is removed.
         var ready = Path.Combine(_staging, ReadyFile);
         if (File.Exists(ready) && Directory.Exists(Path.Combine(_staging, BuildFolder)))
-            Ready = File.ReadAllText(ready).Trim();
+        {
+            var staged = File.ReadAllText(ready).Trim();
+            if (UpdateFeed.IsNewer(staged, AppInfo.Version))
+                Ready = staged;
+            else
+                Directory.Delete(_staging, recursive: true);
+        }
     }
 
     public bool IsSupported => true;

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using Avalonia.Threading;
-using Belvarix.Core.Services;
 using Belvarix.Ui.Platform;
 
 namespace Belvarix.Ui.Services;
@@ -69,10 +68,6 @@ public sealed class UpdateScheduler
         }
         catch (OperationCanceledException) when (stop.IsCancellationRequested)
         {
-        }
-        catch (Exception error)
-        {
-            AppLog.Error("обновление", error);
         }
         finally
         {
