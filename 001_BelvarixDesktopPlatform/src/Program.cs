@@ -63,7 +63,7 @@ public static class Program
             windows ? new Win32ScreenPointer() : new X11ScreenPointer(),
             windows ? new Win32Autostart() : new XdgAutostart(),
             windows ? new Win32AudioCue() : new LoggedAudioCue(),
-            windows ? new Win32NotificationGate() : new NoNotificationGate(),
+            windows ? new Win32NotificationGate() : new X11NotificationGate(),
             windows ? new Win32TaskbarTheme() : new NoTaskbarTheme(),
             updater,
             clock,

@@ -1,5 +1,5 @@
 // Stand-in support: the few libX11/libXext calls the Linux stand-ins for the Win32 platform
-// services make (X11ScreenPointer, X11WindowChrome). Not part of the real program.
+// services make (X11ScreenPointer, X11WindowChrome, X11NotificationGate). Not part of the real program.
 using System.Runtime.InteropServices;
 
 namespace Belvarix.Stubs.Platform;
@@ -16,6 +16,8 @@ internal static partial class X11
     public const int ShapeSet = 0;
     public const int ShapeInput = 2;
     public const int Unsorted = 0;
+    public const int Success = 0;
+    public const nint AnyPropertyType = 0;
 
     private static nint _display;
     private static bool _opened;
@@ -68,6 +70,18 @@ internal static partial class X11
 
     [LibraryImport(LibX11)]
     public static partial int XFlush(nint display);
+
+    [LibraryImport(LibX11, StringMarshalling = StringMarshalling.Utf8)]
+    public static partial nint XInternAtom(nint display, string name, [MarshalAs(UnmanagedType.Bool)] bool onlyIfExists);
+
+    /// <summary>Format-32 items come back as C longs, one nint each; the data is freed with XFree.</summary>
+    [LibraryImport(LibX11)]
+    public static partial int XGetWindowProperty(nint display, nint window, nint property, nint offset, nint length,
+        [MarshalAs(UnmanagedType.Bool)] bool delete, nint type, out nint actualType, out int actualFormat,
+        out nuint items, out nuint bytesAfter, out nint data);
+
+    [LibraryImport(LibX11)]
+    public static partial int XFree(nint data);
 
     [LibraryImport(LibXext)]
     public static partial void XShapeCombineRectangles(nint display, nint window, int kind, int xOffset, int yOffset,

@@ -4,7 +4,7 @@ using Avalonia.Threading;
 using Belvarix.Core.Model;
 using Belvarix.Core.Services;
 using Belvarix.Core.Storage;
-using Belvarix.Stubs.Platform;
+using Belvarix.Ui.Platform;
 using Belvarix.Ui.Services;
 using Belvarix.Ui.ViewModels;
 using Microsoft.Extensions.Time.Testing;
@@ -70,13 +70,20 @@ public sealed class ReminderTests : IDisposable
         }
     }
 
+    /// <summary>The OS reading, set by the test.</summary>
+    internal sealed class Gate : INotificationGate
+    {
+        public bool IsSupported => true;
+        public NotificationState State { get; set; }
+    }
+
     [AvaloniaFact]
     public void AReminderFiresOnTimeOntoTheLayerAndSnoozeAndDoneAnswerIt()
     {
         // Joined as StickerCoordinator.Load and StickerHost.Start join them.
         var actions = new ReminderActions(_stickers, _reminders, _log, _clock);
         var registry = new ReminderRegistry(_settings.Current.VisibleReminders);
-        var scheduler = new ReminderScheduler(_stickers, _reminders, _settings, new NoNotificationGate(), _clock);
+        var scheduler = new ReminderScheduler(_stickers, _reminders, _settings, new Gate(), _clock);
         scheduler.Due += registry.Fire;
         scheduler.Withdrawn += registry.Resolve;
         registry.Resolved += scheduler.Dismiss;

@@ -52,7 +52,7 @@ public sealed class SettingsTests : IDisposable
     }
 
     private SettingsViewModel Open(SettingsService settings) =>
-        new(settings, _autostart, new LoggedAudioCue(), new NoNotificationGate(), () => { }, _stickers, null,
+        new(settings, _autostart, new LoggedAudioCue(), new ReminderTests.Gate(), () => { }, _stickers, null,
             TimeProvider.System, _attachments, null, null, _sync);
 
     [AvaloniaFact]
