@@ -125,6 +125,24 @@ public sealed class ReminderTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void AFullScreenWindowHoldsAReminderUntilItLeaves()
+    {
+        var gate = new Gate { State = NotificationState.FullScreen };
+        var scheduler = new ReminderScheduler(_stickers, _reminders, _settings, gate, _clock);
+        var fired = new List<Guid>();
+        scheduler.Due += firing => fired.Add(firing.StickerId);
+        var id = Remind("Call", _clock.GetUtcNow());
+        scheduler.Start();
+
+        Run(TimeSpan.FromSeconds(1.1));
+        Assert.Empty(fired);
+        gate.State = NotificationState.Accepting;
+        Until(() => fired.Count > 0);
+        Assert.Equal([id], fired);
+        scheduler.Stop();
+    }
+
+    [AvaloniaFact]
     public void GraphShowsTheDayOrTheWeekAndStepsBetweenThem()
     {
         var today = Remind("Call", _clock.GetUtcNow().AddHours(2));
