@@ -214,7 +214,7 @@ public sealed class SyncTests : IAsyncLifetime
         var a = NewDevice("a");
         await a.Sync.CreateBridgeAsync("A", Token);
         var settings = new SettingsService(Path.Combine(_folder, "settings.json"));
-        var model = new SettingsViewModel(settings, new XdgAutostart(), new LoggedAudioCue(), new NoNotificationGate(), () => { },
+        var model = new SettingsViewModel(settings, new XdgAutostart(), new LoggedAudioCue(), new ReminderTests.Gate(), () => { },
             a.Stickers, null, TimeProvider.System, a.Attachments, null, null, a.Sync);
         var told = new List<string?>();
         model.PropertyChanged += (_, e) => told.Add(e.PropertyName);
