@@ -142,11 +142,13 @@ public sealed class ExportTests : IDisposable
         var original = stickers.Snapshot().Single(sticker => sticker.Payload.Title == "Milk");
         Assert.Equal((original.Id, original.Payload.Text, StickerColor.Blue), (milk.Id, milk.Payload.Text, milk.Payload.Color));
         Assert.Equal(["home", "shop"], milk.Payload.Tags);
-        Assert.Equal(attachments.For(milk.Id).Select(info => (info.Id, info.Name, info.Mime, info.CreatedAt.ToUnixTimeMilliseconds())),
-            freshAttachments.For(milk.Id).Select(info => (info.Id, info.Name, info.Mime, info.CreatedAt.ToUnixTimeMilliseconds())));
+        // Times come back to the millisecond, so two files made within one may swap places: compared by id.
+        Assert.Equal(attachments.For(milk.Id).Select(info => (info.Id, info.Name, info.Mime, info.CreatedAt.ToUnixTimeMilliseconds())).Order(),
+            freshAttachments.For(milk.Id).Select(info => (info.Id, info.Name, info.Mime, info.CreatedAt.ToUnixTimeMilliseconds())).Order());
         Assert.All(freshAttachments.For(milk.Id), info => Assert.Equal(attachments.ReadData(info.Id), freshAttachments.ReadData(info.Id)));
-        Assert.Equal([8, null], freshAttachments.For(milk.Id).Select(info => info.Width));
-        Assert.NotNull(freshAttachments.ReadThumbnail(attachments.For(milk.Id)[0].Id));
+        var image = freshAttachments.For(milk.Id).Single(info => info.Name == "dot.png");
+        Assert.Equal(8, image.Width);
+        Assert.NotNull(freshAttachments.ReadThumbnail(image.Id));
         Assert.Empty(freshAttachments.For(call.Id));
         Assert.Equal("just text", fresh.Snapshot().Single(sticker => sticker.Payload.Title == "Plain").Payload.Text);
         // The id written into the hand-made note keeps the next export from writing it twice.
