@@ -1,6 +1,5 @@
 using System.IO.Pipes;
-using System.Security.Cryptography;
-using System.Text;
+using Belvarix.Core.Services;
 
 namespace Belvarix.Desktop;
 
@@ -19,15 +18,8 @@ public sealed class SingleInstance : IDisposable
 
     public SingleInstance(string dataDirectory)
     {
-        var path = Path.TrimEndingDirectorySeparator(Path.GetFullPath(dataDirectory));
-        // Windows paths differ only in case name the same folder.
-        if (OperatingSystem.IsWindows())
-        {
-            path = path.ToUpperInvariant();
-        }
-
         // Short: on Unix the pipe is a socket file whose path has a length limit.
-        _name = "belvarix-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(path)))[..16].ToLowerInvariant();
+        _name = "belvarix-" + AppPaths.DataKey(dataDirectory);
         _mutex = new Mutex(true, _name, out var createdNew);
         IsFirst = createdNew;
     }

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace Belvarix.Core.Services;
 
@@ -28,6 +30,22 @@ public static class AppPaths
 
     /// <summary>Путь к сведениям о последнем экспортированном содержимом.</summary>
     public static string ExportedContentFile => Path.Combine(DataDirectory, "exported.json");
+
+    /// <summary>
+    /// A short name for a data folder, the same however its path is spelled (relative, with an
+    /// ending separator, on Windows in another case): a hash of its full path.
+    /// </summary>
+    public static string DataKey(string directory)
+    {
+        var path = Path.TrimEndingDirectorySeparator(Path.GetFullPath(directory));
+        // Windows paths differ only in case name the same folder.
+        if (OperatingSystem.IsWindows())
+        {
+            path = path.ToUpperInvariant();
+        }
+
+        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(path)))[..16].ToLowerInvariant();
+    }
 
     /// <summary>Ведёт данные в указанную папку вместо системной.</summary>
     public static void UseDataDirectory(string path)

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
 using Belvarix.Core.Model;
 using Belvarix.Core.Services;
 
@@ -20,8 +18,7 @@ public sealed class AttachmentFiles
 
     /// <summary>The folder every file written out for opening or sharing goes under: one per data folder, named
     /// after a hash of it, so an instance on another data folder leaves it alone.</summary>
-    public static string TempRoot => Path.Combine(Path.GetTempPath(), "Belvarix", Convert.ToHexString(
-        SHA256.HashData(Encoding.UTF8.GetBytes(Path.TrimEndingDirectorySeparator(AppPaths.DataDirectory))))[..16]);
+    public static string TempRoot => Path.Combine(Path.GetTempPath(), "Belvarix", AppPaths.DataKey(AppPaths.DataDirectory));
 
     /// <summary>Removes what an earlier run left in <see cref="TempRoot"/>; a file still held open stays.</summary>
     public static void CleanTemp()
