@@ -64,6 +64,11 @@ public sealed class Win32WindowChrome : IWindowChrome
             // calls for a window already hooked.
             HookMouseActivate(window);
         }
+        else if (_mouseActivateHooked.Remove(window))
+        {
+            // An activatable profile over an earlier non-activatable one takes the hook off again.
+            Win32Properties.RemoveWndProcHookCallback(window, MouseActivateHook);
+        }
     }
 
     public void BringToTop(Window window)
