@@ -47,6 +47,23 @@ public sealed class CoreTests : IDisposable
     }
 
     [Fact]
+    public void NewStickersComeFirstInThePhoneOrderAndAMoveLandsBetweenItsNeighbours()
+    {
+        var clock = new FakeTimeProvider(new DateTimeOffset(2026, 12, 14, 9, 0, 0, TimeSpan.Zero));
+        var stickers = Stickers(Open(), clock);
+        var placed = stickers.Create();
+        stickers.MovePhone(placed.Id, null, null);
+        clock.Advance(TimeSpan.FromSeconds(1));
+        var older = stickers.Create();
+        clock.Advance(TimeSpan.FromSeconds(1));
+        var newer = stickers.Create();
+
+        Assert.Equal([newer.Id, older.Id, placed.Id], stickers.PhoneSnapshot().Select(sticker => sticker.Id));
+        stickers.MovePhone(placed.Id, newer.Id, older.Id);
+        Assert.Equal([newer.Id, placed.Id, older.Id], stickers.PhoneSnapshot().Select(sticker => sticker.Id));
+    }
+
+    [Fact]
     public void DailyReminderComesDueOnTimeAndDoneMovesItToTheNextDay()
     {
         var clock = new FakeTimeProvider(new DateTimeOffset(2026, 12, 14, 8, 59, 0, TimeSpan.Zero));

@@ -3,6 +3,7 @@ using Belvarix.Core.Services;
 using Belvarix.Core.Services.Export;
 using Belvarix.Core.Storage;
 using Belvarix.Ui.Services;
+using Microsoft.Extensions.Time.Testing;
 using SkiaSharp;
 
 namespace Belvarix.Tests;
@@ -92,6 +93,41 @@ public sealed class ExportTests : IDisposable
         Assert.Contains("- [x] one", File.ReadAllText(Path.Combine(Folder, Assert.Single(Notes()))));
         Assert.EndsWith(" Call.md", Assert.Single(Notes(FolderExporter.DeletedFolderName)));
         Assert.Equal(ExportFailure.None, scheduler.Status.Failure);
+    }
+
+    /// <summary>The folder on disk with every file held open by another program, so Windows refuses to delete it.</summary>
+    private sealed class HeldOpen(string root) : IExportFolder
+    {
+        private readonly DiskExportFolder _disk = new(root);
+        public bool KeepsTime => _disk.KeepsTime;
+        public bool Exists() => _disk.Exists();
+        public IReadOnlyList<ExportEntry> List(string directory, string extension) => _disk.List(directory, extension);
+        public ExportEntry? Find(string path) => _disk.Find(path);
+        public string ReadText(string path) => _disk.ReadText(path);
+        public byte[] ReadBytes(string path) => _disk.ReadBytes(path);
+        public void Write(string path, byte[] content, DateTimeOffset stamp) => _disk.Write(path, content, stamp);
+        public void Move(string from, string to, DateTimeOffset stamp) => _disk.Move(from, to, stamp);
+        public void Delete(string path) => throw new IOException($"{path} is open in another program");
+        public bool DeleteIfEmpty(string directory) => _disk.DeleteIfEmpty(directory);
+    }
+
+    [Fact]
+    public void AnExpiredDeletedNoteHeldOpenStaysAndTheLiveNotesAreStillWritten()
+    {
+        var (stickers, attachments) = Data("a");
+        var milk = Note(stickers, "Milk", StickerColor.Blue);
+        var call = Note(stickers, "Call", StickerColor.Rose);
+        Directory.CreateDirectory(Folder);
+        ExportNow(Folder, stickers, attachments);
+        stickers.Delete(call.Id);
+        ExportNow(Folder, stickers, attachments);
+        stickers.Update(milk.Id, stickers.Find(milk.Id)!.Payload with { Text = "# Milk\n- [x] one" });
+
+        var later = new FakeTimeProvider(DateTimeOffset.UtcNow + FolderExporter.DeletedKeep + TimeSpan.FromDays(1));
+        new FolderExporter(later).Reconcile(new HeldOpen(Folder), stickers.Snapshot(), stickers.Tombstones(), attachments.ExportSource());
+
+        Assert.Contains("- [x] one", File.ReadAllText(Path.Combine(Folder, Assert.Single(Notes()))));
+        Assert.EndsWith(" Call.md", Assert.Single(Notes(FolderExporter.DeletedFolderName)));
     }
 
     [Fact]

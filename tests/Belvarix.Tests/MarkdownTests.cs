@@ -21,4 +21,13 @@ public class MarkdownTests
         var toggled = NoteEdits.ToggleTask(text, list.Items[0].Task!.Offset);
         Assert.Equal(text.Replace("- [ ] milk", "- [x] milk"), toggled);
     }
+
+    [Fact]
+    public void EnterContinuesANumberedListButNotANumberMarkdownListsNot()
+    {
+        Assert.Equal("9. a\n10. ", NoteEdits.ContinueList("9. a", 4, "\n")?.Text);
+        // Past nine digits, or in another script's digits, the line is plain text and Enter keeps its own meaning.
+        Assert.Null(NoteEdits.ContinueList("12345678901. big", 16, "\n"));
+        Assert.Null(NoteEdits.ContinueList("٣. x", 4, "\n"));
+    }
 }

@@ -12,8 +12,9 @@ public readonly record struct TextEdit(string Text, int SelectionStart, int Sele
 /// </summary>
 public static class NoteEdits
 {
+    // A list number is one to nine ASCII digits, as Markdown reads it, so the next one fits an int.
     private static readonly Regex ListMarker = new(
-        @"^(?<indent>[ \t]*)(?<marker>[-*+]|\d+[.)])[ \t]+(?<task>\[[ xX]\][ \t]+)?",
+        @"^(?<indent>[ \t]*)(?<marker>[-*+]|[0-9]{1,9}[.)])[ \t]+(?<task>\[[ xX]\][ \t]+)?",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>Flips the <c>- [ ]</c> / <c>- [x]</c> box whose marker starts at <paramref name="offset"/>.</summary>

@@ -68,11 +68,11 @@ public sealed class StickerService(IStickerStore store, TimeProvider? timeProvid
     public IReadOnlyList<Sticker> PhoneSnapshot()
     {
         var all = new List<Sticker>();
-        // Stickers without PhoneOrder map to key 1, so manually placed ones come first. The second
-        // key collapses placed stickers to MinValue so that only unplaced ones are ranked by
-        // creation date.
+        // Stickers without PhoneOrder map to key 0, so they come before the manually placed ones,
+        // as LayOutLoosePhoneOrder expects. The second key collapses placed stickers to MinValue so
+        // that only unplaced ones are ranked by creation date.
         all.AddRange(_stickers.Values.OrderBy(
-            s => s.Payload.PhoneOrder.HasValue ? 0 : 1).ThenByDescending(          // разложенные ручкой — первыми
+            s => s.Payload.PhoneOrder.HasValue ? 1 : 0).ThenByDescending(          // неразложенные — первыми
             s => s.Payload.PhoneOrder.HasValue
                 ? DateTimeOffset.MinValue
                 : s.Payload.Created ?? s.UpdatedAt)

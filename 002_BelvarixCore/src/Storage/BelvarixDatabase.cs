@@ -40,15 +40,24 @@ public sealed class BelvarixDatabase : IDisposable
         }}");
         _connection.Open();
 
-        // auto_vacuum is set before any table is created, while the new file is still empty.
-        if (created) Execute("PRAGMA auto_vacuum = INCREMENTAL;");
-        // WAL lets readers run alongside one writer; synchronous NORMAL is the usual pairing with
-        // WAL.
-        Execute("PRAGMA journal_mode = WAL;");
-        Execute("PRAGMA foreign_keys = ON;");
-        Execute("PRAGMA synchronous = NORMAL;");
+        try
+        {
+            // auto_vacuum is set before any table is created, while the new file is still empty.
+            if (created) Execute("PRAGMA auto_vacuum = INCREMENTAL;");
+            // WAL lets readers run alongside one writer; synchronous NORMAL is the usual pairing with
+            // WAL.
+            Execute("PRAGMA journal_mode = WAL;");
+            Execute("PRAGMA foreign_keys = ON;");
+            Execute("PRAGMA synchronous = NORMAL;");
 
-        Migrate();
+            Migrate();
+        }
+        catch
+        {
+            // A constructor that throws hands out no object to dispose, so the file is closed here.
+            _connection.Dispose();
+            throw;
+        }
     }
 
     /// <summary>Создаёт команду по текущему соединению; вызывать под <see cref="Gate"/> во всём цикле.</summary>

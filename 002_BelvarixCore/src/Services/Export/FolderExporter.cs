@@ -342,7 +342,14 @@ public sealed class FolderExporter
             }
             // The note is deleted even when its header cannot be read, so only its attachments are
             // left behind then.
-            folder.Delete(entry.Path);
+            try
+            {
+                folder.Delete(entry.Path);
+            }
+            catch (IOException)
+            {
+                // The file may be held open elsewhere; the next pass tries again.
+            }
         }
     }
 
