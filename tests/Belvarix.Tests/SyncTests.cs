@@ -9,6 +9,7 @@ using Belvarix.Core.Storage;
 using Belvarix.Core.Sync;
 using Belvarix.Stubs.Platform;
 using Belvarix.Stubs.Server;
+using Belvarix.Ui.Localization;
 using Belvarix.Ui.Services;
 using Belvarix.Ui.ViewModels;
 
@@ -205,6 +206,24 @@ public sealed class SyncTests : IAsyncLifetime
         scheduler.SyncNow();
         scheduler.Stop();
         Assert.NotNull(a.Sync.Meta.SyncedAt);
+    }
+
+    [AvaloniaFact]
+    public async Task TheyDifferWithTheServerGoneEndsPairingAndSaysSo()
+    {
+        var a = NewDevice("a");
+        await a.Sync.CreateBridgeAsync("A", Token);
+        var model = new SettingsViewModel(new SettingsService(Path.Combine(_folder, "settings.json")), new XdgAutostart(),
+            new LoggedAudioCue(), new ReminderTests.Gate(), () => { }, a.Stickers, null, TimeProvider.System, a.Attachments,
+            null, null, a.Sync);
+        await model.InviteCommand.ExecuteAsync(null);
+        Assert.Equal(SyncScreen.Invite, model.SyncScreen);
+
+        await _server.DisposeAsync();
+        await model.EmojiDifferCommand.ExecuteAsync(null);
+
+        Assert.Equal((SyncScreen.Connected, Localizer.Instance.T.SyncErrorOffline), (model.SyncScreen, model.SyncStatus));
+        model.Detach();
     }
 
     /// <summary>The licence rule as Settings applies it: a free bridge is refused the Pro modes, a paid one gets them.</summary>

@@ -7,7 +7,7 @@ public static class AttachmentMime
     {
         [".jpg"] = "image/jpeg", [".jpeg"] = "image/jpeg", [".png"] = "image/png", [".gif"] = "image/gif",
         [".webp"] = "image/webp", [".bmp"] = "image/bmp", [".heic"] = "image/heic", [".heif"] = "image/heic",
-        [".avif"] = "image/heic", [".txt"] = "text/plain", [".md"] = "text/markdown", [".pdf"] = "application/pdf",
+        [".avif"] = "image/avif", [".txt"] = "text/plain", [".md"] = "text/markdown", [".pdf"] = "application/pdf",
         [".zip"] = "application/zip", [".json"] = "application/json",
     };
 

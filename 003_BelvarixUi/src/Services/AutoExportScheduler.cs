@@ -129,9 +129,13 @@ public sealed class AutoExportScheduler
         _settings.Changed -= OnSettingsChanged;
         _debounce.Stop();
         _daily.Stop();
-        // Waits at most ShutdownWait; a pass still going after that keeps running while the close
-        // pass below starts.
-        _running?.Wait(ShutdownWait);
+        // Waits at most ShutdownWait; a pass still going after that is left to finish alone and the
+        // close pass is skipped, so two passes never work on the folder at once. The next start's
+        // pass writes what it missed.
+        if (_running?.Wait(ShutdownWait) == false)
+        {
+            return;
+        }
 
         // On close: the last dirty state is written, and the mode that
         // mirrors on close runs.
@@ -150,7 +154,8 @@ public sealed class AutoExportScheduler
     public void Run()
     {
         var settings = _settings.Current;
-        if (!settings.AutoExportEnabled || string.IsNullOrEmpty(settings.AutoExportFolder))
+        // After Stop no pass starts, not even a follow-up posted by the pass that was running.
+        if (_stopped || !settings.AutoExportEnabled || string.IsNullOrEmpty(settings.AutoExportFolder))
         {
             return;
         }
@@ -208,7 +213,7 @@ public sealed class AutoExportScheduler
             _exporter.Reconcile(_locations.Open(folder), live, tombstones, source);
             Status = new AutoExportStatus(_clock.GetUtcNow(), null, ExportFailure.None);
         }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        catch (Exception error)
         {
             // A failure keeps the last success time, so the daily check still measures from the
             // last good pass.
@@ -220,8 +225,7 @@ public sealed class AutoExportScheduler
             AppLog.Error("автоэкспорт", error);
         }
 
-        // The outcome is journaled whether the pass succeeded or failed; an exception of another
-        // type skips this.
+        // The outcome is journaled whether the pass succeeded or failed.
         _journal.Write(Status);
     }
 

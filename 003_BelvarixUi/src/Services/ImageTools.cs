@@ -86,7 +86,8 @@ public static class ImageTools
         SKEncodedImageFormat.Gif => ("image/gif", ".gif"),
         SKEncodedImageFormat.Webp => ("image/webp", ".webp"),
         SKEncodedImageFormat.Bmp => ("image/bmp", ".bmp"),
-        SKEncodedImageFormat.Heif or SKEncodedImageFormat.Avif => ("image/heic", ".heic"),
+        SKEncodedImageFormat.Heif => ("image/heic", ".heic"),
+        SKEncodedImageFormat.Avif => ("image/avif", ".avif"),
         _ => ("image/" + format.ToString().ToLowerInvariant(), "." + format.ToString().ToLowerInvariant()),
     };
 

@@ -64,6 +64,9 @@ public sealed partial class AttachmentTileViewModel : ObservableObject {
     internal AttachmentTileViewModel Refresh(AttachmentInfo info) {
         Info = info;
         IsDeleted = false;
+        // Name, badge and size are read from Info, so the tile is told they may have changed.
+        OnPropertyChanged(nameof(Name));
+        RefreshTexts();
 
         return this;
     }

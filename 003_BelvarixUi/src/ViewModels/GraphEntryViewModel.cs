@@ -133,6 +133,8 @@ public sealed partial class GraphEntryViewModel : ObservableObject, ITimelinePla
         Ink = front.Ink;
         TiltDegrees = front.TiltDegrees;
         Tilt = front.Tilt;
+        // A stack header starts at rest too, like a single one.
+        Slide = Rest;
         // The stack keeps its own members list, while each member's own Members still holds just
         // itself.
         Members = members;

@@ -413,6 +413,9 @@ public sealed partial class SettingsViewModel : ObservableObject
         var snapped = System.Math.Clamp((int)System.Math.Round(value / step) * step, 10, 50);
         if (snapped != _settings.Current.AttachmentLimitMegabytes)
             Apply(_settings.Current with { AttachmentLimitMegabytes = snapped });
+        // A value that snaps to the stored limit saves nothing, so the slider is snapped here.
+        else if (value != snapped)
+            AttachmentLimit = snapped;
     }
 
     [ObservableProperty] private bool _isShareFile;
@@ -867,8 +870,8 @@ public sealed partial class SettingsViewModel : ObservableObject
     private async System.Threading.Tasks.Task EmojiDifferAsync()
     {
         // The cancel is awaited while _inviter is still alive. StopPairing disposes it and sets it
-        // to null right after.
-        if (_inviter is not null) await _inviter.CancelAsync();
+        // to null right after; a cancel the server did not take is shown, and pairing stops anyway.
+        if (_inviter is { } inviter) await Guarded(() => inviter.CancelAsync());
         StopPairing();
         SyncScreen = _sync?.Connected == true ? SyncScreen.Connected : SyncScreen.Off;
     }
