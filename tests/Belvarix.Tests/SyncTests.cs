@@ -46,7 +46,7 @@ public sealed class SyncTests : IAsyncLifetime
 
     private sealed record Device(BelvarixDatabase Database, StickerService Stickers, AttachmentService Attachments, SyncService Sync);
 
-    private Device NewDevice(string name)
+    private Device NewDevice(string name, Func<string, string?, HttpClient>? connect = null)
     {
         var folder = Path.Combine(_folder, name);
         var database = new BelvarixDatabase(Path.Combine(folder, "belvarix.db"));
@@ -55,11 +55,16 @@ public sealed class SyncTests : IAsyncLifetime
         var attachments = new AttachmentService(new SqliteAttachmentStore(database), TimeProvider.System);
         attachments.Load(stickers.Tombstones());
         var sync = new SyncService(new SqliteSyncStateStore(database), new FileSecretStore(Path.Combine(folder, "secrets")),
-            stickers, attachments, TimeProvider.System, _server.Address) { Connect = Trusting };
+            stickers, attachments, TimeProvider.System, _server.Address) { Connect = connect ?? Trusting };
         var device = new Device(database, stickers, attachments, sync);
         _devices.Add(device);
         return device;
     }
+
+    /// <summary>Settings as the program opens it on a device.</summary>
+    private static SettingsViewModel Settings(Device device, SettingsService settings) =>
+        new(settings, new XdgAutostart(), new LoggedAudioCue(), new ReminderTests.Gate(), () => { },
+            device.Stickers, null, TimeProvider.System, device.Attachments, null, null, device.Sync);
 
     private HttpClient Trusting(string server, string? token)
     {
@@ -213,9 +218,7 @@ public sealed class SyncTests : IAsyncLifetime
     {
         var a = NewDevice("a");
         await a.Sync.CreateBridgeAsync("A", Token);
-        var model = new SettingsViewModel(new SettingsService(Path.Combine(_folder, "settings.json")), new XdgAutostart(),
-            new LoggedAudioCue(), new ReminderTests.Gate(), () => { }, a.Stickers, null, TimeProvider.System, a.Attachments,
-            null, null, a.Sync);
+        var model = Settings(a, new SettingsService(Path.Combine(_folder, "settings.json")));
         await model.InviteCommand.ExecuteAsync(null);
         Assert.Equal(SyncScreen.Invite, model.SyncScreen);
 
@@ -226,6 +229,24 @@ public sealed class SyncTests : IAsyncLifetime
         model.Detach();
     }
 
+    [AvaloniaFact]
+    public async Task CancelWhileJoinStillWaitsOnTheServerEndsTheStep()
+    {
+        // A server that takes the connection and never answers.
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var b = NewDevice("b", (_, _) => new HttpClient { BaseAddress = new Uri($"https://{silent.LocalEndpoint}/") });
+        var model = Settings(b, new SettingsService(Path.Combine(_folder, "settings.json")));
+        model.JoinCode = "ABC-DEF";
+
+        var join = model.JoinCommand.ExecuteAsync(null);
+        model.CancelSyncStepCommand.Execute(null);
+        await join;
+
+        Assert.Equal((SyncScreen.Off, false), (model.SyncScreen, model.SyncBusy));
+        model.Detach();
+    }
+
     /// <summary>The licence rule as Settings applies it: a free bridge is refused the Pro modes, a paid one gets them.</summary>
     [AvaloniaFact]
     public async Task ProModesAreRefusedOnTheFreePlanAndManualStaysChecked()
@@ -233,8 +254,7 @@ public sealed class SyncTests : IAsyncLifetime
         var a = NewDevice("a");
         await a.Sync.CreateBridgeAsync("A", Token);
         var settings = new SettingsService(Path.Combine(_folder, "settings.json"));
-        var model = new SettingsViewModel(settings, new XdgAutostart(), new LoggedAudioCue(), new ReminderTests.Gate(), () => { },
-            a.Stickers, null, TimeProvider.System, a.Attachments, null, null, a.Sync);
+        var model = Settings(a, settings);
         var told = new List<string?>();
         model.PropertyChanged += (_, e) => told.Add(e.PropertyName);
 

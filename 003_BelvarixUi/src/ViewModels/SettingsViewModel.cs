@@ -1203,6 +1203,10 @@ public sealed partial class SettingsViewModel : ObservableObject
             // The deliberately uninformative line — see SyncErrors.Message.
             SyncStatus = Localizer.Instance.T.SyncErrorKeyChanged;
         }
+        catch (System.OperationCanceledException)
+        {
+            // The step was ended (StopPairing cancels its token) while the call still waited.
+        }
         finally
         {
             SyncBusy = false;
