@@ -157,6 +157,7 @@ public sealed class ExportTests : IDisposable
             attachments.Add(milkNote.Id, "dot.png", "image/png", bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray(), null);
         }
         attachments.Add(milkNote.Id, "list.txt", "text/plain", [1, 2, 3], null);
+        attachments.Add(milkNote.Id, "plan.md", "text/markdown", "- [ ] pack"u8.ToArray(), null);
         attachments.Add(call.Id, "gone.txt", "text/plain", [4], null);
         Directory.CreateDirectory(Folder);
         ExportNow(Folder, stickers, attachments);

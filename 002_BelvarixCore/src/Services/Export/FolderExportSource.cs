@@ -10,6 +10,8 @@ public sealed class FolderExportSource(IExportFolder folder)
     /// <summary>The note files outside the Deleted folder, in case-insensitive path order.</summary>
     public IReadOnlyList<ExportEntry> Notes() =>
         [.. folder.List(string.Empty, StickerMarkdown.Extension)
+            // An attached .md file is a file of its sticker, not a note of its own.
+            .Where(entry => AttachmentLayout.Normalize(entry.Path) is null)
             .OrderBy(entry => entry.Path, StringComparer.OrdinalIgnoreCase)];
 
     /// <summary>The text of a note file.</summary>
