@@ -67,7 +67,7 @@ public sealed class SingleInstance : IDisposable
             }
             catch (IOException ex)
             {
-                Core.Services.AppLog.Error("второй запуск", ex);
+                AppLog.Error("второй запуск", ex);
             }
         }
     }

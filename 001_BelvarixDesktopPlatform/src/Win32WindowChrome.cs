@@ -43,7 +43,7 @@ public sealed class Win32WindowChrome : IWindowChrome
             ? style | NativeMethods.WS_EX_TRANSPARENT
             : style & ~NativeMethods.WS_EX_TRANSPARENT;
 
-        NativeMethods.SetWindowLongPtr(hwnd, NativeMethods.GWL_EXSTYLE, (nint)style);
+        NativeMethods.SetWindowLongPtr(hwnd, NativeMethods.GWL_EXSTYLE, style);
 
         // SWP_FRAMECHANGED makes Windows re-read the ex-styles; without it the
         // change sits there until something else triggers a frame recalculation.
