@@ -215,8 +215,8 @@ public static class NoteEdits
         // A task item continues as an unchecked box whatever the state of the current box.
         var inserted = $"{newLine}{match.Groups["indent"].Value}{next} "
             + (match.Groups["task"].Success ? "[ ] " : string.Empty);
-        var edited2 = text.Insert(caret, inserted);
-        return new TextEdit(edited2, caret + inserted.Length, caret + inserted.Length);
+        var edited = text.Insert(caret, inserted);
+        return new TextEdit(edited, caret + inserted.Length, caret + inserted.Length);
     }
 
     /// <summary>True when an odd count of fences precedes the line, so it sits inside a code block.</summary>

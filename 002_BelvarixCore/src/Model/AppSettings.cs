@@ -26,7 +26,7 @@ public sealed record AppSettings
     public AutoExportMode AutoExportMode { get; init; } = AutoExportMode.AfterEdit;
     public bool CompressImages { get; init; } = true;
     public ShareMode ShareMode { get; init; } = ShareMode.File;
-    public int AttachmentLimitMegabytes { get; init; } = 10;
+    public int AttachmentLimitMegabytes { get; init; } = AttachmentLimits.DefaultMegabytes;
     public bool OnboardingDone { get; init; }
     public UiLanguage Language { get; init; } = UiLanguage.System;
     public WeekStart WeekStart { get; init; } = WeekStart.System;

@@ -10,7 +10,7 @@ public static class AttachmentLimits
     public const int MinMegabytes = 10;
     public const int MaxMegabytes = 50;
     public const int StepMegabytes = 10;
-    public const long CeilingBytes = 50 * Megabyte;
+    public const long CeilingBytes = MaxMegabytes * Megabyte;
 
     /// <summary>
     /// Out-of-range input is clamped before scaling, so 0 gives 10 MB and 80 gives 50 MB, never
