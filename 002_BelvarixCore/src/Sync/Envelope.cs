@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 namespace Belvarix.Core.Sync;
 
 /// <summary>
-/// Конверт §15.1: оболочка одной записи, закрытая ключом моста.
+/// Конверт: оболочка одной записи, закрытая ключом моста.
 ///
 ///   [1 версия] [12 nonce обёртки] [32 + 16 ключ записи в обёртке] [12 nonce тела] [n + 16 тело]
 ///
@@ -43,13 +43,13 @@ public static class Envelope
 
             // This first nonce, at offset 1, belongs to the key wrap, not to the body. Each
             // envelope draws two independent random nonces.
-            Span<byte> bodyNonce = envelope.AsSpan(at, NonceSize);
-            RandomNumberGenerator.Fill(bodyNonce);
+            Span<byte> wrapNonce = envelope.AsSpan(at, NonceSize);
+            RandomNumberGenerator.Fill(wrapNonce);
             at += NonceSize;
 
             using (AesGcm wrap = new(bridgeKey, TagSize))
             {
-                wrap.Encrypt(bodyNonce, itemKey,
+                wrap.Encrypt(wrapNonce, itemKey,
                     envelope.AsSpan(at, KeySize),
                     envelope.AsSpan(at + KeySize, TagSize));
             }

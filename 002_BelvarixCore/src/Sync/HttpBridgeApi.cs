@@ -22,17 +22,17 @@ public sealed class HttpBridgeApi : IBridgeApi
 
     public async Task<BridgeVersion> VersionAsync(CancellationToken token = default)
     {
-        var b = await Get<VersionBody>("v1/version", token);
+        var reply = await Get<VersionBody>("v1/version", token);
 
-        return new BridgeVersion(b.Protocol, b.MaxAttachmentBytes, b.MaxBridgeBytes, b.MaxDevices);
+        return new BridgeVersion(reply.Protocol, reply.MaxAttachmentBytes, reply.MaxBridgeBytes, reply.MaxDevices);
     }
 
     public async Task<NewBridge> CreateBridgeAsync(string deviceName, string publicKey, CancellationToken token = default)
     {
         // The device's public key travels in the DeviceKey field of NameBody.
-        var b = await Post<NewBridgeBody>("v1/bridges", new NameBody(deviceName, publicKey), token);
+        var reply = await Post<NewBridgeBody>("v1/bridges", new NameBody(deviceName, publicKey), token);
 
-        return new NewBridge(b.BridgeId, b.DeviceId, b.Token, b.Plan);
+        return new NewBridge(reply.BridgeId, reply.DeviceId, reply.Token, reply.Plan);
     }
 
     public async Task<PairingCode> StartPairingAsync(byte[] publicKey, CancellationToken token = default)
@@ -40,20 +40,20 @@ public sealed class HttpBridgeApi : IBridgeApi
         // The inviter sends only its pairing key. Name and DeviceKey stay null and are only filled
         // on the join side.
         var body = new PublicKeyBody(Encode(publicKey), Name: null, DeviceKey: null);
-        var b = await Post<PairStartBody>("v1/pair", body, token);
+        var reply = await Post<PairStartBody>("v1/pair", body, token);
 
-        return new PairingCode(b.Code, b.ExpiresAt);
+        return new PairingCode(reply.Code, reply.ExpiresAt);
     }
 
     public async Task<byte[]?> JoinerKeyAsync(string code, CancellationToken token = default)
     {
-        var b = await Get<PairStatusBody>($"v1/pair/{code}", token);
+        var reply = await Get<PairStatusBody>($"v1/pair/{code}", token);
 
         // The `[]` pattern matches an empty string, so both a missing and an empty joiner key give
         // null instead of an empty array.
-        return b.JoinerPublicKey is null or []
+        return reply.JoinerPublicKey is null or []
             ? null
-            : Convert.FromBase64String(b.JoinerPublicKey);
+            : Convert.FromBase64String(reply.JoinerPublicKey);
     }
 
     public async Task PutBridgeKeyAsync(string code, byte[] wrapped, CancellationToken token = default)
@@ -73,20 +73,20 @@ public sealed class HttpBridgeApi : IBridgeApi
         // Two different keys go out here: `publicKey` is the pairing key as base64, and
         // `devicePublicKey` is the device's own key passed through as given.
         var body = new PublicKeyBody(Encode(publicKey), deviceName, devicePublicKey);
-        var b = await Post<PairJoinBody>($"v1/pair/{code}/join", body, token);
+        var reply = await Post<PairJoinBody>($"v1/pair/{code}/join", body, token);
 
         // The inviter key arrives as base64. A malformed value throws from Convert rather than as
         // a SyncException.
-        return new PairingJoin(Convert.FromBase64String(b.InviterPublicKey), b.DeviceId, b.Token);
+        return new PairingJoin(Convert.FromBase64String(reply.InviterPublicKey), reply.DeviceId, reply.Token);
     }
 
     public async Task<TakenKey?> TakeBridgeKeyAsync(string code, CancellationToken token = default)
     {
         try
         {
-            var b = await Get<PairKeyBody>($"v1/pair/{code}/key", token);
+            var reply = await Get<PairKeyBody>($"v1/pair/{code}/key", token);
 
-            return new TakenKey(b.BridgeId, Convert.FromBase64String(b.WrappedKey));
+            return new TakenKey(reply.BridgeId, Convert.FromBase64String(reply.WrappedKey));
         }
         catch (SyncException ex) when (ex.Code == "not-found")
         {
@@ -96,10 +96,10 @@ public sealed class HttpBridgeApi : IBridgeApi
 
     public async Task<IReadOnlyList<BridgeDeviceInfo>> DevicesAsync(CancellationToken token = default)
     {
-        var b = await Get<List<DeviceBody>>("v1/devices", token);
+        var devices = await Get<List<DeviceBody>>("v1/devices", token);
 
         // The device state from the server is not carried into BridgeDeviceInfo.
-        return b.Select(device => new BridgeDeviceInfo(
+        return devices.Select(device => new BridgeDeviceInfo(
             device.DeviceId, device.Name, device.CreatedAt, device.LastSeen, device.IsSelf, device.PublicKey)).ToList();
     }
 
@@ -164,12 +164,12 @@ public sealed class HttpBridgeApi : IBridgeApi
     {
         try
         {
-            var b = await response.Content.ReadFromJsonAsync<ErrorBody>(HttpSyncApi.Json, token);
+            var reply = await response.Content.ReadFromJsonAsync<ErrorBody>(HttpSyncApi.Json, token);
 
             // A typed error body with a non-empty code wins over the status mapping. An empty code
             // or an unreadable body falls through to the status mapping below.
-            if (b is { Error.Length: > 0 })
-                return new SyncException(b.Error, b.Message) { RetryAfter = HttpSyncApi.Wait(response) };
+            if (reply is { Error.Length: > 0 })
+                return new SyncException(reply.Error, reply.Message) { RetryAfter = HttpSyncApi.RetryDelay(response) };
         }
         catch (Exception ex) when (ex is JsonException or NotSupportedException or HttpRequestException)
         {
@@ -189,7 +189,7 @@ public sealed class HttpBridgeApi : IBridgeApi
 
         // The retry hint is attached on both paths, so callers can back off even when the body
         // carried no typed error.
-        return new SyncException(code, $"Сервер ответил {(int)response.StatusCode}") { RetryAfter = HttpSyncApi.Wait(response) };
+        return new SyncException(code, $"Сервер ответил {(int)response.StatusCode}") { RetryAfter = HttpSyncApi.RetryDelay(response) };
     }
 
     private static async Task<T> ReadAsync<T>(HttpResponseMessage response, CancellationToken token)

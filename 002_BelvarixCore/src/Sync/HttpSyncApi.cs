@@ -135,14 +135,14 @@ public sealed class HttpSyncApi : ISyncApi
             return;
         }
         var body = await Error(response, token);
-        throw new SyncException(body.Error, body.Message) { RetryAfter = Wait(response) };
+        throw new SyncException(body.Error, body.Message) { RetryAfter = RetryDelay(response) };
     }
 
     /// <summary>
     /// Retry-After may be a delay or an absolute date; a date is turned into time remaining from
     /// now, which can be negative if it has already passed. Without the header the result is null.
     /// </summary>
-    internal static TimeSpan? Wait(HttpResponseMessage response)
+    internal static TimeSpan? RetryDelay(HttpResponseMessage response)
         => response.Headers.RetryAfter?.Delta ?? response.Headers.RetryAfter?.Date - DateTimeOffset.UtcNow;
 
     // Код ошибки — из тела сервера; если разобрать не вышло, сводим статус
