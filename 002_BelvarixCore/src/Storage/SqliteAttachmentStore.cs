@@ -71,7 +71,7 @@ public sealed class SqliteAttachmentStore(BelvarixDatabase database) : IAttachme
     public void Purge(Guid id) =>
         Execute("UPDATE attachments SET data = NULL, thumbnail = $value WHERE id = $id;", id, DBNull.Value);
 
-    private SqliteCommand Upsert(AttachmentInfo info, byte[]? thumbnail, string keepData)
+    private SqliteCommand Upsert(AttachmentInfo info, byte[]? thumbnail, string dataUpdate)
     {
         var command = database.CreateCommand($"""
             INSERT INTO attachments (id, sticker_id, name, mime, size, width, height, created_at, updated_at, deleted, thumbnail, data)
@@ -80,7 +80,7 @@ public sealed class SqliteAttachmentStore(BelvarixDatabase database) : IAttachme
                 sticker_id = excluded.sticker_id, name = excluded.name, mime = excluded.mime,
                 size = excluded.size, width = excluded.width, height = excluded.height,
                 created_at = excluded.created_at, updated_at = excluded.updated_at, deleted = 0,
-                {keepData}
+                {dataUpdate}
                 thumbnail = excluded.thumbnail;
             """);
         command.Parameters.AddWithValue("$id", info.Id.ToString("D"));

@@ -79,7 +79,7 @@ public sealed class SqliteStickerStore(BelvarixDatabase database, IPayloadCodec 
         command.Parameters.AddWithValue("$id", sticker.Id.ToString("D"));
         command.Parameters.AddWithValue("$updatedAt", sticker.UpdatedAt.ToUnixTimeMilliseconds());
         command.Parameters.AddWithValue("$deleted", sticker.Deleted ? 1 : 0);
-        command.Parameters.AddWithValue("$payload", (object?)codec.Encode(sticker.Payload));
+        command.Parameters.AddWithValue("$payload", codec.Encode(sticker.Payload));
         // The format recorded is always the current codec's, matching the bytes Encode just
         // produced.
         command.Parameters.AddWithValue("$format", (int)codec.Format);
