@@ -55,21 +55,21 @@ public static class AppLog
     public static void Error(string source, Exception exception)
         => Append($"Сбой · {source}{Environment.NewLine}{exception}");
 
-    /// <summary>Хвост журнала не длиннее <paramref name="maxBytes"/> символов — для отправки отчёта.</summary>
-    public static string Tail(int maxBytes)
+    /// <summary>Хвост журнала не длиннее <paramref name="maxChars"/> символов — для отправки отчёта.</summary>
+    public static string Tail(int maxChars)
     {
         lock (Gate)
         {
             // Previous then current keeps the lines in time order.
             var text = Read(PreviousFile) + Read(File);
-            if (text.Length <= maxBytes) return text;
+            if (text.Length <= maxChars) return text;
 
-            // Example: 5000 characters with maxBytes 1000 gives cut 4000; the result starts after
+            // Example: 5000 characters with maxChars 1000 gives cut 4000; the result starts after
             // the first newline at or after 4000, so it begins on a whole line and may be shorter
             // than the limit.
-            var cut = text.Length - maxBytes;
+            var cut = text.Length - maxChars;
             var start = text.IndexOf('\n', cut);
-            // With no newline after cut, the last maxBytes characters are returned as they are.
+            // With no newline after cut, the last maxChars characters are returned as they are.
             return start >= 0 ? text[(start + 1)..] : text[cut..];
         }
     }

@@ -50,7 +50,7 @@ public static partial class Onboarding
         var firstPage = stickers.Page(0);
         // New tips go above the smallest Order on page 0; an empty page counts as 0, so the tips
         // then take negative orders.
-        var firstItem = firstPage.Count == 0 ? 0 : firstPage.Min(sticker => sticker.Payload.Order);
+        var lowestOrder = firstPage.Count == 0 ? 0 : firstPage.Min(sticker => sticker.Payload.Order);
         for (var index = 0; index < Ids.Count; index++)
         {
             var id = Ids[index];
@@ -60,7 +60,7 @@ public static partial class Onboarding
             var payload = Payload(id, texts, set) with
             {
                 Page = 0,
-                Order = firstItem - (Ids.Count - index) * OrderStep,
+                Order = lowestOrder - (Ids.Count - index) * OrderStep,
                 // One second apart, the first tip newest.
                 Created = moment.AddSeconds(-index),
             };

@@ -37,7 +37,7 @@ public static class ReminderPlanner {
     /// <summary>What has fallen due by <paramref name="now"/>. A snooze waits alone — it answers for every occurrence
     /// it was started against — otherwise the reminder owes itself once per occurrence it has missed: that many
     /// notifications, whether each got a chance or not, so a phone asleep in a drawer through three daily seven-AMs
-    /// comes back owing breakfast three times (agent-PRD §4.3, per the brief's precedence). Null when nothing is
+    /// comes back owing breakfast three times. Null when nothing is
     /// owing — today's fired, or it isn't due yet.</summary>
     public static ReminderDue? Due(ReminderRule rule, ReminderState state, DateTimeOffset now, TimeZoneInfo local) {
         if (state.SnoozeUntil is { } snoozed)
@@ -104,7 +104,7 @@ public static class ReminderPlanner {
             .ToArray();
     }
 
-    /// <summary>A reminder's occurrences in this wall time tomorrow — what a skip moves its day to (agent-PRD §4.3),
+    /// <summary>A reminder's occurrences in this wall time tomorrow — what a skip moves its day to,
     /// and what "lands on tomorrow" compares against. Rides the reminder's own zone: these notes are written in the
     /// place their words name.</summary>
     public static DateTimeOffset SameTimeTomorrow(ReminderRule rule, DateTimeOffset occurrence, TimeZoneInfo local) {
@@ -172,7 +172,7 @@ public static class ReminderPlanner {
         // The pattern is still anchored at the original start, so intervals count from it, not
         // from the day walked from.
         return pattern.DaysFrom(day, start)
-            .Select(local => Instant(local, time, zone))
+            .Select(date => Instant(date, time, zone))
             .Where(moment => state.LastFired is not { } fired || moment > fired)
             .Take(MaxWalk);
     }

@@ -40,7 +40,7 @@ public static class ReminderSchedule
             // While a snooze is planned, the snoozed occurrence is the last fired one, or the
             // rule's own time for a one-off rule that keeps no LastFired; it is null when there is
             // no snooze.
-            var past = state.SnoozeUntil is not null ? state.LastFired ?? rule.At : (DateTimeOffset?)null;
+            var past = state.SnoozeUntil is not null ? state.LastFired ?? rule.At : null;
             foreach (var occurrence in ReminderPlanner.Occurrences(rule, from, to, local))
             {
                 // The snoozed occurrence is skipped here and shown once, at its snooze time,

@@ -161,24 +161,24 @@ public sealed class StickerService(IStickerStore store, TimeProvider? timeProvid
         // Otherwise a neighbour without one would count as an edge.
         bool relaid = LayOutLoosePhoneOrder();
 
-        // The names are swapped on purpose: "above" in the list has the smaller PhoneOrder, and
-        // that value becomes the lower bound of the gap.
-        double? belowOrder = above is Guid a && _stickers.TryGetValue(a, out var up) ? up.Payload.PhoneOrder : null;
-        double? aboveOrder = below is Guid b && _stickers.TryGetValue(b, out var down) ? down.Payload.PhoneOrder : null;
+        // "above" in the list has the smaller PhoneOrder, and that value becomes the lower bound
+        // of the gap.
+        double? lowerOrder = above is Guid a && _stickers.TryGetValue(a, out var up) ? up.Payload.PhoneOrder : null;
+        double? upperOrder = below is Guid b && _stickers.TryGetValue(b, out var down) ? down.Payload.PhoneOrder : null;
 
         // Near-equal neighbours leave no room for a midpoint, so every sticker is renumbered 0,
         // 1024, 2048… with the moved one in between.
-        if (belowOrder is double vUp && aboveOrder is double vD && Math.Abs(vD - vUp) < MinOrderGap)
+        if (lowerOrder is double vUp && upperOrder is double vD && Math.Abs(vD - vUp) < MinOrderGap)
         {
             RenumberPhoneAround(id, above, below);
             return;
         }
 
-        double target = belowOrder is null
-            ? (aboveOrder is null ? 0 : aboveOrder.Value - OrderStep)     // до всех разложенных
-            : aboveOrder is null
-                ? belowOrder.Value + OrderStep
-                : (belowOrder.Value + aboveOrder.Value) / 2;              // посередине
+        double target = lowerOrder is null
+            ? (upperOrder is null ? 0 : upperOrder.Value - OrderStep)     // до всех разложенных
+            : upperOrder is null
+                ? lowerOrder.Value + OrderStep
+                : (lowerOrder.Value + upperOrder.Value) / 2;              // посередине
 
         var current = _stickers[id];
         // Exact double comparison is fine here because an unchanged position recomputes the same

@@ -100,12 +100,12 @@ public sealed class FolderExporter
 
         var liveIds = live.Select(sticker => sticker.Id).ToHashSet();
         // Paths held by files that are not a live sticker's own file: new names avoid them.
-        var own = files
+        var taken = files
             .Where(file => file.Id is { } id ? !liveIds.Contains(id) || file.IsDuplicate : true)
             .Select(file => file.Path);
         // Names are chosen only after deleted files are out of the list, so a deleted sticker's
         // path can be reused at once.
-        var names = StickerMarkdown.FileNames(live, _time.LocalTimeZone, own);
+        var names = StickerMarkdown.FileNames(live, _time.LocalTimeZone, taken);
 
         // Duplicates are left out: when two files share an id, the first in case-insensitive path
         // order is the sticker's own file.
@@ -235,10 +235,10 @@ public sealed class FolderExporter
                 continue;
             }
             // A null read leaves the attachment unwritten and does not stop the pass.
-            var full = attachments.ReadData(item.Info.Id);
-            if (full is not null)
+            var data = attachments.ReadData(item.Info.Id);
+            if (data is not null)
             {
-                folder.Write(path, full, item.Info.CreatedAt);
+                folder.Write(path, data, item.Info.CreatedAt);
             }
         }
     }
@@ -320,7 +320,7 @@ public sealed class FolderExporter
     private void PruneDeleted(IExportFolder folder)
     {
         var threshold = _time.GetUtcNow() - DeletedKeep;
-        foreach (var entry in folder.List(DeletedFolderName, ".md"))
+        foreach (var entry in folder.List(DeletedFolderName, StickerMarkdown.Extension))
         {
             // Example: with now at day 40 and a 30-day keep, a file stamped day 12 is pruned and
             // one stamped day 10 after midnight of day 10 as well; day 15 stays.
@@ -365,8 +365,8 @@ public sealed class FolderExporter
             folder.Delete(path);
 
             // Both root names are checked, so attachments under either are tidied.
-            var root = new[] { "Attachments", "Вложения" }
-                .FirstOrDefault(root => path.StartsWith(root + "/",
+            var root = new[] { AttachmentLayout.Folder, AttachmentLayout.LegacyFolder }
+                .FirstOrDefault(name => path.StartsWith(name + "/",
                     StringComparison.OrdinalIgnoreCase));
             if (root is null)
             {
@@ -443,7 +443,7 @@ public sealed class FolderExporter
         var seen = new HashSet<Guid>();
         // Sorted so which of two files with the same id counts as the duplicate is the same on
         // every pass.
-        foreach (var file in folder.List(string.Empty, ".md")
+        foreach (var file in folder.List(string.Empty, StickerMarkdown.Extension)
             .OrderBy(file => file.Path, StringComparer.OrdinalIgnoreCase))
         {
             string text;

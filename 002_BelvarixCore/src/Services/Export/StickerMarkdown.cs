@@ -11,8 +11,7 @@ namespace Belvarix.Core.Services.Export;
 /// <remarks>
 /// 文件是「YAML 块 + 正文」：
 /// - 元数据的名字与 CLI 命令的参数名一致（<c>belvarix add -t 标题 …</c> ↔ <c>title: 标题</c>）；
-/// - <c>tags</c> 用 YAML 序列——写逗号串是当年为了让 Obsidian 当标签显示才那么干的，
-///   见 <c>SOLUTION_ZH.md</c> 第三章 3.13 节「历史问题」；
+/// - <c>tags</c> 用 YAML 序列——写逗号串是当年为了让 Obsidian 当标签显示才那么干的；
 /// - 正文逐字保留——富文本里的换行、<c>#</c> 开头的行都是正文的一部分；
 /// - <c>id</c> 是这一行的主键，必须放进文件：打卡、批量覆盖都按 id 匹配。
 /// </remarks>
@@ -159,7 +158,7 @@ public static class StickerMarkdown
         var id = Guid.TryParse(Text(root, "id"), out var guid) ? guid : (Guid?)null;
         if (id == null && Has(root, "id")) return null;
 
-        var page = int.TryParse(Text(root, "page"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var p);
+        var hasPage = int.TryParse(Text(root, "page"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var page);
         var hasOrder = double.TryParse(Text(root, "order"), NumberStyles.Float, CultureInfo.InvariantCulture, out var order);
 
         var payload = new StickerPayload
@@ -170,7 +169,7 @@ public static class StickerMarkdown
                     && Enum.IsDefined(color)
                 ? color
                 : StickerColor.Yellow,
-            Page = page ? Math.Max(0, p) : 0,
+            Page = hasPage ? Math.Max(0, page) : 0,
             Order = hasOrder ? order : 0,
             Tags = Tags(root),
             Created = ParseInstant(Text(root, "created")),
@@ -179,7 +178,7 @@ public static class StickerMarkdown
 
         // Layout is true only when both page and order parsed. Then the stored position can be
         // used as is.
-        return new(id, ParseInstant(Text(root, "updated")), payload, Layout: page && hasOrder, Attachments(root));
+        return new(id, ParseInstant(Text(root, "updated")), payload, Layout: hasPage && hasOrder, Attachments(root));
     }
 
     /// <summary>把 <paramref name="id"/> 写成 YAML 头的第一行；没有 YAML 头就补一个——导入到本地时用。</summary>
@@ -374,8 +373,8 @@ public static class StickerMarkdown
                     var id = Guid.TryParse(Text(node, "id"), out var guid) ? guid : (Guid?)null;
                     // An entry needs a valid id and a non-empty file. Without a name, the last
                     // part of the file path is used.
-                    return id is { } id_ && Text(node, "file") is { Length: > 0 } file
-                        ? new ParsedAttachment(id_, Text(node, "name") is { Length: > 0 } name ? name : Path.GetFileName(file), file)
+                    return id is { } attachmentId && Text(node, "file") is { Length: > 0 } file
+                        ? new ParsedAttachment(attachmentId, Text(node, "name") is { Length: > 0 } name ? name : Path.GetFileName(file), file)
                         : null;
                 })
                 .OfType<ParsedAttachment>()
