@@ -112,7 +112,7 @@ public sealed class ReminderTests : IDisposable
         layer.OpenCommand.Execute(id);
         Assert.Equal([id], opened);
 
-        layer.ConcealCommand.Execute(id);
+        layer.SnoozeCommand.Execute(id);
         Until(() => layer.Cards.Count == 0);
         _clock.Advance(TimeSpan.FromMinutes(_settings.Current.SnoozeMinutes));
         Until(() => layer.Cards.Count == 1);

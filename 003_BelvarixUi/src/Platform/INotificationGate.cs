@@ -3,7 +3,7 @@ using Belvarix.Core.Model;
 namespace Belvarix.Ui.Platform;
 
 /// <summary>
-/// The reminder priority channel (spec ch. 15): Focus Assist on Windows,
+/// The reminder priority channel: Focus Assist on Windows,
 /// Do Not Disturb on macOS, DnD on GNOME/KDE.
 /// </summary>
 public interface INotificationGate

@@ -3,7 +3,7 @@ using Avalonia;
 namespace Belvarix.Ui.Platform;
 
 /// <summary>
-/// Global cursor position in screen pixels (spec ch. 13 far drag). Reading it
+/// Global cursor position in screen pixels (far drag). Reading it
 /// without button state keeps the ball inert — eye tracker or mouse, both the
 /// same global point; clicks on the ball stay Avalonia's.
 /// </summary>

@@ -2,7 +2,7 @@ namespace Belvarix.Ui.Platform;
 
 /// <summary>
 /// In-place update: check → download to a staging dir → swap files on
-/// next exit and reopen (explicit, never surprise reload — spec ch. 9).
+/// next exit and reopen (explicit, never surprise reload).
 /// </summary>
 public interface IUpdater
 {
@@ -21,7 +21,7 @@ public interface IUpdater
     /// <summary>
     /// Registers the hand-off: at process exit, when a staged version exists
     /// and <paramref name="restart"/> asks, the install files are replaced
-    /// and the app reopens (spec ch. 9: explicit, never a reload that loses state).
+    /// and the app reopens (explicit, never a reload that loses state).
     /// </summary>
     void ApplyOnExit(bool restart);
 }

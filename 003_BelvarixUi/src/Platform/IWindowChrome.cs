@@ -4,7 +4,7 @@ using Avalonia.Controls;
 namespace Belvarix.Ui.Platform;
 
 /// <summary>
-/// Per-OS window chrome & stacking (spec chapters 3, 4, 6): flags the OS
+/// Per-OS window chrome & stacking: flags the OS
 /// window manager needs that Avalonia's cross-platform model cannot express.
 /// Call after the window handle exists.
 /// </summary>
@@ -13,7 +13,7 @@ public interface IWindowChrome
     /// <summary>Applies the profile's stacking + chrome flags to the window.</summary>
     void Apply(Window window, WindowProfile profile);
 
-    /// <summary>Sets or clears permanent always-on-top (spec chapter 9, manual pin).</summary>
+    /// <summary>Sets or clears permanent always-on-top (manual pin).</summary>
     void SetTopMost(Window window, bool topMost);
 
     /// <summary>
@@ -22,6 +22,6 @@ public interface IWindowChrome
     /// </summary>
     void SetHitRegion(Window window, IReadOnlyList<PixelRect> rects);
 
-    /// <summary>Explicit raise above the whole sticker stack (spec chapter 9).</summary>
+    /// <summary>Explicit raise above the whole sticker stack.</summary>
     void BringToTop(Window window);
 }

@@ -1,7 +1,7 @@
 namespace Belvarix.Ui.Platform;
 
 /// <summary>
-/// What a window asks of the OS window manager (spec chapters 3, 4, 6); IWindowChrome applies it.
+/// What a window asks of the OS window manager; IWindowChrome applies it.
 /// </summary>
 /// <param name="Activatable">A click may take the keyboard focus from the app in front.</param>
 /// <param name="InAltTab">The window shows in Alt+Tab and the taskbar.</param>

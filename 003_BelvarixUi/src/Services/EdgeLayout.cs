@@ -1,5 +1,6 @@
 using Avalonia;
 using Belvarix.Core.Model;
+using Belvarix.Ui.ViewModels;
 
 namespace Belvarix.Ui.Services;
 
@@ -68,15 +69,15 @@ public static class EdgeLayout
     /// band below the stack, the preferred band filled first and the other after it. Null
     /// when the card fits in neither.
     /// </summary>
-    public static PixelRect? ReminderAt(in EdgeAreas areas, int index, int pageCount, double slot, ReminderPlacement placement)
+    public static PixelRect? ReminderAt(in EdgeAreas areas, int index, int cardCount, double slot, ReminderPlacement placement)
     {
         var scaling = areas.Scaling;
         var step = ToPixels(CardSlot, scaling);
-        var cardHeight = ToPixels(68, scaling);
+        var cardHeight = ToPixels(StickerThumbnailViewModel.CardHeight, scaling);
 
         // With no cards, the band above starts where the first card would have been, just over the
         // rows below the cards.
-        var aboveBottom = pageCount > 0 ? CardAt(in areas, 0, pageCount, slot).Y : areas.Stack.Y + ToPixels(areas.StackHeight - BelowCards, scaling);
+        var aboveBottom = cardCount > 0 ? CardAt(in areas, 0, cardCount, slot).Y : areas.Stack.Y + ToPixels(areas.StackHeight - BelowCards, scaling);
         // Whole steps only; integer division drops a partial one, and a band starting above the
         // work area yields zero.
         var aboveCount = Math.Max(0, (aboveBottom - areas.Work.Y) / step);
@@ -117,8 +118,8 @@ public static class EdgeLayout
     private static PixelRect Card(in EdgeAreas areas, int top)
     {
         var scaling = areas.Scaling;
-        var width = ToPixels(200, scaling);
+        var width = ToPixels(StickerThumbnailViewModel.CardWidth, scaling);
         var right = areas.Stack.Right;
-        return new PixelRect(right - width, top, width, ToPixels(68, scaling));
+        return new PixelRect(right - width, top, width, ToPixels(StickerThumbnailViewModel.CardHeight, scaling));
     }
 }

@@ -464,7 +464,7 @@ public sealed class StickerHost
         // DIP plus the offset from the right edge.
         var position = zone is { } z
             ? new PixelPoint(z.X - offset, z.Y - offset)
-            : new PixelPoint(_areas.Work.Right - ToPixels(200, scaling) - offset, _areas.Work.Y);
+            : new PixelPoint(_areas.Work.Right - ToPixels(StickerThumbnailViewModel.CardWidth, scaling) - offset, _areas.Work.Y);
         if (_updateCard.Position != position)
             _updateCard.Position = position;
     }

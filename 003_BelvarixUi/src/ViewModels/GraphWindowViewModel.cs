@@ -230,7 +230,7 @@ public sealed partial class GraphWindowViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void OpenNode(GraphTileViewModel? tile)
+    private void OpenTile(GraphTileViewModel? tile)
     {
         if (tile is not null) _open(tile.Id);
     }

@@ -48,7 +48,7 @@ public sealed partial class ReminderLayerViewModel : ObservableObject
         _open = open;
         _snooze = snooze;
         _done = done;
-        ConcealLabel = Localizer.Instance.T.NotifySnooze(settings.Current.SnoozeMinutes);
+        SnoozeLabel = Localizer.Instance.T.NotifySnooze(settings.Current.SnoozeMinutes);
 
         registry.Shown += OnShown;
         registry.Resolved += OnResolved;
@@ -72,7 +72,7 @@ public sealed partial class ReminderLayerViewModel : ObservableObject
 
     /// <summary>The snooze button's tip.</summary>
     [ObservableProperty]
-    public partial string ConcealLabel { get; set; }
+    public partial string SnoozeLabel { get; set; }
 
     public bool IsLeaving(StickerThumbnailViewModel card) => _leaving.Contains(card);
 
@@ -86,7 +86,7 @@ public sealed partial class ReminderLayerViewModel : ObservableObject
     private void Open(Guid id) => _open(id);
 
     [RelayCommand]
-    private void Conceal(Guid id) => _snooze(id);
+    private void Snooze(Guid id) => _snooze(id);
 
     [RelayCommand]
     private void Done(Guid id) => _done(id);
@@ -177,7 +177,7 @@ public sealed partial class ReminderLayerViewModel : ObservableObject
 
     private void OnSettingsChanged(object? sender, AppSettings settings)
     {
-        ConcealLabel = Localizer.Instance.T.NotifySnooze(settings.SnoozeMinutes);
+        SnoozeLabel = Localizer.Instance.T.NotifySnooze(settings.SnoozeMinutes);
         foreach (var card in Cards)
         {
             card.ApplyTextColor(settings.TextColor);
@@ -197,7 +197,7 @@ public sealed partial class ReminderLayerViewModel : ObservableObject
 
     private void OnLanguageChanged()
     {
-        ConcealLabel = Localizer.Instance.T.NotifySnooze(_settings.Current.SnoozeMinutes);
+        SnoozeLabel = Localizer.Instance.T.NotifySnooze(_settings.Current.SnoozeMinutes);
         foreach (var (card, firing) in _firings)
         {
             card.ReminderLine = ReminderLine(firing);

@@ -198,14 +198,14 @@ public sealed partial class SettingsViewModel : ObservableObject
     public bool QuietGateSupported => _gate.IsSupported;
 
     /// <summary>
-    /// Item1 is the lower bound and Item2 the upper. The buttons disable at the ends.
+    /// The buttons disable at the ends of each range.
     /// </summary>
-    public bool CanAddCapacity => PageCapacity < AppSettings.CapacityRange.Item2;
-    public bool CanDropCapacity => PageCapacity > AppSettings.CapacityRange.Item1;
-    public bool CanAddSnooze => SnoozeMinutes < AppSettings.SnoozeRange.Item2;
-    public bool CanDropSnooze => SnoozeMinutes > AppSettings.SnoozeRange.Item1;
-    public bool CanAddVisibleReminders => VisibleReminders < AppSettings.VisibleRemindersRange.Item2;
-    public bool CanDropVisibleReminders => VisibleReminders > AppSettings.VisibleRemindersRange.Item1;
+    public bool CanAddCapacity => PageCapacity < AppSettings.CapacityRange.high;
+    public bool CanDropCapacity => PageCapacity > AppSettings.CapacityRange.low;
+    public bool CanAddSnooze => SnoozeMinutes < AppSettings.SnoozeRange.high;
+    public bool CanDropSnooze => SnoozeMinutes > AppSettings.SnoozeRange.low;
+    public bool CanAddVisibleReminders => VisibleReminders < AppSettings.VisibleRemindersRange.high;
+    public bool CanDropVisibleReminders => VisibleReminders > AppSettings.VisibleRemindersRange.low;
 
     /// <summary>Raised — the view closes the window that hosts these settings.</summary>
     public event System.Action? CloseRequested;
@@ -388,7 +388,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     /// <summary>The attachment limit, in megabytes — a slider, snapped to whole tens as it moves.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(AttachmentLimitText))]
-    private double _attachmentLimit = 10d;
+    private double _attachmentLimit = AttachmentLimits.DefaultMegabytes;
 
     private static readonly System.TimeSpan PromoNoticeLife = System.TimeSpan.FromSeconds(6);
 
@@ -399,18 +399,18 @@ public sealed partial class SettingsViewModel : ObservableObject
     public string AttachmentLimitText =>
         Localizer.Instance.T.AttachmentLimit((int)System.Math.Round(AttachmentLimit));
 
-    public static double AttachmentLimitMin => 10d;
-    public static double AttachmentLimitMax => 50d;
-    public static double AttachmentLimitStep => 10d;
+    public static double AttachmentLimitMin => AttachmentLimits.MinMegabytes;
+    public static double AttachmentLimitMax => AttachmentLimits.MaxMegabytes;
+    public static double AttachmentLimitStep => AttachmentLimits.StepMegabytes;
 
     /// <summary>Snaps the slider to whole tens and saves it when it lands on a new value.</summary>
     partial void OnAttachmentLimitChanged(double value)
     {
-        var step = 10;
+        var step = AttachmentLimits.StepMegabytes;
         // Snaps to the nearest ten and keeps it within 10–50. Math.Round rounds halves to even, so
         // 27 becomes 30, 34 becomes 30, 25 becomes 20 and 35 becomes 40. Both 4 and 55 land on the
         // bounds, 10 and 50.
-        var snapped = System.Math.Clamp((int)System.Math.Round(value / step) * step, 10, 50);
+        var snapped = System.Math.Clamp((int)System.Math.Round(value / step) * step, AttachmentLimits.MinMegabytes, AttachmentLimits.MaxMegabytes);
         if (snapped != _settings.Current.AttachmentLimitMegabytes)
             Apply(_settings.Current with { AttachmentLimitMegabytes = snapped });
         // A value that snaps to the stored limit saves nothing, so the slider is snapped here.
@@ -1229,7 +1229,7 @@ public enum SyncScreen
 }
 
 /// <summary>
-/// The blocks of the single settings window (spec chapter 9).
+/// The blocks of the single settings window.
 /// </summary>
 public enum SettingsBlock
 {

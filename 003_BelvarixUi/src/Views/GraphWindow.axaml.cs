@@ -329,7 +329,7 @@ public partial class GraphWindow : Window
         var root = new Border
         {
             Name = "Root",
-            Margin = new Thickness(16, ExpandedGap, 16, 24),
+            Margin = new Thickness(16, 12, 16, 24),
             CornerRadius = new CornerRadius(16),
             Background = Brush.Parse("#FFFBFBFC"),
             ClipToBounds = true,
@@ -421,7 +421,7 @@ public partial class GraphWindow : Window
         {
             Content = new Path
             {
-                Height = ExpandedGap,
+                Height = 12,
                 Stretch = Stretch.Uniform,
                 Fill = Ink,
                 Data = Geometry.Parse("M15.41,7.41L14,6l-6,6 6,6 1.41-1.41L10.83,12z"),
@@ -436,7 +436,7 @@ public partial class GraphWindow : Window
         {
             Content = new Path
             {
-                Height = ExpandedGap,
+                Height = 12,
                 Stretch = Stretch.Uniform,
                 Fill = Ink,
                 Data = Geometry.Parse("M10,6L8.59,7.41 13.17,12l-4.58,4.59L10,18l6-6z"),
@@ -640,12 +640,11 @@ public partial class GraphWindow : Window
 
 	static Control BuildCell()
 	{
-		// ExpandedGap serves as both the side padding here and the subtitle font size below.
-		var panel = new StackPanel { Margin = new Avalonia.Thickness( ExpandedGap, 8, ExpandedGap, 8 ) };
+		var panel = new StackPanel { Margin = new Avalonia.Thickness( 12, 8, 12, 8 ) };
 		panel.Children.Add( new TextBlock { FontSize = 13, FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis,
 			[!TextBlock.TextProperty] = new Avalonia.Data.Binding( "Title" ),
 			[!TextBlock.ForegroundProperty] = new Avalonia.Data.Binding( "Ink" ) } );
-		panel.Children.Add( new TextBlock { Margin = new Avalonia.Thickness( 0, 2, 0, 0 ), FontSize = ExpandedGap, Opacity = 0.7, TextTrimming = TextTrimming.CharacterEllipsis,
+		panel.Children.Add( new TextBlock { Margin = new Avalonia.Thickness( 0, 2, 0, 0 ), FontSize = 12, Opacity = 0.7, TextTrimming = TextTrimming.CharacterEllipsis,
 			[!TextBlock.TextProperty] = new Avalonia.Data.Binding( "When" ),
 			[!TextBlock.ForegroundProperty] = new Avalonia.Data.Binding( "Ink" ) } );
 		// ClipToBounds keeps the flat button's hover fill inside the rounded corners of the card.
@@ -653,7 +652,7 @@ public partial class GraphWindow : Window
 			[!Border.BackgroundProperty] = new Avalonia.Data.Binding( "Background" ),
 
 		  Child = new Button { Classes = { "flat" },
-			[!Button.CommandProperty] = new Avalonia.Data.Binding( "DataContext.OpenNodeCommand" )
+			[!Button.CommandProperty] = new Avalonia.Data.Binding( "DataContext.OpenTileCommand" )
 			{ RelativeSource = new Avalonia.Data.RelativeSource( Avalonia.Data.RelativeSourceMode.FindAncestor ) { AncestorType = typeof( Window ) } },
 			[!Button.CommandParameterProperty] = new Avalonia.Data.Binding(),
 			Content = panel } };
@@ -764,7 +763,7 @@ public partial class GraphWindow : Window
 
         var title = new TextBlock();
         title.Bind(TextBlock.TextProperty, new Binding("Title"));
-        title.FontSize = ExpandedGap;
+        title.FontSize = 12;
         title.FontWeight = FontWeight.SemiBold;
         title.Bind(TextBlock.TextDecorationsProperty, new Binding("TitleDecorations"));
         title.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -784,7 +783,7 @@ public partial class GraphWindow : Window
         badge.Bind(TextBlock.TextProperty, new Binding("MarkText"));
         badge.Margin = new Thickness(6, 0, 0, 0);
         badge.VerticalAlignment = VerticalAlignment.Center;
-        badge.FontSize = ExpandedGap;
+        badge.FontSize = 12;
         badge.Bind(TextBlock.ForegroundProperty, new Binding("Ink"));
         grid.Children.Add(badge);
 
@@ -811,7 +810,7 @@ public partial class GraphWindow : Window
             Width = ExpandedCardWidth,
             Height = ExpandedCardHeight,
         };
-        // Panel and card opacities multiply: a FadeOpacity of 0.5 with a FlyOpacity of 0.5
+        // Panel and card opacities multiply: an Alpha of 0.5 with an Opacity of 0.5
         // shows the card at 0.25.
         panel.Bind(Visual.OpacityProperty, new Binding("Alpha"));
 
@@ -825,7 +824,7 @@ public partial class GraphWindow : Window
             ClipToBounds = true,
             BoxShadow = BoxShadows.Parse("0 2 8 0 #33000000"),
         };
-        // Transform origin is the centre, so a scale in FlyTransform grows or shrinks the card
+        // Transform origin is the centre, so a scale in Slide grows or shrinks the card
         // about its middle rather than its top-left corner.
         card.Bind(Visual.RenderTransformProperty, new Binding("Slide"));
         card.Bind(Visual.OpacityProperty, new Binding("Opacity"));
@@ -932,7 +931,7 @@ public partial class GraphWindow : Window
         var title = new TextBlock
         {
             VerticalAlignment = VerticalAlignment.Center,
-            FontSize = ExpandedGap,
+            FontSize = 12,
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };

@@ -66,8 +66,8 @@ public partial class ReminderLayerWindow : Window
         _timer.Tick += OnTick;
     }
 
-    private static double CardWidth => 200;
-    private static double CardHeight => 68;
+    private static double CardWidth => StickerThumbnailViewModel.CardWidth;
+    private static double CardHeight => StickerThumbnailViewModel.CardHeight;
     /// <summary>
     /// The window is 272 wide, so with 200-wide cards CardLeft is 72; a tucked card shows only its
     /// right 60, starting at 212.
@@ -219,7 +219,7 @@ public partial class ReminderLayerWindow : Window
 
             // Hover uses the same visible extent as the hit region: a full card when hovered or
             // active, else only the 60 px strip.
-            var left = card == _hovered || card.IsActive ? CardLeft : CardLeft + CardWidth - 60;
+            var left = card == _hovered || card.IsActive ? CardLeft : CardLeft + CardWidth - StickerThumbnailViewModel.VisibleEdge;
             if (position.X >= left && position.Y >= card.LayerTop && position.Y < card.LayerTop + CardHeight)
             {
                 hit = card;
@@ -361,7 +361,7 @@ public partial class ReminderLayerWindow : Window
                 continue;
             }
 
-            var left = card.IsActive || _wideUntil.ContainsKey(card) ? CardLeft : CardLeft + CardWidth - 60;
+            var left = card.IsActive || _wideUntil.ContainsKey(card) ? CardLeft : CardLeft + CardWidth - StickerThumbnailViewModel.VisibleEdge;
             var top = card.LayerTop;
             var bottom = top + CardHeight;
             if (_moves.TryGetValue(card, out var move))

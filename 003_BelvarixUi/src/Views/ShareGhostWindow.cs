@@ -77,9 +77,9 @@ namespace Belvarix.Ui.Views
             // OffsetDip is in device-independent units while Position is in device pixels, so it
             // is scaled by RenderScaling; at 150% scaling the card sits 24 pixels right of and
             // below the pointer.
-            var o = (int)Math.Round(OffsetDip * RenderScaling);
-            var p = _pointer.GetPosition();
-            Position = new(p.X + o, p.Y + o);
+            var offset = (int)Math.Round(OffsetDip * RenderScaling);
+            var pointer = _pointer.GetPosition();
+            Position = new(pointer.X + offset, pointer.Y + offset);
         }
     }
 }

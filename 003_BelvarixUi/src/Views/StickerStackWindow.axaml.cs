@@ -450,7 +450,7 @@ public partial class StickerStackWindow : Window
     /// </summary>
     private void InitializeComponent()
     {
-        Width = 272;
+        Width = EdgeLayout.StackWidth;
         CanResize = false;
         ShowActivated = false;
         ShowInTaskbar = false;
@@ -978,8 +978,8 @@ public partial class StickerStackWindow : Window
 
         var card = new Border
         {
-            Width = 200,
-            Height = 68,
+            Width = StickerThumbnailViewModel.CardWidth,
+            Height = StickerThumbnailViewModel.CardHeight,
             HorizontalAlignment = HorizontalAlignment.Right,
             CornerRadius = new CornerRadius(12, 0, 0, 12),
             BoxShadow = BoxShadows.Parse("-3 3 10 0 #33000000"),

@@ -2,7 +2,7 @@ using Belvarix.Core.Model;
 
 namespace Belvarix.Ui.ViewModels;
 
-/// <summary>Edit / View sticker mode (spec chapter 5).</summary>
+/// <summary>Edit / View sticker mode.</summary>
 public enum NoteMode
 {
     /// <summary>
@@ -13,7 +13,7 @@ public enum NoteMode
 }
 
 /// <summary>
-/// Repeat picker state (spec ch. 10). <c>record.repeat</c> encodes only
+/// Repeat picker state. <c>record.repeat</c> encodes only
 /// none/days/every_n_days, so this keeps the monthly/yearly choice that
 /// encoding cannot hold.
 /// </summary>
