@@ -23,7 +23,7 @@ public sealed class AttachmentService
     /// Upper limit for the body of one attachment, 52,428,800 bytes (50 × 1024 × 1024); Add rejects
     /// anything longer, so an array of exactly this length still passes.
     /// </summary>
-    private const long MaxDataBytes = 52_428_800;
+    private const long MaxDataBytes = AttachmentLimits.CeilingBytes;
 
     IAttachmentStore _store;
     private readonly TimeProvider _time;

@@ -168,7 +168,7 @@ public sealed class StickerService(IStickerStore store, TimeProvider? timeProvid
 
         // Near-equal neighbours leave no room for a midpoint, so every sticker is renumbered 0,
         // 1024, 2048… with the moved one in between.
-        if (lowerOrder is double vUp && upperOrder is double vD && Math.Abs(vD - vUp) < MinOrderGap)
+        if (lowerOrder is double lower && upperOrder is double upper && Math.Abs(upper - lower) < MinOrderGap)
         {
             RenumberPhoneAround(id, above, below);
             return;

@@ -400,10 +400,10 @@ public sealed class SyncService
     private async Task UploadAsync(HttpSyncApi api, string id, byte[] itemKey, CancellationToken token)
     {
         using var plain = new MemoryStream(_attachments.ReadData(Guid.Parse(id)) ?? []);
-        using var sealed_ = new MemoryStream();
-        await AttachmentCipher.EncryptAsync(plain, sealed_, itemKey, token);
-        sealed_.Position = 0;
-        await api.UploadAsync(id, sealed_, token);
+        using var encrypted = new MemoryStream();
+        await AttachmentCipher.EncryptAsync(plain, encrypted, itemKey, token);
+        encrypted.Position = 0;
+        await api.UploadAsync(id, encrypted, token);
     }
 
     /// <summary>
