@@ -144,12 +144,12 @@ public sealed class AttachmentIntake
             }
 
             var size = new FileInfo(path).Length;
-            var image = MimeOf(name).StartsWith("image/", StringComparison.Ordinal);
+            var isImage = MimeOf(name).StartsWith("image/", StringComparison.Ordinal);
 
             // An image may be larger than its encode, so trust this size only
             // to refuse a file huge enough to exhaust memory before the
             // encode can check it again; one between the two still compresses.
-            if (size > (image ? Math.Max(MaxImageSource, limit) : limit))
+            if (size > (isImage ? Math.Max(MaxImageSource, limit) : limit))
             {
                 return Prepared.Rejected(name, TooBig(limit));
             }
@@ -167,10 +167,10 @@ public sealed class AttachmentIntake
     private static async Task<Prepared> ReadStreamAsync(IStorageFile file, bool compress, long limit)
     {
         var name = file.Name;
-        var image = MimeOf(name).StartsWith("image/", StringComparison.Ordinal);
+        var isImage = MimeOf(name).StartsWith("image/", StringComparison.Ordinal);
         // The same cap as ReadFile, so a handle and a native path of the same file are refused at
         // the same size.
-        var cap = image ? Math.Max(MaxImageSource, limit) : limit;
+        var cap = isImage ? Math.Max(MaxImageSource, limit) : limit;
         try
         {
             await using var stream = await file.OpenReadAsync();

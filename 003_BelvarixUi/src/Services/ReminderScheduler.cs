@@ -140,23 +140,23 @@ public sealed class ReminderScheduler
     private void OnStickerChanged(object? sender, Sticker sticker)
     {
         var id = sticker.Id;
-        var now = sticker.Payload.Reminder;
-        var had = _rules.TryGetValue(id, out var was);
+        var rule = sticker.Payload.Reminder;
+        var had = _rules.TryGetValue(id, out var previous);
 
         // Nothing to do when neither the old nor the new state has a rule, or when the rule is
         // equal to the one already stored.
-        if (!had && now is null || had && now == was)
+        if (!had && rule is null || had && rule == previous)
         {
             return; // правок в других полях не ждём
         }
 
-        if (now is null)
+        if (rule is null)
         {
             _rules.Remove(id);
         }
         else
         {
-            _rules[id] = now;
+            _rules[id] = rule;
         }
 
         // A brand-new rule has no stored fire state to clear and no window to withdraw.

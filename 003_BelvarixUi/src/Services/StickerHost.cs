@@ -409,7 +409,7 @@ public sealed class StickerHost
     /// </summary>
     private void OnInternalLink(string link)
     {
-        if (string.Equals(link, "belvarix:export", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(link, Onboarding.ExportLink, StringComparison.OrdinalIgnoreCase))
             OpenSettings();
     }
 
@@ -458,7 +458,7 @@ public sealed class StickerHost
         if (_updateCard is null || _model is null || _layerModel is null)
             return;
         var scaling = _areas.Scaling;
-        var offset = ToPixels(22, scaling);
+        var offset = ToPixels(UpdateCardWindow.ShadowMargin, scaling);
         var zone = EdgeLayout.ReminderAt(in _areas, _layerModel.AreaCount, _model.Thumbnails.Count, _model.SlotHeight, _env.Settings.Current.ReminderPlacement);
         // The card is offset 22 DIP up and left of the reminder zone. Without a zone, it sits 200
         // DIP plus the offset from the right edge.

@@ -75,12 +75,12 @@ public sealed partial class AttachmentTileViewModel : ObservableObject {
     /// Thresholds are binary: 1536 bytes gives 1.5 kilobytes, 3145728 gives 3 megabytes.
     /// </summary>
     private static string? Size(long bytes) {
-        var l = Localizer.Instance.T;
+        var t = Localizer.Instance.T;
 
         return bytes switch {
-            < 1024 => l.Bytes(bytes),
-            < 1024 * 1024 => l.Kilobytes((double)bytes / 1024),
-            _ => l.Megabytes(bytes / 1048576.0)
+            < 1024 => t.Bytes(bytes),
+            < 1024 * 1024 => t.Kilobytes((double)bytes / 1024),
+            _ => t.Megabytes(bytes / 1048576.0)
         };
     }
 }

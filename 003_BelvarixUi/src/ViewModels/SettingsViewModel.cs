@@ -806,8 +806,8 @@ public sealed partial class SettingsViewModel : ObservableObject
         StopPairing();
         await Guarded(async () =>
         {
-            _pairing = new System.Threading.CancellationTokenSource();
-            _inviter = await _sync.StartPairingAsync(_pairing.Token);
+            _pairingCancel = new System.Threading.CancellationTokenSource();
+            _inviter = await _sync.StartPairingAsync(_pairingCancel.Token);
             PairCode = _inviter.Code;
             PairExpiresAt = _inviter.ExpiresAt;
             PairQr = PairingQr.Render(_inviter.Code);
@@ -816,7 +816,7 @@ public sealed partial class SettingsViewModel : ObservableObject
             SyncScreen = SyncScreen.Invite;
             // Not awaited: the wait outlives this call and is ended by StopPairing through the
             // token.
-            _ = WaitForJoinerAsync(_inviter, _pairing.Token);
+            _ = WaitForJoinerAsync(_inviter, _pairingCancel.Token);
         });
     }
 
@@ -828,11 +828,11 @@ public sealed partial class SettingsViewModel : ObservableObject
         StopPairing();
         await Guarded(async () =>
         {
-            _pairing = new System.Threading.CancellationTokenSource();
+            _pairingCancel = new System.Threading.CancellationTokenSource();
             try
             {
                 // Only "not-found" is handled here. Other sync errors fall through to Guarded.
-                _joiner = await _sync.JoinAsync(JoinCode.Trim(), DeviceName, _pairing.Token);
+                _joiner = await _sync.JoinAsync(JoinCode.Trim(), DeviceName, _pairingCancel.Token);
             }
             catch (SyncException error) when (error.Code == "not-found")
             {
@@ -847,7 +847,7 @@ public sealed partial class SettingsViewModel : ObservableObject
             PairEmoji = string.Join(' ', _joiner.Emoji);
             PairHint = Localizer.Instance.T.SyncWaitingConfirm;
             SyncScreen = SyncScreen.Invite;
-            _ = WaitForKeyAsync(_joiner, _pairing.Token);
+            _ = WaitForKeyAsync(_joiner, _pairingCancel.Token);
         });
     }
 
@@ -949,7 +949,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     private const int MaxRenewals = 10;
     private int _renewals;
-    private System.Threading.CancellationTokenSource? _pairing;
+    private System.Threading.CancellationTokenSource? _pairingCancel;
     private DispatcherTimer? _promoTimer;
     private InviterPairing? _inviter;
     private JoinerPairing? _joiner;
@@ -1163,9 +1163,9 @@ public sealed partial class SettingsViewModel : ObservableObject
         _promoTimer = null;
         // The token is cancelled before the inviter and joiner are disposed, so the waits running
         // on them end with OperationCanceledException rather than working on a disposed object.
-        _pairing?.Cancel();
-        _pairing?.Dispose();
-        _pairing = null;
+        _pairingCancel?.Cancel();
+        _pairingCancel?.Dispose();
+        _pairingCancel = null;
         _inviter?.Dispose();
         _inviter = null;
         _joiner?.Dispose();

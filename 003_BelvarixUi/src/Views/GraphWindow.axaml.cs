@@ -693,14 +693,14 @@ public partial class GraphWindow : Window
         // IsVisible is bound to its own flag, so which one shows depends on the item.
         var root = new Panel();
 
-        var insertionMarker = new Border
+        var nowMarker = new Border
         {
             Height = 2,
             CornerRadius = new CornerRadius(1),
             Background = new ImmutableSolidColorBrush(0xFF3C7DD9),
         };
-        insertionMarker.Bind(Visual.IsVisibleProperty, new Binding("IsNow"));
-        root.Children.Add(insertionMarker);
+        nowMarker.Bind(Visual.IsVisibleProperty, new Binding("IsNow"));
+        root.Children.Add(nowMarker);
 
         var stack = new Panel();
         stack.Bind(Visual.IsVisibleProperty, new Binding("IsStack"));

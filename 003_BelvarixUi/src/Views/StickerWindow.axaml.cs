@@ -6,6 +6,7 @@ using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Belvarix.Core.Markdown;
+using Belvarix.Core.Services;
 using Belvarix.Ui.Controls;
 using Belvarix.Ui.Platform;
 using Belvarix.Ui.Services;
@@ -145,7 +146,7 @@ public partial class StickerWindow : Window
     {
         // Internal links are handed to the model before the scheme check, because `belvarix' is
         // not in OpenableSchemes and would be dropped.
-        if (url.StartsWith("belvarix:", StringComparison.OrdinalIgnoreCase))
+        if (url.StartsWith(Onboarding.LinkScheme, StringComparison.OrdinalIgnoreCase))
         {
             Model.RequestInternalLink(url);
             return;
