@@ -20,7 +20,7 @@ public sealed class SingleInstance : IDisposable
     {
         // Short: on Unix the pipe is a socket file whose path has a length limit.
         _name = "belvarix-" + AppPaths.DataKey(dataDirectory);
-        _mutex = new Mutex(true, _name, out var createdNew);
+        _mutex = new Mutex(true, @"Global\" + _name, out var createdNew);
         IsFirst = createdNew;
     }
 
