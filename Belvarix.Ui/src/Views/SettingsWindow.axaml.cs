@@ -59,7 +59,17 @@ public partial class SettingsWindow : Window
         if (start is not null && System.IO.Directory.Exists(start))
             options.SuggestedStartLocation = await StorageProvider.TryGetFolderFromPathAsync(start);
 
-        var folders = await StorageProvider.OpenFolderPickerAsync(options);
+        IReadOnlyList<IStorageFolder> folders;
+        try
+        {
+            folders = await StorageProvider.OpenFolderPickerAsync(options);
+        }
+        catch (ArgumentException)
+        {
+            // The GTK picker can hand back a typed folder that does not exist, which Avalonia refuses
+            // to wrap; that counts as nothing picked.
+            return null;
+        }
         // Returns null when the picker is cancelled (empty result) or the chosen folder has no
         // local path.
         return folders.Count > 0 ? folders[0].TryGetLocalPath() : null;
